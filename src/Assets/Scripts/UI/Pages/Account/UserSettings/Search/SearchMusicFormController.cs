@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using Cysharp.Threading.Tasks;
+using IZ.Core.Api;
+using IZ.Core.Contexts;
+using Lib.Behaviours;
+using Veldetro.Core.Songs;
+using Veldetro.Core.Songs.Args;
+using Veldetro.Core.Songs.Scores;
+using UnityEngine.UIElements;
+
+namespace Pages.Account.UserSettings.Search
+{
+    public class SearchMusicFormController : TuneUiController
+    {
+        public List<Score> Results { get; private set; }
+        private readonly Button _searchBtn;
+        private readonly TextField _searchField;
+        private readonly Action<List<Score>> _searching;
+        
+        public SearchMusicFormController(IZContext context, VisualElement root,Action<List<Score>> onSearching) : base(context, root)
+        {
+            _searchBtn = Q<Button>("searchBtn");
+            _searchBtn.RegisterCallback<ClickEvent>(_ =>
+            {
+                BeginSearch().Forget();
+            });
+            _searchField = Q<TextField>("searchField");
+            _searching = onSearching;
+        }
+
+        private async UniTask BeginSearch()
+        {
+            Results = new List<Score>();
+            _searching.Invoke(null);
+            
+            if (string.IsNullOrWhiteSpace(_searchField.text))
+            {
+                Results = null;
+                return;
+            }
+
+            Context.Analytics?.Search(_searchField.text);
+            
+            var songs = await ZContexts
+                .BeginRequest<SongsQuery>(Context)
+                    .SearchScores(new SearchSongsArgs
+                    {
+                        Context = Context,
+                        Query = _searchField.text
+                    })
+                .Execute();
+            
+            Results = songs;
+            _searching.Invoke(Results);
+        }
+        
+
+        public override void RenderData()
+        {
+        }
+    }
+}

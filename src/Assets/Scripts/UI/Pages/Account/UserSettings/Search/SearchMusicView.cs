@@ -1,0 +1,11 @@
+using Lib.Behaviours;
+
+namespace Pages.Account.UserSettings.Search
+{
+    public class SearchMusicView : TuneView
+    {
+        protected override void InflateUI()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Lib.Behaviours;
+
+namespace Pages.Exercises
+{
+    public class ExerciseCache : TuneBehaviour
+    {
+    }
+}
