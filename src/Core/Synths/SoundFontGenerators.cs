@@ -22,6 +22,24 @@ public static class SoundFontGenerators
     public const ushort Release = 38;
     public const ushort SampleModes = 54;
 
+    // The generators Sf2File resolves into a zone's own fields.
+    public const ushort StartAddressOffset = 0;
+    public const ushort EndAddressOffset = 1;
+    public const ushort LoopStartAddressOffset = 2;
+    public const ushort LoopEndAddressOffset = 3;
+    public const ushort StartAddressCoarseOffset = 4;
+    public const ushort EndAddressCoarseOffset = 12;
+    public const ushort Instrument = 41;
+    public const ushort KeyRange = 43;
+    public const ushort VelocityRange = 44;
+    public const ushort LoopStartAddressCoarseOffset = 45;
+    public const ushort Attenuation = 48;
+    public const ushort LoopEndAddressCoarseOffset = 50;
+    public const ushort CoarseTune = 51;
+    public const ushort FineTune = 52;
+    public const ushort SampleID = 53;
+    public const ushort OverridingRootKey = 58;
+
     /// <summary>Applies a generator map onto a zone through the exposed generators' setters.
     /// Generators absent from the map are left untouched.</summary>
     public static void Expose(IReadOnlyDictionary<ushort, short> generators, ISoundFontZoneGenerators zone)

@@ -44,7 +44,7 @@ public static class SoundFontPreview
             })
             .ToList();
 
-        Sf2File composed = Sf2Composer.Compose(name, parts);
+        Sf2Preset composed = Sf2Composer.Compose(name, parts);
         byte[] sf2 = Sf2Composer.Write(composed, new Dictionary<string, string> { ["INAM"] = name });
         return Web(sf2, category);
     }

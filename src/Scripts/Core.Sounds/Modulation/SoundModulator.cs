@@ -1,5 +1,4 @@
 using IZ.Core.Data;
-using IZ.Core.Types;
 using Veldetro.Core.Time;
 using Veldetro.Core.Sounds.Notes;
 

@@ -3,6 +3,16 @@ using System.Collections.Generic;
 namespace Veldetro.Core.WebPages.Generators
 {
     /// <summary>
+    /// What page generation shares: the key under which a search query is compared.
+    /// </summary>
+    public static class WebPageGeneratorContext
+    {
+        /// <summary>The same query however it is cased or spaced.</summary>
+        public static string QueryKey(string query) =>
+            string.Join(" ", (query ?? "").ToLowerInvariant().Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    /// <summary>
     /// A page that generated pages can link to, with its keywords and whether it is published.
     /// </summary>
     public class LinkedPage
