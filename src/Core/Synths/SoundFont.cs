@@ -7,7 +7,6 @@ using IZ.Core.Auth;
 using IZ.Core.Contexts;
 using IZ.Core.Data;
 using IZ.Core.Data.Attributes;
-using IZ.Core.Observability;
 using Veldetro.Core.Songs;
 using Veldetro.Core.Users;
 

@@ -93,6 +93,7 @@ public class SynthSeed : DataSeed<InstrumentSynthesizer, SynthStub>, IDefineSynt
 
   protected override async Task Exec() {
     await base.Exec();
+    await RestoreSynths();
     await AssumePublicSynths();
   }
 

@@ -1,0 +1,34 @@
+using System;
+using IZ.Core.Data;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+
+namespace IZ.Core.Contexts;
+
+/// <summary>The app behind every context: its addresses, its storage, its data store and its log.</summary>
+public class ZApp
+{
+    /// <param name="services">Registers the services (sign-in, billing, seeds, ...) the app's contexts hand out.</param>
+    public ZApp(string url, string apiUrl, string resourceDirectory, ILogger log, Action<IServiceCollection>? services = null)
+    {
+        Url = url;
+        ApiUrl = apiUrl;
+        Storage = new ZStorage(new ZAssets(resourceDirectory));
+        Log = log;
+        ServiceCollection collection = new();
+        services?.Invoke(collection);
+        Services = collection.BuildServiceProvider();
+    }
+
+    public string Url { get; }
+
+    public string ApiUrl { get; }
+
+    public ZStorage Storage { get; }
+
+    public ZDataStore Data { get; } = new();
+
+    public ILogger Log { get; }
+
+    public IServiceProvider Services { get; }
+}

@@ -1,0 +1,33 @@
+using System.Linq;
+using IZ.Core.Auth;
+using IZ.Core.Data;
+using IZ.Core.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+
+namespace IZ.Core.Contexts;
+
+/// <summary>A context over an app: what one caller (a program, a test, a request) works through.</summary>
+public class ZContext : IZContext
+{
+    public ZContext(ZApp app)
+    {
+        App = app;
+    }
+
+    public ZApp App { get; }
+
+    public ZDataStore Data => App.Data;
+
+    public ILogger Log => App.Log;
+
+    public IZQueryable<T> QueryFor<T>() where T : ModelId => new ZQueryable<T>(this, Data.Rows<T>().AsQueryable());
+
+    public ZIdentity CurrentIdentity { get; set; } = ZIdentity.Anonymous;
+
+    public T BeginRequest<T>() => ActivatorUtilities.CreateInstance<T>(App.Services, this);
+
+    public T GetRequiredService<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    public T DeserializeObject<T>(string json) => ZJson.DeserializeObject<T>(json, this);
+}
