@@ -16,6 +16,8 @@ public class ZApp
         Storage = new ZStorage(new ZAssets(resourceDirectory));
         Log = log;
         ServiceCollection collection = new();
+        collection.AddScoped<ZContextAccessor>();
+        collection.AddScoped<IZContext>(scope => scope.GetRequiredService<ZContextAccessor>().Context);
         services?.Invoke(collection);
         Services = collection.BuildServiceProvider();
     }

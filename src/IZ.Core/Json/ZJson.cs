@@ -26,6 +26,9 @@ public static class ZJson
     public static T DeserializeObject<T>(string json, IZContext? context = null) =>
         JsonSerializer.Deserialize<T>(json, Options(context, null))!;
 
+    public static object DeserializeObject(string json, System.Type type, IZContext? context = null) =>
+        JsonSerializer.Deserialize(json, type, Options(context, null))!;
+
     private static JsonSerializerOptions Options(IZContext? context, string? format)
     {
         DefaultJsonTypeInfoResolver resolver = new();

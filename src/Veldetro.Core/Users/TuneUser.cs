@@ -1,8 +1,32 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using IZ.Core.Auth;
 using IZ.Core.Data;
+using IZ.Core.Data.Attributes;
+using Veldetro.Core.Users.Installs;
 
 namespace Veldetro.Core.Users;
 
 /// <summary>An account.</summary>
 public class TuneUser : ModelId
 {
+    public string Username { get; set; } = "";
+
+    public string? Email { get; set; }
+
+    public ZUserRole Role { get; set; }
+
+    [OutputIgnore]
+    public TuneUserFlag Flags { get; set; }
+
+    /// <summary>The flags as their number.</summary>
+    [NotMapped]
+    public ulong FlagVal
+    {
+        get => (ulong)Flags;
+        set => Flags = (TuneUserFlag)value;
+    }
+
+    /// <summary>The install the current request comes from, once known.</summary>
+    [NotMapped]
+    public UserInstall? CurrentRequestInstall { get; set; }
 }

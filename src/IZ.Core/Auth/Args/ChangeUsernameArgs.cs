@@ -1,0 +1,6 @@
+namespace IZ.Core.Auth.Args;
+
+public class ChangeUsernameArgs
+{
+    public string Username { get; set; } = "";
+}
