@@ -11,8 +11,20 @@ public static class ZFile
     /// <summary>Writes the file, creating its directory when it is missing.</summary>
     public static Task WriteAllTextAsync(string path, string text)
     {
+        CreateDirectoryOf(path);
+        return File.WriteAllTextAsync(path, text);
+    }
+
+    /// <summary>Writes the file, creating its directory when it is missing.</summary>
+    public static Task WriteAllBytesAsync(string path, byte[] bytes)
+    {
+        CreateDirectoryOf(path);
+        return File.WriteAllBytesAsync(path, bytes);
+    }
+
+    private static void CreateDirectoryOf(string path)
+    {
         string? directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-        return File.WriteAllTextAsync(path, text);
     }
 }

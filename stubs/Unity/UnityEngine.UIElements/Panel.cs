@@ -1,0 +1,21 @@
+// Stand-in for a UI Toolkit panel: the visual tree one set of PanelSettings draws, Screen-sized.
+namespace UnityEngine.UIElements
+{
+    public interface IPanel
+    {
+        VisualElement visualTree { get; }
+    }
+
+    internal sealed class Panel : IPanel
+    {
+        public Panel()
+        {
+            visualTree = new VisualElement { name = "panel-root", ownPanel = this };
+        }
+
+        public VisualElement visualTree { get; }
+
+        /// <summary>Lays the whole tree out again (cheap enough to do on every question).</summary>
+        public void Arrange() => visualTree.Arrange(0f, 0f, Screen.width, Screen.height, Screen.width, Screen.height);
+    }
+}

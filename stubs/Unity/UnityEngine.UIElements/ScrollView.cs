@@ -1,0 +1,28 @@
+// Stand-in for UI Toolkit's ScrollView: its content scrolls inside a viewport the size of the view.
+namespace UnityEngine.UIElements
+{
+    public class ScrollView : VisualElement
+    {
+        private readonly VisualElement _content = new() { name = "unity-content-container" };
+
+        public ScrollView()
+        {
+            contentViewport = new VisualElement { name = "unity-content-viewport" };
+            hierarchy.Add(contentViewport);
+            contentViewport.hierarchy.Add(_content);
+        }
+
+        public VisualElement contentViewport { get; }
+        public override VisualElement contentContainer => _content;
+        public Vector2 scrollOffset { get; set; }
+
+        internal override float Arrange(float x, float y, float width, float height, float? fixedWidth = null, float? fixedHeight = null)
+        {
+            var (w, h) = OwnSize(width, height, fixedWidth, fixedHeight);
+            float content = _content.Arrange(x, y - scrollOffset.y, w, h ?? height);
+            world = new Rect(x, y, w, h ?? content);
+            contentViewport.world = world;
+            return world.height;
+        }
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for UI Toolkit's UIDocument and PanelSettings: an enabled document's root fills its panel.
+namespace UnityEngine.UIElements
+{
+    public class PanelSettings : Object
+    {
+        private Panel _panel;
+
+        public float sortingOrder { get; set; }
+
+        internal Panel panel => _panel ??= new Panel();
+    }
+
+    public class UIDocument : MonoBehaviour
+    {
+        private VisualElement _root;
+
+        public PanelSettings panelSettings { get; set; }
+        public float sortingOrder { get; set; }
+
+        public VisualElement rootVisualElement => _root ??= new VisualElement
+        {
+            name = gameObject?.name + "-container",
+            style = { position = Position.Absolute, left = 0f, top = 0f, right = 0f, bottom = 0f },
+        };
+
+        private void OnEnable()
+        {
+            panelSettings ??= new PanelSettings();
+            panelSettings.panel.visualTree.hierarchy.Add(rootVisualElement);
+        }
+
+        private void OnDisable() => panelSettings?.panel.visualTree.hierarchy.Remove(rootVisualElement);
+    }
+}

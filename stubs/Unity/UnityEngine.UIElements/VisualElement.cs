@@ -1,0 +1,152 @@
+// Stand-in for UI Toolkit's VisualElement: a tree of named elements with classes and an inline style, laid
+// out simply: a panel is Screen.width × Screen.height; children stack top to bottom at their parent's
+// width; a text, button or field is one line high; an element with a set width or height keeps it; an
+// absolutely positioned one is placed by left/top/right/bottom and takes no room.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.UIElements
+{
+    public class VisualElement
+    {
+        /// <summary>The height of one line of text, in pixels.</summary>
+        public const float LineHeight = 24f;
+
+        private readonly List<VisualElement> _children = new();
+        private readonly List<string> _classes = new();
+        internal Panel ownPanel;
+        internal Rect world;
+
+        public VisualElement()
+        {
+            style = new InlineStyle();
+            resolvedStyle = new ResolvedStyle(this);
+        }
+
+        public string name { get; set; } = "";
+        public VisualElement parent { get; private set; }
+        public IStyle style { get; }
+        public IResolvedStyle resolvedStyle { get; }
+
+        /// <summary>Where <see cref="Add"/> puts children.</summary>
+        public virtual VisualElement contentContainer => this;
+
+        public Hierarchy hierarchy => new(this);
+
+        public IPanel panel
+        {
+            get
+            {
+                var top = this;
+                while (top.parent != null) top = top.parent;
+                return top.ownPanel;
+            }
+        }
+
+        /// <summary>The element's box in its parent's space.</summary>
+        public Rect layout
+        {
+            get
+            {
+                if (!Arranged()) return default;
+                var origin = parent?.world ?? default;
+                return new Rect(world.x - origin.x, world.y - origin.y, world.width, world.height);
+            }
+        }
+
+        /// <summary>The element's box on the panel.</summary>
+        public Rect worldBound => Arranged() ? world : default;
+
+        public void Add(VisualElement child) => contentContainer.hierarchy.Add(child);
+
+        public IEnumerable<string> GetClasses() => _classes;
+        public bool ClassListContains(string className) => _classes.Contains(className);
+        public void AddToClassList(string className)
+        {
+            if (!_classes.Contains(className)) _classes.Add(className);
+        }
+
+        private bool Arranged()
+        {
+            if (panel is not Panel p) return false;
+            p.Arrange();
+            return true;
+        }
+
+        /// <summary>Places the element at (x, y) in a parent <paramref name="width"/> wide and <paramref name="height"/>
+        /// tall (unless its size is fixed), then its children; returns the height it takes.</summary>
+        internal virtual float Arrange(float x, float y, float width, float height, float? fixedWidth = null, float? fixedHeight = null)
+        {
+            var (w, h) = OwnSize(width, height, fixedWidth, fixedHeight);
+            world = new Rect(x, y, w, h ?? 0f);
+            float content = ArrangeChildren(_children, x, y, w, h ?? height);
+            world = new Rect(x, y, w, h ?? System.Math.Max(content, IntrinsicHeight));
+            return world.height;
+        }
+
+        /// <summary>The width, and the height when it is set rather than taken from the content.</summary>
+        internal (float Width, float? Height) OwnSize(float width, float height, float? fixedWidth, float? fixedHeight) =>
+            (fixedWidth ?? (style.width.isSet ? style.width.value.Resolve(width) : width),
+             fixedHeight ?? (style.height.isSet ? style.height.value.Resolve(height) : null));
+
+        internal virtual float IntrinsicHeight => 0f;
+
+        internal static float ArrangeChildren(IEnumerable<VisualElement> children, float x, float y, float width, float height)
+        {
+            float cursor = 0f;
+            foreach (var child in children)
+            {
+                if (child.resolvedStyle.display == DisplayStyle.None)
+                {
+                    child.ArrangeHidden(x, y + cursor);
+                    continue;
+                }
+                var s = child.style;
+                if (s.position.isSet && s.position.value == Position.Absolute)
+                {
+                    float left = s.left.isSet ? s.left.value.Resolve(width) : 0f, top = s.top.isSet ? s.top.value.Resolve(height) : 0f;
+                    float? w = s.right.isSet && !s.width.isSet ? width - left - s.right.value.Resolve(width) : null;
+                    float? h = s.bottom.isSet && !s.height.isSet ? height - top - s.bottom.value.Resolve(height) : null;
+                    child.Arrange(x + left, y + top, width - left, height - top, w, h);
+                    continue;
+                }
+                cursor += child.Arrange(x, y + cursor, width, height);
+            }
+            return cursor;
+        }
+
+        private void ArrangeHidden(float x, float y)
+        {
+            world = new Rect(x, y, 0f, 0f);
+            foreach (var child in _children) child.ArrangeHidden(x, y);
+        }
+
+        public readonly struct Hierarchy
+        {
+            private readonly VisualElement _owner;
+
+            internal Hierarchy(VisualElement owner)
+            {
+                _owner = owner;
+            }
+
+            public int childCount => _owner._children.Count;
+
+            public IEnumerable<VisualElement> Children() => _owner._children.ToList();
+
+            public void Add(VisualElement child) => Insert(_owner._children.Count, child);
+
+            public void Insert(int index, VisualElement child)
+            {
+                child.parent?._children.Remove(child);
+                child.parent = _owner;
+                _owner._children.Insert(System.Math.Min(index, _owner._children.Count), child);
+            }
+
+            public void Remove(VisualElement child)
+            {
+                if (_owner._children.Remove(child)) child.parent = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for Unity's UnityEngine.Object: every live object is tracked so it can be found by type.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        internal static readonly List<Object> Live = new();
+
+        public string name { get; set; } = "";
+
+        internal bool destroyed;
+
+        protected Object()
+        {
+            Live.Add(this);
+        }
+
+        /// <summary>The live, active and enabled objects of a type, in creation order.</summary>
+        public static T[] FindObjectsByType<T>() where T : Object =>
+            Live.OfType<T>().Where(o => o is not Behaviour b || b.isActiveAndEnabled).Where(o => o is not GameObject g || g.activeInHierarchy).ToArray();
+
+        public static void Destroy(Object obj)
+        {
+            if (obj == null || obj.destroyed) return;
+            obj.destroyed = true;
+            obj.OnDestroyed();
+            Live.Remove(obj);
+        }
+
+        internal virtual void OnDestroyed()
+        {
+        }
+
+        public override string ToString() => $"{name} ({GetType().Name})";
+    }
+}
