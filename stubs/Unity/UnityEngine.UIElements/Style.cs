@@ -9,6 +9,10 @@ namespace UnityEngine.UIElements
     public enum Overflow { Visible, Hidden }
     public enum Position { Relative, Absolute }
     public enum LengthUnit { Pixel, Percent }
+    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
+    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
+    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround }
+    public enum Wrap { NoWrap, Wrap, WrapReverse }
 
     public struct Length
     {
@@ -134,6 +138,20 @@ namespace UnityEngine.UIElements
         StyleColor backgroundColor { get; set; }
         StyleBackground backgroundImage { get; set; }
         StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
+        StyleEnum<FlexDirection> flexDirection { get; set; }
+        StyleEnum<Align> alignItems { get; set; }
+        StyleEnum<Justify> justifyContent { get; set; }
+        StyleEnum<Wrap> flexWrap { get; set; }
+        StyleFloat flexShrink { get; set; }
+        StyleLength paddingTop { get; set; }
+        StyleLength paddingBottom { get; set; }
+        StyleLength marginLeft { get; set; }
+        StyleLength marginRight { get; set; }
+        StyleLength marginBottom { get; set; }
+        StyleLength minHeight { get; set; }
+        StyleLength borderTopRightRadius { get; set; }
+        StyleLength borderBottomLeftRadius { get; set; }
+        StyleLength borderBottomRightRadius { get; set; }
     }
 
     internal sealed class InlineStyle : IStyle
@@ -155,6 +173,20 @@ namespace UnityEngine.UIElements
         public StyleColor backgroundColor { get; set; }
         public StyleBackground backgroundImage { get; set; }
         public StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
+        public StyleEnum<FlexDirection> flexDirection { get; set; }
+        public StyleEnum<Align> alignItems { get; set; }
+        public StyleEnum<Justify> justifyContent { get; set; }
+        public StyleEnum<Wrap> flexWrap { get; set; }
+        public StyleFloat flexShrink { get; set; }
+        public StyleLength paddingTop { get; set; }
+        public StyleLength paddingBottom { get; set; }
+        public StyleLength marginLeft { get; set; }
+        public StyleLength marginRight { get; set; }
+        public StyleLength marginBottom { get; set; }
+        public StyleLength minHeight { get; set; }
+        public StyleLength borderTopRightRadius { get; set; }
+        public StyleLength borderBottomLeftRadius { get; set; }
+        public StyleLength borderBottomRightRadius { get; set; }
     }
 
     /// <summary>The style an element is drawn with: its own values, inherited text values, else the defaults.</summary>

@@ -23,6 +23,13 @@ namespace UnityEngine.UIElements
         public Button(Action clickEvent = null)
         {
             if (clickEvent != null) clicked += clickEvent;
+            RegisterCallback<ClickEvent>(_ => Click());
+            RegisterCallback<NavigationSubmitEvent>(_ => Click());
+        }
+
+        private void Click()
+        {
+            if (enabledInHierarchy) clicked?.Invoke();
         }
 
         public event Action clicked;

@@ -14,6 +14,8 @@ namespace UnityEngine.UIElements
 
         private readonly List<VisualElement> _children = new();
         private readonly List<string> _classes = new();
+        private readonly List<(System.Type Type, System.Action<EventBase> Callback)> _callbacks = new();
+        internal Rect lastReported;
         internal Panel ownPanel;
         internal Rect world;
 
@@ -57,7 +59,60 @@ namespace UnityEngine.UIElements
         /// <summary>The element's box on the panel.</summary>
         public Rect worldBound => Arranged() ? world : default;
 
+        public bool enabledSelf { get; private set; } = true;
+        public bool enabledInHierarchy => enabledSelf && (parent?.enabledInHierarchy ?? true);
+
+        public void SetEnabled(bool value) => enabledSelf = value;
+
         public void Add(VisualElement child) => contentContainer.hierarchy.Add(child);
+
+        public void Insert(int index, VisualElement child) => contentContainer.hierarchy.Insert(index, child);
+
+        public void Clear()
+        {
+            foreach (var child in contentContainer._children.ToList()) contentContainer.hierarchy.Remove(child);
+        }
+
+        public int IndexOf(VisualElement element) => contentContainer._children.IndexOf(element);
+
+        public IEnumerable<VisualElement> Children() => contentContainer._children.ToList();
+
+        public int childCount => contentContainer._children.Count;
+
+        public void RemoveFromHierarchy() => parent?.hierarchy.Remove(this);
+
+        public void RegisterCallback<TEvent>(EventCallback<TEvent> callback) where TEvent : EventBase =>
+            _callbacks.Add((typeof(TEvent), e => callback((TEvent)e)));
+
+        /// <summary>Runs the event's callbacks on this element, then on each ancestor, until one stops it.</summary>
+        public void SendEvent(EventBase e)
+        {
+            e.target ??= this;
+            for (var at = this; at != null && !e.stopped; at = at.parent)
+                foreach (var (type, callback) in at._callbacks.ToList())
+                    if (type.IsInstanceOfType(e)) callback(e);
+        }
+
+        private void Attached(IPanel to)
+        {
+            var attached = new AttachToPanelEvent { destinationPanel = to, target = this, stopped = true };
+            foreach (var (type, callback) in _callbacks.ToList())
+                if (type == typeof(AttachToPanelEvent)) callback(attached);
+            foreach (var child in _children.ToList()) child.Attached(to);
+        }
+
+        /// <summary>Sends <see cref="GeometryChangedEvent"/> to the elements of this tree whose box changed since last asked.</summary>
+        internal void ReportGeometry()
+        {
+            if (!world.Equals(lastReported))
+            {
+                var changed = new GeometryChangedEvent { oldRect = lastReported, newRect = world, target = this, stopped = true };
+                lastReported = world;
+                foreach (var (type, callback) in _callbacks.ToList())
+                    if (type == typeof(GeometryChangedEvent)) callback(changed);
+            }
+            foreach (var child in _children.ToList()) child.ReportGeometry();
+        }
 
         public IEnumerable<string> GetClasses() => _classes;
         public bool ClassListContains(string className) => _classes.Contains(className);
@@ -80,7 +135,8 @@ namespace UnityEngine.UIElements
             var (w, h) = OwnSize(width, height, fixedWidth, fixedHeight);
             world = new Rect(x, y, w, h ?? 0f);
             float content = ArrangeChildren(_children, x, y, w, h ?? height);
-            world = new Rect(x, y, w, h ?? System.Math.Max(content, IntrinsicHeight));
+            float minimum = style.minHeight.isSet ? style.minHeight.value.Resolve(height) : 0f;
+            world = new Rect(x, y, w, h ?? System.Math.Max(System.Math.Max(content, IntrinsicHeight), minimum));
             return world.height;
         }
 
@@ -141,6 +197,7 @@ namespace UnityEngine.UIElements
                 child.parent?._children.Remove(child);
                 child.parent = _owner;
                 _owner._children.Insert(System.Math.Min(index, _owner._children.Count), child);
+                if (_owner.panel is { } panel) child.Attached(panel);
             }
 
             public void Remove(VisualElement child)

@@ -1,6 +1,6 @@
 // Part of the Unity stand-in, standing in for the player's own loop: each Frame advances Time, resumes what
 // waits for the next frame, runs Start/Update on the live behaviours, and runs the continuations posted to
-// the main thread's SynchronizationContext.
+// the main thread's SynchronizationContext, then lays out the UI panels.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -36,6 +36,7 @@ namespace UnityEngine
             Main.Pump();
             foreach (var behaviour in MonoBehaviour.Running.ToArray()) behaviour.Tick();
             Main.Pump();
+            UnityEngine.UIElements.Panel.LayoutAll();
         }
 
         /// <summary>Runs frames until <paramref name="done"/> or <paramref name="maxFrames"/>; true when done.</summary>

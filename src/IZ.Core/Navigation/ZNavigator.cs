@@ -1,0 +1,30 @@
+using System;
+using System.Threading.Tasks;
+using IZ.Core.Contexts;
+using Veldetro.Core.Sitemap;
+
+namespace IZ.Core.Navigation;
+
+/// <summary>Moves the app between pages: a link opened here is handed to whoever shows pages (the app's flow).</summary>
+public class ZNavigator
+{
+    private readonly IZContext _context;
+
+    public ZNavigator(IZContext context, TuneSitemap sitemap)
+    {
+        _context = context;
+        Sitemap = sitemap;
+    }
+
+    public TuneSitemap Sitemap { get; }
+
+    /// <summary>Shows a link's page; set by the app when it starts.</summary>
+    public Func<TuneDeepLink, bool, Task>? Opener { get; set; }
+
+    public void OpenDeepLink(TuneDeepLink link, bool isWebNav = false)
+    {
+        if (Opener == null) throw new InvalidOperationException("No page can be shown before the app has started.");
+        Opener(link, isWebNav).ContinueWith(t => _context.Log.Warning(t.Exception, "[NAV] {link} did not open", link),
+            TaskContinuationOptions.OnlyOnFaulted);
+    }
+}

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using Cysharp.Threading.Tasks;
+using UnityEngine.UIElements;
+using Veldetro.Core.Sitemap;
+
+namespace Lib.Behaviours
+{
+    /// <summary>The screen of one page of the sitemap: it opens the page's deep links and holds a controller per sub page.</summary>
+    public abstract class TuneScreen : TuneView
+    {
+        private readonly List<TuneUiController> _subPages = new();
+
+        public abstract TuneSitePage Page { get; }
+
+        public bool IsVisible => isActiveAndEnabled && Root.resolvedStyle.display == DisplayStyle.Flex;
+
+        protected T AddSubPage<T>(T controller) where T : TuneUiController
+        {
+            _subPages.Add(controller);
+            return controller;
+        }
+
+        /// <summary>Shows the link's place on this page.</summary>
+        public virtual UniTask HandleDeepLink(TuneDeepLink link, bool isWebNav)
+        {
+            Inflate();
+            RenderData();
+            return UniTask.CompletedTask;
+        }
+
+        /// <summary>Renders the visible sub pages again.</summary>
+        public virtual void RenderData()
+        {
+            foreach (var subPage in _subPages)
+                if (subPage.IsVisible) subPage.RenderData();
+        }
+
+        protected virtual void Update()
+        {
+        }
+    }
+}

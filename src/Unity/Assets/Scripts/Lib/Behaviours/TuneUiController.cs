@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using IZ.Core.Contexts;
+using Lib.UI;
+using Serilog;
+using UnityEngine.UIElements;
+
+namespace Lib.Behaviours
+{
+    /// <summary>Drives one part of a UI document: renders data into it and handles its buttons.</summary>
+    public abstract class TuneUiController : IDisposable
+    {
+        private readonly List<(Button Button, Action Callback)> _buttonCallbacks = new();
+        private bool _visible;
+
+        protected TuneUiController(IZContext context, VisualElement root)
+        {
+            Context = context;
+            Root = root;
+            _visible = root.resolvedStyle.display == DisplayStyle.Flex;
+        }
+
+        public IZContext Context { get; }
+        public TuneUnity Tune => TuneUnity.Singleton;
+        public ILogger Log => Context.Log;
+        public VisualElement Root { get; }
+
+        public T Q<T>(string name) where T : VisualElement => Root.Q<T>(name);
+
+        public virtual void RenderData()
+        {
+        }
+
+        /// <summary>Shown or taken out of the layout; showing renders the data again.</summary>
+        public bool IsVisible
+        {
+            get => _visible;
+            set
+            {
+                if (_visible == value) return;
+                _visible = value;
+                Root.SetDisplayVisible(value);
+                if (value) OnBecameVisible();
+            }
+        }
+
+        protected virtual void OnBecameVisible() => RenderData();
+
+        protected void AddButtonCallback(Button button, Action callback)
+        {
+            button.clicked += callback;
+            _buttonCallbacks.Add((button, callback));
+        }
+
+        protected void ClearButtonCallbacks()
+        {
+            foreach (var (button, callback) in _buttonCallbacks) button.clicked -= callback;
+            _buttonCallbacks.Clear();
+        }
+
+        public virtual void Dispose() => ClearButtonCallbacks();
+    }
+}

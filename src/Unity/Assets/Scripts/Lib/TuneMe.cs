@@ -1,0 +1,8 @@
+namespace Lib
+{
+    /// <summary>The musician using the app: their preferences.</summary>
+    public class TuneMe
+    {
+        public TunePrefs Prefs { get; } = TunePrefs.Load();
+    }
+}

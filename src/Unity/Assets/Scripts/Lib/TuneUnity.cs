@@ -1,0 +1,29 @@
+using IZ.Core.Contexts;
+using IZ.Core.Navigation;
+using Veldetro.Core.Sitemap;
+
+namespace Lib
+{
+    /// <summary>The client's context: the app as the Unity scripts reach it (<see cref="Singleton"/>), with the
+    /// signed-in musician, the sitemap and navigator, and the sound devices.</summary>
+    public class TuneUnity : ZContext
+    {
+        public static TuneUnity Singleton { get; private set; }
+
+        /// <param name="app">An app whose services include the <see cref="TuneSitemap"/>.</param>
+        public TuneUnity(ZApp app) : base(app)
+        {
+            Singleton = this;
+            Navigator = new ZNavigator(this, Sitemap);
+            AudioVideo = new TuneAudioVideo(this);
+        }
+
+        public TuneMe Me { get; } = new();
+
+        public TuneSitemap Sitemap => GetRequiredService<TuneSitemap>();
+
+        public ZNavigator Navigator { get; }
+
+        public TuneAudioVideo AudioVideo { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Veldetro.Core.Sitemap;
+
+/// <summary>The part of the app a page belongs to; each has its screen.</summary>
+public enum TuneSiteCategory
+{
+    Unknown,
+    Tools,
+    Help,
+}

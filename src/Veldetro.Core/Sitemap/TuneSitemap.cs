@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Linq;
+using Veldetro.Core.Sitemap.Helps;
+using Veldetro.Core.Sitemap.Tools;
+
+namespace Veldetro.Core.Sitemap;
+
+/// <summary>Every page of the app.</summary>
+public class TuneSitemap
+{
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage() };
+
+    public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
+
+    /// <summary>The page whose links start with <paramref name="path"/>, or null.</summary>
+    public TuneSitePage? FindPage(string path) => Pages.FirstOrDefault(p => p.Path == path);
+}

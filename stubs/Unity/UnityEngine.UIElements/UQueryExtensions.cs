@@ -1,0 +1,15 @@
+// Stand-in for UI Toolkit's queries: the first element of a type (the element itself included), by name
+// and/or class, depth first.
+using System.Linq;
+
+namespace UnityEngine.UIElements
+{
+    public static class UQueryExtensions
+    {
+        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
+        {
+            if (e is T match && (name == null || e.name == name) && (className == null || e.ClassListContains(className))) return match;
+            return e.hierarchy.Children().Select(child => child.Q<T>(name, className)).FirstOrDefault(found => found != null);
+        }
+    }
+}
