@@ -26,7 +26,7 @@ public sealed class MetronomeToolTests : System.IDisposable
         File.Delete(TunePrefs.FilePath);
         _tune = new TuneUnity(new ZApp("http://localhost", "http://localhost/api", ".", new LoggerConfiguration().CreateLogger(),
             services => services.AddSingleton<TuneSitemap>()));
-        _host.AddComponent<UIDocument>().rootVisualElement.Add(new VisualElement { name = "metronome" });
+        _host.AddComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/Pages/Tools/ToolsScreen");
         _screen = _host.AddComponent<ToolsScreen>();
     }
 

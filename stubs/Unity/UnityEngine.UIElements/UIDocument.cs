@@ -13,8 +13,21 @@ namespace UnityEngine.UIElements
     public class UIDocument : MonoBehaviour
     {
         private VisualElement _root;
+        private VisualTreeAsset _visualTreeAsset;
 
         public PanelSettings panelSettings { get; set; }
+
+        /// <summary>The UXML the root is made from; setting it rebuilds the root's content.</summary>
+        public VisualTreeAsset visualTreeAsset
+        {
+            get => _visualTreeAsset;
+            set
+            {
+                _visualTreeAsset = value;
+                rootVisualElement.Clear();
+                value?.CloneTree(rootVisualElement);
+            }
+        }
         public float sortingOrder { get; set; }
 
         public VisualElement rootVisualElement => _root ??= new VisualElement
