@@ -1,21 +1,11 @@
-using System;
-using System.Threading.Tasks;
 using IZ.Core.Contexts;
-using Serilog;
 
 namespace IZ.Core.Api;
 
-/// <summary>An API class whose methods change data; each method returns its call as an <see cref="IZResult{T}"/>.</summary>
-public abstract class ZMutationBase : IHaveLogger
+/// <summary>An API class whose methods change data.</summary>
+public abstract class ZMutationBase : ZQueryBase
 {
-    protected ZMutationBase(IZContext context)
+    protected ZMutationBase(IZContext context) : base(context)
     {
-        Context = context;
     }
-
-    public IZContext Context { get; }
-
-    public ILogger Log => Context.Log;
-
-    protected IZResult<T> Result<T>(string name, Func<IZResult<T>, Task<T>> run) => new ZResult<T>(this, Context, name, run);
 }

@@ -21,6 +21,17 @@ public class ZNavigator
     /// <summary>Shows a link's page; set by the app when it starts.</summary>
     public Func<TuneDeepLink, bool, Task>? Opener { get; set; }
 
+    /// <summary>Opens a URL outside the app (the browser); set by the app when it starts.</summary>
+    public Action<string>? UrlOpener { get; set; }
+
+    /// <summary>Opens a page of the app's website, by its path.</summary>
+    public void OpenWebPage(string path)
+    {
+        string url = _context.App.Url.TrimEnd('/') + "/" + path.TrimStart('/');
+        _context.Log.Information("[NAV] web page {url}", url);
+        (UrlOpener ?? throw new InvalidOperationException("No web page can be opened before the app has started."))(url);
+    }
+
     public void OpenDeepLink(TuneDeepLink link, bool isWebNav = false)
     {
         if (Opener == null) throw new InvalidOperationException("No page can be shown before the app has started.");

@@ -6,4 +6,5 @@ public enum TuneSiteCategory
     Unknown,
     Tools,
     Help,
+    Synthesizers,
 }

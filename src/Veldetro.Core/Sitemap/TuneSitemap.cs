@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Veldetro.Core.Sitemap.Helps;
+using Veldetro.Core.Sitemap.Synthesizers;
 using Veldetro.Core.Sitemap.Tools;
 
 namespace Veldetro.Core.Sitemap;
@@ -8,7 +9,7 @@ namespace Veldetro.Core.Sitemap;
 /// <summary>Every page of the app.</summary>
 public class TuneSitemap
 {
-    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage() };
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage() };
 
     public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using IZ.Core.Data;
 using Veldetro.Core.Songs;
@@ -25,6 +26,8 @@ public class InstrumentSynthesizer : ModelId
 
     /// <summary>The place in the public gallery: above zero listed, below zero kept out, zero not decided.</summary>
     public int PublicOrder { get; set; }
+
+    public DateTime CreatedAt { get; set; }
 
     public List<InstrumentSynthSection> Sections { get; set; } = new();
 }

@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using IZ.Core.Auth;
 using IZ.Core.Data;
 using IZ.Core.Data.Attributes;
 using Veldetro.Core.Users.Installs;
+using Veldetro.Core.Users.Instruments;
 
 namespace Veldetro.Core.Users;
 
@@ -25,6 +27,9 @@ public class TuneUser : ModelId
         get => (ulong)Flags;
         set => Flags = (TuneUserFlag)value;
     }
+
+    /// <summary>The keyboards the musician plays.</summary>
+    public List<UserInstrument> Instruments { get; set; } = new();
 
     /// <summary>The install the current request comes from, once known.</summary>
     [NotMapped]

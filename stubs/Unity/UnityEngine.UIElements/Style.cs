@@ -13,6 +13,7 @@ namespace UnityEngine.UIElements
     public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround }
     public enum Wrap { NoWrap, Wrap, WrapReverse }
+    public enum WhiteSpace { Normal, NoWrap }
 
     public struct Length
     {
@@ -152,6 +153,7 @@ namespace UnityEngine.UIElements
         StyleLength borderTopRightRadius { get; set; }
         StyleLength borderBottomLeftRadius { get; set; }
         StyleLength borderBottomRightRadius { get; set; }
+        StyleEnum<WhiteSpace> whiteSpace { get; set; }
     }
 
     internal sealed class InlineStyle : IStyle
@@ -187,6 +189,7 @@ namespace UnityEngine.UIElements
         public StyleLength borderTopRightRadius { get; set; }
         public StyleLength borderBottomLeftRadius { get; set; }
         public StyleLength borderBottomRightRadius { get; set; }
+        public StyleEnum<WhiteSpace> whiteSpace { get; set; }
     }
 
     /// <summary>The style an element is drawn with: its own values, inherited text values, else the defaults.</summary>

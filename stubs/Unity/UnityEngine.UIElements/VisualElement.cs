@@ -81,6 +81,8 @@ namespace UnityEngine.UIElements
 
         public void RemoveFromHierarchy() => parent?.hierarchy.Remove(this);
 
+        public void RemoveAt(int index) => contentContainer.hierarchy.Remove(contentContainer._children[index]);
+
         public void RegisterCallback<TEvent>(EventCallback<TEvent> callback) where TEvent : EventBase =>
             _callbacks.Add((typeof(TEvent), e => callback((TEvent)e)));
 

@@ -1,4 +1,6 @@
+using Cysharp.Threading.Tasks;
 using IZ.Core.Contexts;
+using Veldetro.Core.Auth;
 using IZ.Core.Navigation;
 using Veldetro.Core.Sitemap;
 
@@ -14,7 +16,7 @@ namespace Lib
         public TuneUnity(ZApp app) : base(app)
         {
             Singleton = this;
-            Navigator = new ZNavigator(this, Sitemap);
+            Navigator = new ZNavigator(this, Sitemap) { UrlOpener = UnityEngine.Application.OpenURL };
             AudioVideo = new TuneAudioVideo(this);
         }
 
@@ -25,5 +27,8 @@ namespace Lib
         public ZNavigator Navigator { get; }
 
         public TuneAudioVideo AudioVideo { get; }
+
+        /// <summary>Reads the signed-in account again from the server.</summary>
+        public async UniTask RefreshSession() => Me.CurrentUser = await BeginRequest<AuthMutation>().CurrentUser().Execute();
     }
 }

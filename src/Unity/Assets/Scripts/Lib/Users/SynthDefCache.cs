@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using IZ.Core.Contexts;
+using Veldetro.Core.Synths;
+
+namespace Lib.Users
+{
+    /// <summary>The synthesizers the client knows: the public catalogue, once loaded.</summary>
+    public class SynthDefCache
+    {
+        public List<InstrumentSynthesizer> PublicSynthesizers { get; private set; } = new();
+
+        public async Task Load(IZContext context) => PublicSynthesizers = await SynthQuery.GetPublicSynths(context);
+    }
+}
