@@ -1,4 +1,5 @@
-// Stand-in for Unity's UnityEngine.Object: every live object is tracked so it can be found by type.
+// Stand-in for Unity's UnityEngine.Object: the scene's live objects (game objects and components) are tracked
+// so they can be found by type.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -14,7 +15,7 @@ namespace UnityEngine
 
         protected Object()
         {
-            Live.Add(this);
+            if (this is GameObject or Component) Live.Add(this);
         }
 
         /// <summary>The live, active and enabled objects of a type, in creation order.</summary>
