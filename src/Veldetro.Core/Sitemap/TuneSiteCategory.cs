@@ -7,4 +7,5 @@ public enum TuneSiteCategory
     Tools,
     Help,
     Synthesizers,
+    Account,
 }

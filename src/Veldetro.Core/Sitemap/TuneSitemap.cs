@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Veldetro.Core.Sitemap.Account;
 using Veldetro.Core.Sitemap.Helps;
 using Veldetro.Core.Sitemap.Synthesizers;
 using Veldetro.Core.Sitemap.Tools;
@@ -9,7 +10,7 @@ namespace Veldetro.Core.Sitemap;
 /// <summary>Every page of the app.</summary>
 public class TuneSitemap
 {
-    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage() };
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage() };
 
     public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
 

@@ -34,12 +34,19 @@ namespace UnityEngine.UIElements
     {
         public static void RegisterValueChangedCallback<T>(this BaseField<T> field, EventCallback<ChangeEvent<T>> callback) =>
             field.RegisterCallback(callback);
+
+        public static void UnregisterValueChangedCallback<T>(this BaseField<T> field, EventCallback<ChangeEvent<T>> callback) =>
+            field.UnregisterCallback(callback);
     }
 
     /// <summary>A choice among strings; <see cref="index"/> is -1 when nothing is chosen.</summary>
     public class DropdownField : BaseField<string>
     {
         private readonly Label _shown = new() { name = "unity-base-popup-field__text" };
+
+        public DropdownField() : this(null, new List<string>(), -1)
+        {
+        }
 
         public DropdownField(string label, List<string> choices, int defaultIndex) : base(label)
         {

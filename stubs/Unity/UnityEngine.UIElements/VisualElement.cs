@@ -14,7 +14,7 @@ namespace UnityEngine.UIElements
 
         private readonly List<VisualElement> _children = new();
         private readonly List<string> _classes = new();
-        private readonly List<(System.Type Type, System.Action<EventBase> Callback)> _callbacks = new();
+        private readonly List<(System.Type Type, System.Action<EventBase> Callback, System.Delegate Original)> _callbacks = new();
         internal Rect lastReported;
         internal Panel ownPanel;
         internal Rect world;
@@ -26,6 +26,7 @@ namespace UnityEngine.UIElements
         }
 
         public string name { get; set; } = "";
+        public object userData { get; set; }
         public VisualElement parent { get; private set; }
         public IStyle style { get; }
         public IResolvedStyle resolvedStyle { get; }
@@ -84,21 +85,24 @@ namespace UnityEngine.UIElements
         public void RemoveAt(int index) => contentContainer.hierarchy.Remove(contentContainer._children[index]);
 
         public void RegisterCallback<TEvent>(EventCallback<TEvent> callback) where TEvent : EventBase =>
-            _callbacks.Add((typeof(TEvent), e => callback((TEvent)e)));
+            _callbacks.Add((typeof(TEvent), e => callback((TEvent)e), callback));
+
+        public void UnregisterCallback<TEvent>(EventCallback<TEvent> callback) where TEvent : EventBase =>
+            _callbacks.RemoveAll(c => c.Type == typeof(TEvent) && Equals(c.Original, callback));
 
         /// <summary>Runs the event's callbacks on this element, then on each ancestor, until one stops it.</summary>
         public void SendEvent(EventBase e)
         {
             e.target ??= this;
             for (var at = this; at != null && !e.stopped; at = at.parent)
-                foreach (var (type, callback) in at._callbacks.ToList())
+                foreach (var (type, callback, _) in at._callbacks.ToList())
                     if (type.IsInstanceOfType(e)) callback(e);
         }
 
         private void Attached(IPanel to)
         {
             var attached = new AttachToPanelEvent { destinationPanel = to, target = this, stopped = true };
-            foreach (var (type, callback) in _callbacks.ToList())
+            foreach (var (type, callback, _) in _callbacks.ToList())
                 if (type == typeof(AttachToPanelEvent)) callback(attached);
             foreach (var child in _children.ToList()) child.Attached(to);
         }
@@ -110,7 +114,7 @@ namespace UnityEngine.UIElements
             {
                 var changed = new GeometryChangedEvent { oldRect = lastReported, newRect = world, target = this, stopped = true };
                 lastReported = world;
-                foreach (var (type, callback) in _callbacks.ToList())
+                foreach (var (type, callback, _) in _callbacks.ToList())
                     if (type == typeof(GeometryChangedEvent)) callback(changed);
             }
             foreach (var child in _children.ToList()) child.ReportGeometry();
@@ -118,6 +122,12 @@ namespace UnityEngine.UIElements
 
         public IEnumerable<string> GetClasses() => _classes;
         public bool ClassListContains(string className) => _classes.Contains(className);
+        public void RemoveFromClassList(string className) => _classes.Remove(className);
+        public void EnableInClassList(string className, bool enable)
+        {
+            if (enable) AddToClassList(className);
+            else RemoveFromClassList(className);
+        }
         public void AddToClassList(string className)
         {
             if (!_classes.Contains(className)) _classes.Add(className);

@@ -9,6 +9,7 @@ namespace Lib
     public class TunePrefs
     {
         private MetronomeSettings _metronome = new();
+        private string _currentMicrophone;
 
         public static string FilePath => Path.Combine(Application.persistentDataPath, "prefs.json");
 
@@ -18,6 +19,17 @@ namespace Lib
             set
             {
                 _metronome = value;
+                Save();
+            }
+        }
+
+        /// <summary>The key of the microphone the musician chose, or null.</summary>
+        public string CurrentMicrophone
+        {
+            get => _currentMicrophone;
+            set
+            {
+                _currentMicrophone = value;
                 Save();
             }
         }

@@ -17,7 +17,7 @@ namespace Lib
         {
             Singleton = this;
             Navigator = new ZNavigator(this, Sitemap) { UrlOpener = UnityEngine.Application.OpenURL };
-            AudioVideo = new TuneAudioVideo(this);
+            AudioVideo = new TuneAudioVideo(this, Me.Prefs);
         }
 
         public TuneMe Me { get; } = new();

@@ -11,7 +11,7 @@ namespace Lib.Behaviours
     public abstract class TuneUiController : IDisposable
     {
         private readonly List<(Button Button, Action Callback)> _buttonCallbacks = new();
-        private bool _visible;
+        private bool _visible, _shown;
 
         protected TuneUiController(IZContext context, VisualElement root)
         {
@@ -31,20 +31,29 @@ namespace Lib.Behaviours
         {
         }
 
-        /// <summary>Shown or taken out of the layout; showing renders the data again.</summary>
+        /// <summary>Shown or taken out of the layout; showing (the first time too) renders the data again.</summary>
         public bool IsVisible
         {
             get => _visible;
             set
             {
-                if (_visible == value) return;
+                if (_visible == value && (_shown || !value)) return;
                 _visible = value;
                 Root.SetDisplayVisible(value);
-                if (value) OnBecameVisible();
+                if (value)
+                {
+                    _shown = true;
+                    OnBecameVisible();
+                }
+                else OnBecameHidden();
             }
         }
 
         protected virtual void OnBecameVisible() => RenderData();
+
+        protected virtual void OnBecameHidden()
+        {
+        }
 
         protected void AddButtonCallback(Button button, Action callback)
         {

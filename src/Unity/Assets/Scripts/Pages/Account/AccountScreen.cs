@@ -1,0 +1,39 @@
+using System.Linq;
+using Lib.Behaviours;
+using Pages.Account.HardwareSettings.Voice;
+using UnityEngine.UIElements;
+using Veldetro.Core.Sitemap;
+using Veldetro.Core.Sitemap.Account;
+
+namespace Pages.Account
+{
+    /// <summary>The account: a tab per sub page, and the sub page a link names.</summary>
+    public class AccountScreen : TuneScreen<AccountSubPage>
+    {
+        private VoiceSettingsController _voice;
+
+        public override TuneSitePage<AccountSubPage> SitePage => Tune.Sitemap.GetPage<AccountPage>();
+
+        protected override void InflateUI()
+        {
+            _voice = AddSubPage(new VoiceSettingsController(this, Q<VisualElement>("voiceSettings"), 0));
+        }
+
+        protected override void SetCurrentSubPageVisible(TuneDeepLink deepLink)
+        {
+            _voice.IsVisible = SubPage is MicrophonesAccountPage;
+            foreach (var tab in Q<VisualElement>("tabs").Children())
+                tab.EnableInClassList("selected", tab.name == SubPage?.Path);
+        }
+
+        /// <summary>Adds the tab that opens a sub page, at its place among the tabs; a negative index has none.</summary>
+        internal void AddTab(int index, AccountSubPage page)
+        {
+            if (index < 0) return;
+            var tabs = Q<VisualElement>("tabs");
+            var tab = new Button(() => Tune.Navigator.OpenDeepLink(page.GetTuneDeepLink())) { name = page.Path, text = page.Title };
+            tabs.Insert(tabs.Children().Count(t => t.userData is int other && other < index), tab);
+            tab.userData = index;
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Audio.Wave;
+using IZ.Core.Contexts;
+using Lib;
+using Microsoft.Extensions.DependencyInjection;
+using Pages.Account;
+using Serilog;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Veldetro.Core.Sitemap;
+using Xunit;
+
+namespace Chordzy.Unity.Tests;
+
+public sealed class MicrophoneSettingsTests : IDisposable
+{
+    readonly TuneUnity _tune;
+    readonly GameObject _host = new("account");
+    readonly AccountScreen _screen;
+    readonly MicrophoneManager _manager;
+    readonly StandInMicrophone _desk, _headset;
+
+    public MicrophoneSettingsTests()
+    {
+        File.Delete(TunePrefs.FilePath);
+        _tune = new TuneUnity(new ZApp("http://localhost", "http://localhost/api", ".", new LoggerConfiguration().CreateLogger(),
+            services => services.AddSingleton<TuneSitemap>()));
+        _manager = (MicrophoneManager)_tune.AudioVideo.Microphones;
+        _desk = new StandInMicrophone(_manager, _tune.Log, "Desk mic", "usb-1");
+        _headset = new StandInMicrophone(_manager, _tune.Log, "Headset", "bt-2");
+        _manager.Add(_desk);
+        _host.AddComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/Pages/Account/AccountScreen");
+        _screen = _host.AddComponent<AccountScreen>();
+        _tune.Navigator.Opener = (link, web) => _screen.HandleDeepLink(link, web).AsTask();
+    }
+
+    public void Dispose()
+    {
+        UnityEngine.Object.Destroy(_host);
+        File.Delete(TunePrefs.FilePath);
+    }
+
+    VisualElement Root => _host.GetComponent<UIDocument>().rootVisualElement;
+    DropdownField Choices => Root.Q<DropdownField>("microphones");
+    float Meter => Root.Q<VisualElement>("level").style.width.value.value;
+    static byte[] Pcm(short amplitude) => Enumerable.Range(0, 64).SelectMany(i => BitConverter.GetBytes((short)(i % 2 == 0 ? amplitude : -amplitude))).ToArray();
+
+    Task Open(string path) => _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, path), false).AsTask();
+
+    [Fact]
+    public async Task ChoosingAMicrophoneListensToItAndTheMeterShowsItsLevel()
+    {
+        await Open("account/microphones");
+        Assert.Equal(["None", "Desk mic"], Choices.choices);
+        Assert.Equal("None", Choices.value);
+        Assert.Equal(["microphones"], Root.Q<VisualElement>("tabs").Children().Where(t => t.ClassListContains("selected")).Select(t => t.name));
+
+        _manager.Add(_headset);
+        Assert.Equal(["None", "Desk mic", "Headset"], Choices.choices);
+        Choices.index = 2;
+        Assert.True(_headset.IsStarted);
+        Assert.Equal("bt-2", TunePrefs.Load().CurrentMicrophone);
+
+        _desk.Capture(Pcm(32767), 1);
+        Assert.Equal(0f, Meter);
+        _headset.Capture(Pcm(3277), 1);
+        Assert.Equal(67f, Meter);
+        _headset.Capture(Pcm(32767), 1);
+        Assert.Equal(100f, Meter);
+
+        Choices.index = 1;
+        Assert.False(_headset.IsStarted);
+        Assert.Same(_desk, _manager.CurrentDevice);
+        Choices.index = 0;
+        Assert.Null(_manager.CurrentDevice);
+        Assert.Null(TunePrefs.Load().CurrentMicrophone);
+    }
+
+    [Fact]
+    public async Task TheRememberedMicrophoneIsShownAndLeavingStopsTheMeter()
+    {
+        _tune.Me.Prefs.CurrentMicrophone = "usb-1";
+        await Open("account/microphones");
+        Assert.Equal("Desk mic", Choices.value);
+        _desk.Start();
+        _desk.Capture(Pcm(3277), 1);
+        Assert.Equal(67f, Meter);
+
+        await Open("account");
+        Assert.Equal(DisplayStyle.None, Root.Q<VisualElement>("voiceSettings").resolvedStyle.display);
+        _desk.Capture(Pcm(32767), 1);
+        Assert.Equal(67f, Meter);
+
+        Root.Q<VisualElement>("tabs").Q<Button>("microphones").SendEvent(new ClickEvent());
+        Assert.Equal(DisplayStyle.Flex, Root.Q<VisualElement>("voiceSettings").resolvedStyle.display);
+        _manager.Remove(_desk);
+        Assert.Equal(["None"], Choices.choices);
+        Assert.Equal("None", Choices.value);
+    }
+}
