@@ -78,6 +78,7 @@ public sealed class MetronomeToolTests : System.IDisposable
         Assert.InRange(int.Parse(Text("bpm").Split(' ')[0]), 100, 120);
         Thread.Sleep(2100);
         Press("tap-tempo");
+        Thread.Sleep(20);
         Press("tap-tempo");
         Assert.Equal("300 bpm", Text("bpm"));
     }

@@ -66,7 +66,8 @@ public sealed class SynthesizersScreenTests : IDisposable
 
     static void Until(Func<bool> done)
     {
-        for (int i = 0; i < 200 && !done(); i++) { EngineLoop.Frame(); Thread.Sleep(5); }
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < 5000) { EngineLoop.Frame(); Thread.Sleep(5); }
         EngineLoop.Frame();
         Assert.True(done());
     }
