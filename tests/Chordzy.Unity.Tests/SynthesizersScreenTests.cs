@@ -133,7 +133,7 @@ public sealed class SynthesizersScreenTests : IDisposable
         await _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, "synthesizers/" + saved.Id), false);
         Press("Delete");
         Until(() => Texts().Contains("Shared by learners"));
-        Assert.Empty(_tune.Data.Rows<InstrumentSynthesizer>().Where(s => s.UserId != null));
+        Assert.DoesNotContain(_tune.Data.Rows<InstrumentSynthesizer>(), s => s.UserId != null);
         Assert.Null(_tune.Me.CurrentUser.Instruments[0].SynthId);
     }
 
@@ -143,7 +143,7 @@ public sealed class SynthesizersScreenTests : IDisposable
         await _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, "synthesizers/new"), false);
         Field<DropdownField>("Add a sound").index = 1;
         Assert.Contains("Sign in to save a synthesizer.", Texts());
-        Assert.Empty(All(Body).OfType<Button>().Where(b => b.text == "Save"));
+        Assert.DoesNotContain(All(Body).OfType<Button>(), b => b.text == "Save");
 
         await SignUp("ann");
         await _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, "synthesizers/new"), false);

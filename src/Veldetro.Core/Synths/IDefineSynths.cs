@@ -1,6 +1,5 @@
 namespace Veldetro.Core.Synths;
 
 /// <summary>Something that defines the synthesizers a program offers.</summary>
-public interface IDefineSynths
-{
+public interface IDefineSynths {
 }

@@ -1,9 +1,8 @@
 namespace Veldetro.Core.Synths;
 
 /// <summary>Whether a catalogue file's web form (its WebAudioFont) was heard to play as the sound font does.</summary>
-public enum SynthParity
-{
-    Untested,
-    Matches,
-    Differs,
+public enum SynthParity {
+  Untested,
+  Matches,
+  Differs,
 }

@@ -1,9 +1,8 @@
 namespace Veldetro.Core.Synths;
 
 /// <summary>Where a sound font source stands: considered, admitted to the catalogue, or kept from before the policy.</summary>
-public enum SynthSourceStatus
-{
-    Idea,
-    Cataloged,
-    Legacy,
+public enum SynthSourceStatus {
+  Idea,
+  Cataloged,
+  Legacy,
 }

@@ -76,7 +76,6 @@ namespace Cysharp.Threading.Tasks
 
         public bool TrySetResult(T result) => _source.TrySetResult(result);
         public bool TrySetException(Exception exception) => _source.TrySetException(exception);
-        public bool TrySetCanceled(CancellationToken cancellationToken = default) => _source.TrySetCanceled(cancellationToken);
     }
 
     public static class UniTaskExtensions

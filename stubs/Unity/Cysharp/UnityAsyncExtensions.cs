@@ -20,11 +20,6 @@ namespace Cysharp.Threading.Tasks
     {
         public UnityWebRequestException(UnityWebRequest request) : base(request.error)
         {
-            UnityWebRequest = request;
-            ResponseCode = request.responseCode;
         }
-
-        public UnityWebRequest UnityWebRequest { get; }
-        public long ResponseCode { get; }
     }
 }

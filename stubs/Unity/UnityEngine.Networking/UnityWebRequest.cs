@@ -28,9 +28,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
-
-        public static UnityWebRequest Get(string url) => new(url);
 
         public void SetRequestHeader(string name, string value) => _requestHeaders[name] = value;
 
@@ -81,7 +78,6 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest webRequest { get; }
         internal Task transfer { get; }
-        public bool isDone => transfer.IsCompleted;
     }
 
     public abstract class DownloadHandler

@@ -21,9 +21,8 @@ namespace UnityEngine.UIElements
             set
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
-                var previous = _value;
                 SetValueWithoutNotify(value);
-                SendEvent(new ChangeEvent<T> { previousValue = previous, newValue = value });
+                SendEvent(new ChangeEvent<T> { newValue = value });
             }
         }
 

@@ -29,14 +29,12 @@ namespace UnityEngine.UIElements
     /// <summary>A field's value changed (not through SetValueWithoutNotify).</summary>
     public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; internal set; }
         public T newValue { get; internal set; }
     }
 
     /// <summary>Sent after a layout pass to each element whose box changed.</summary>
     public class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; internal set; }
         public Rect newRect { get; internal set; }
     }
 

@@ -199,7 +199,6 @@ namespace UnityEngine.UIElements
         Visibility visibility { get; }
         float opacity { get; }
         float width { get; }
-        float height { get; }
         float fontSize { get; }
         float borderTopLeftRadius { get; }
         Color color { get; }
@@ -225,7 +224,6 @@ namespace UnityEngine.UIElements
         public Visibility visibility => Own.visibility.isSet ? Own.visibility.value : Parent?.visibility ?? Visibility.Visible;
         public float opacity => Own.opacity.isSet ? Own.opacity.value : 1f;
         public float width => _element.layout.width;
-        public float height => _element.layout.height;
         public float fontSize => Own.fontSize.isSet ? Own.fontSize.value.value : Parent?.fontSize ?? 14f;
         public float borderTopLeftRadius => Own.borderTopLeftRadius.isSet ? Own.borderTopLeftRadius.value.value : 0f;
         public Color color => Own.color.isSet ? Own.color.value : Parent?.color ?? Color.black;

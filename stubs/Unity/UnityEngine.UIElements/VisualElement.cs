@@ -112,7 +112,7 @@ namespace UnityEngine.UIElements
         {
             if (!world.Equals(lastReported))
             {
-                var changed = new GeometryChangedEvent { oldRect = lastReported, newRect = world, target = this, stopped = true };
+                var changed = new GeometryChangedEvent { newRect = world, target = this, stopped = true };
                 lastReported = world;
                 foreach (var (type, callback, _) in _callbacks.ToList())
                     if (type == typeof(GeometryChangedEvent)) callback(changed);

@@ -11,10 +11,7 @@ namespace UnityEngine
         }
 
         public static Color black => new(0f, 0f, 0f);
-        public static Color white => new(1f, 1f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
-
-        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
     public static class ColorUtility

@@ -28,7 +28,6 @@ namespace UnityEngine
         {
             Install();
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.frameCount++;
             List<TaskCompletionSource> waiting;
             lock (Main) (waiting, _nextFrame) = (_nextFrame, new());

@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public static class Resources
     {
-        public static string Root { get; set; } = Path.Combine(System.AppContext.BaseDirectory, "Resources");
+        public static string Root { get; } = Path.Combine(System.AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object
         {

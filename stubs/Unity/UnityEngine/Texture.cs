@@ -24,8 +24,6 @@ namespace UnityEngine
         /// <summary>RGBA32, <see cref="Texture.width"/> × <see cref="Texture.height"/>, the top row first.</summary>
         public byte[] rawData { get; private set; }
 
-        public bool isReadable { get; private set; } = true;
-
         internal void Resize(int width, int height)
         {
             this.width = width;
@@ -33,9 +31,9 @@ namespace UnityEngine
             rawData = new byte[width * height * 4];
         }
 
+        /// <summary>Unity uploads the pixels to the GPU here; the headless player draws nothing, so the bytes stay as they are.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
-            if (makeNoLongerReadable) isReadable = false;
         }
     }
 

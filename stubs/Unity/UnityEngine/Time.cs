@@ -7,7 +7,6 @@ namespace UnityEngine
 
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime => deltaTime;
-        public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
         public static int renderedFrameCount => frameCount;
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;

@@ -9,7 +9,5 @@ namespace UnityEngine
         {
             this.x = x; this.y = y;
         }
-
-        public override string ToString() => $"({x:0.00}, {y:0.00})";
     }
 }

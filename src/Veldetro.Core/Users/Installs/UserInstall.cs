@@ -19,8 +19,6 @@ public class UserInstall : ModelId
     /// <summary>When the install was found to be the product's own traffic.</summary>
     public DateTime? InternalSince { get; set; }
 
-    public DateTime LastSeenAt { get; set; }
-
     /// <summary>The stored install of this account and client, made when there is none; it becomes
     /// the account's <see cref="TuneUser.CurrentRequestInstall"/>.</summary>
     public static async Task<UserInstall> UpsertUserInstall(TuneUser user, Installation install)
@@ -31,7 +29,6 @@ public class UserInstall : ModelId
             stored = new UserInstall { UserId = user.Id, ClientId = install.ClientId, Context = user.Context };
             await user.Context.Data.AddAsync(stored);
         }
-        stored.LastSeenAt = DateTime.UtcNow;
         user.CurrentRequestInstall = stored;
         return stored;
     }

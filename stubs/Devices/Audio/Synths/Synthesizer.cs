@@ -13,18 +13,16 @@ namespace Audio.Synths
     {
         private readonly IZContext _context;
 
-        private Synthesizer(IZContext context, string id, InstrumentSynthesizer synth)
+        private Synthesizer(IZContext context, string id)
         {
             _context = context;
             Id = id;
-            Synth = synth;
         }
 
         /// <summary>Every synthesizer the device was asked to load, in order.</summary>
         public static List<Synthesizer> Created { get; } = new();
 
         public string Id { get; }
-        public InstrumentSynthesizer Synth { get; }
         public bool IsDisposed { get; private set; }
 
         /// <summary>Every note: when (audio clock), pitch, channel, velocity (0 for a release).</summary>
@@ -33,7 +31,7 @@ namespace Audio.Synths
         public static UniTask<Synthesizer> CreateSynth(IZContext context, string id, InstrumentSynthesizer synth, float volume)
         {
             context.Log.Information("[SYNTH] load {id}: {files} at volume {volume}", id, string.Join(", ", synth.Sections.ConvertAll(s => s.SynthFileId)), volume);
-            var created = new Synthesizer(context, id, synth);
+            var created = new Synthesizer(context, id);
             Created.Add(created);
             return new UniTask<Synthesizer>(System.Threading.Tasks.Task.FromResult(created));
         }

@@ -8,9 +8,6 @@ namespace Lib.Behaviours
     {
         protected TuneScreenSubPageController(TuneScreen screen, VisualElement root) : base(screen.Context, root)
         {
-            Screen = screen;
         }
-
-        public TuneScreen Screen { get; }
     }
 }

@@ -9,10 +9,7 @@ namespace Pages.Account
     {
         protected AccountScreenSubPageController(AccountScreen screen, VisualElement root, int tabIdx = -1) : base(screen, root)
         {
-            TabIndex = tabIdx;
             screen.AddTab(tabIdx, screen.SitePage.GetSubPage<T>());
         }
-
-        public int TabIndex { get; }
     }
 }
