@@ -32,6 +32,11 @@ public class ZNavigator
         (UrlOpener ?? throw new InvalidOperationException("No web page can be opened before the app has started."))(url);
     }
 
+    public void OpenPage<T>() where T : TuneSitePage => OpenDeepLink(Sitemap.GetPage<T>().GetTuneDeepLink());
+
+    public void OpenPage<T, TSub>() where T : TuneSitePage where TSub : TuneSubPage =>
+        OpenDeepLink(Sitemap.GetPage<T>().GetSubPage<TSub>().GetTuneDeepLink());
+
     public void OpenDeepLink(TuneDeepLink link, bool isWebNav = false)
     {
         if (Opener == null) throw new InvalidOperationException("No page can be shown before the app has started.");

@@ -8,4 +8,7 @@ public enum TuneSiteCategory
     Help,
     Synthesizers,
     Account,
+    Auth,
+    Install,
+    SheetMusic,
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Veldetro.Core.Sitemap.Account;
+using Veldetro.Core.Sitemap.Auths;
 using Veldetro.Core.Sitemap.Helps;
 using Veldetro.Core.Sitemap.Synthesizers;
 using Veldetro.Core.Sitemap.Tools;
@@ -10,7 +11,7 @@ namespace Veldetro.Core.Sitemap;
 /// <summary>Every page of the app.</summary>
 public class TuneSitemap
 {
-    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage() };
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage() };
 
     public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
 

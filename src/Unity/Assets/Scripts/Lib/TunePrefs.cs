@@ -1,6 +1,8 @@
 using System.IO;
 using IZ.Core.Json;
+using IZ.Core.Data.Attributes;
 using UnityEngine;
+using Veldetro.Core.Sitemap;
 using Veldetro.Core.Sounds.Metronome;
 
 namespace Lib
@@ -10,6 +12,7 @@ namespace Lib
     {
         private MetronomeSettings _metronome = new();
         private string _currentMicrophone;
+        private bool _optionalCollectionAllowed;
 
         public static string FilePath => Path.Combine(Application.persistentDataPath, "prefs.json");
 
@@ -30,6 +33,33 @@ namespace Lib
             set
             {
                 _currentMicrophone = value;
+                Save();
+            }
+        }
+
+        /// <summary>The path of the page to open on the next start, or null.</summary>
+        public string RestoreLinkPath { get; set; }
+
+        [OutputIgnore]
+        public TuneDeepLink RestoreLink => RestoreLinkPath == null ? null : TuneDeepLink.FromPath(TuneUnity.Singleton, RestoreLinkPath);
+
+        public void SaveRestoreLink(string path)
+        {
+            RestoreLinkPath = path;
+            Save();
+        }
+
+        /// <summary>Where to go once signed in (this run only).</summary>
+        [OutputIgnore]
+        public TuneDeepLink AfterLoginReturnTo { get; set; }
+
+        /// <summary>Whether the musician allows optional usage data.</summary>
+        public bool OptionalCollectionAllowed
+        {
+            get => _optionalCollectionAllowed;
+            set
+            {
+                _optionalCollectionAllowed = value;
                 Save();
             }
         }

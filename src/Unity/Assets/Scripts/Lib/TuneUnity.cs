@@ -16,7 +16,7 @@ namespace Lib
         public TuneUnity(ZApp app) : base(app)
         {
             Singleton = this;
-            Navigator = new ZNavigator(this, Sitemap) { UrlOpener = UnityEngine.Application.OpenURL };
+            Navigator = new TuneNavigator(this, Sitemap) { UrlOpener = UnityEngine.Application.OpenURL };
             AudioVideo = new TuneAudioVideo(this, Me.Prefs);
         }
 
@@ -24,7 +24,9 @@ namespace Lib
 
         public TuneSitemap Sitemap => GetRequiredService<TuneSitemap>();
 
-        public ZNavigator Navigator { get; }
+        public TuneNavigator Navigator { get; }
+
+        public TunePrefs Preferences => Me.Prefs;
 
         public TuneAudioVideo AudioVideo { get; }
 

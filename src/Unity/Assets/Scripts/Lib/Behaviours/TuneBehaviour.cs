@@ -12,5 +12,9 @@ namespace Lib.Behaviours
         public IZContext Context => Tune;
 
         public ILogger Log => Tune.Log;
+
+        public TuneNavigator Navigator => Tune.Navigator;
+
+        public TuneAudioVideo AudioVideo => Tune.AudioVideo;
     }
 }

@@ -23,6 +23,7 @@ namespace Lib.Behaviours
         public IZContext Context { get; }
         public TuneUnity Tune => TuneUnity.Singleton;
         public ILogger Log => Context.Log;
+        public TuneNavigator Navigator => Tune.Navigator;
         public VisualElement Root { get; }
 
         public T Q<T>(string name) where T : VisualElement => Root.Q<T>(name);

@@ -1,0 +1,28 @@
+using IZ.Core.Contexts;
+using IZ.Core.Navigation;
+using Veldetro.Core.Sitemap;
+
+namespace Lib
+{
+    /// <summary>The app's navigator: the page shown is kept to restore on the next start.</summary>
+    public class TuneNavigator : ZNavigator
+    {
+        private readonly TuneUnity _tune;
+
+        public TuneNavigator(TuneUnity tune, TuneSitemap sitemap) : base(tune, sitemap)
+        {
+            _tune = tune;
+        }
+
+        /// <summary>The page the app shows now.</summary>
+        public TuneDeepLink CurrentPage { get; private set; }
+
+        public void SetCurrentPage(TuneDeepLink link, SetPageOptions options = null)
+        {
+            CurrentPage = link;
+            if (options?.Save ?? true)
+                _tune.Me.Prefs.SaveRestoreLink(link.Path);
+            ZContexts.Information(_tune.Log, "[NAV] page {link}", link);
+        }
+    }
+}
