@@ -31,6 +31,8 @@ public class TuneUser : ModelId
     /// <summary>The keyboards the musician plays.</summary>
     public List<UserInstrument> Instruments { get; set; } = new();
 
+    public List<UserOnboarding> Onboardings { get; set; } = new();
+
     /// <summary>The install the current request comes from, once known.</summary>
     [NotMapped]
     public UserInstall? CurrentRequestInstall { get; set; }

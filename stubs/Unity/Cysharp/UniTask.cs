@@ -32,6 +32,15 @@ namespace Cysharp.Threading.Tasks
         public static UniTask Delay(TimeSpan delay, bool ignoreTimeScale = false, CancellationToken cancellationToken = default) =>
             new(Task.Delay(delay, cancellationToken));
 
+        public static UniTask WhenAll(params UniTask[] tasks) => new(Task.WhenAll(System.Linq.Enumerable.Select(tasks, t => t.AsTask())));
+
+        /// <summary>Completes at the end of the frame: here, when the next one begins.</summary>
+        public static async UniTask WaitForEndOfFrame(UnityEngine.MonoBehaviour behaviour, CancellationToken cancellationToken = default)
+        {
+            await EngineLoop.NextFrame();
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
         public static async UniTask WaitUntil(Func<bool> predicate, CancellationToken cancellationToken = default)
         {
             while (!predicate())

@@ -6,6 +6,10 @@ namespace Cysharp.Threading.Tasks
 {
     public static class UnityAsyncExtensions
     {
+        /// <summary>Cancelled when the behaviour is destroyed.</summary>
+        public static System.Threading.CancellationToken GetCancellationTokenOnDestroy(this UnityEngine.MonoBehaviour behaviour) =>
+            behaviour.destroyCancellation.Token;
+
         public static async UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation operation)
         {
             await operation.transfer;

@@ -4,6 +4,9 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         VisualElement visualTree { get; }
+
+        /// <summary>The topmost pickable element under the point, or null.</summary>
+        VisualElement Pick(Vector2 point);
     }
 
     internal sealed class Panel : IPanel
@@ -17,6 +20,30 @@ namespace UnityEngine.UIElements
         }
 
         public VisualElement visualTree { get; }
+
+        internal VisualElement focused;
+        private VisualElement _hovered;
+
+        public VisualElement Pick(Vector2 point)
+        {
+            Arrange();
+            return visualTree.Pick(point);
+        }
+
+        /// <summary>Sends the move to the element under the pointer, after telling the one it left and the one it entered.</summary>
+        internal void MovePointer(PointerMoveEvent move)
+        {
+            var picked = Pick(move.position);
+            if (picked != _hovered)
+            {
+                _hovered?.Notify(new PointerLeaveEvent { target = _hovered, pointerType = move.pointerType, position = move.position });
+                _hovered = picked;
+                picked?.Notify(new PointerEnterEvent { target = picked, pointerType = move.pointerType, position = move.position });
+            }
+            if (picked == null) return;
+            move.target = picked;
+            picked.SendEvent(move);
+        }
 
         /// <summary>Lays the whole tree out again (cheap enough to do on every question).</summary>
         public void Arrange() => visualTree.Arrange(0f, 0f, Screen.width, Screen.height, Screen.width, Screen.height);

@@ -13,6 +13,8 @@ namespace UnityEngine.UIElements
 
         public bool isPasswordField { get; set; }
 
+        public bool isReadOnly { get; set; }
+
         public int maxLength { get; set; } = -1;
 
         public override string value

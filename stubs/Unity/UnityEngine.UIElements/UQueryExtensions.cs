@@ -12,4 +12,23 @@ namespace UnityEngine.UIElements
             return e.hierarchy.Children().Select(child => child.Q<T>(name, className)).FirstOrDefault(found => found != null);
         }
     }
+
+    /// <summary>The elements a query found.</summary>
+    public readonly struct UQueryBuilder<T> : System.Collections.Generic.IEnumerable<T> where T : VisualElement
+    {
+        private readonly System.Collections.Generic.List<T> _found;
+
+        internal UQueryBuilder(System.Collections.Generic.List<T> found)
+        {
+            _found = found;
+        }
+
+        public UQueryBuilder<T> Build() => this;
+
+        public System.Collections.Generic.List<T> ToList() => new(_found);
+
+        public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _found.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
 }

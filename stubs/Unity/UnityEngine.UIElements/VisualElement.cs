@@ -65,6 +65,53 @@ namespace UnityEngine.UIElements
 
         public void SetEnabled(bool value) => enabledSelf = value;
 
+        public PickingMode pickingMode { get; set; } = PickingMode.Position;
+
+        public bool focusable { get; set; }
+
+        /// <summary>Makes this the panel's focused element: the one before gets FocusOut, this one FocusIn.</summary>
+        public void Focus()
+        {
+            if (panel is not Panel p || p.focused == this) return;
+            var old = p.focused;
+            p.focused = this;
+            old?.Notify(new FocusOutEvent { target = old });
+            Notify(new FocusInEvent { target = this });
+        }
+
+        /// <summary>Moves the element to the end of its parent's children: drawn, and picked, on top.</summary>
+        public void BringToFront()
+        {
+            if (parent is { } p) p.hierarchy.Insert(p._children.Count, this);
+        }
+
+        /// <summary>Every element of type <typeparamref name="T"/> in this tree (this one included), by name and/or class.</summary>
+        public UQueryBuilder<T> Query<T>(string name = null, string className = null) where T : VisualElement => new(All<T>(name, className).ToList());
+
+        private IEnumerable<T> All<T>(string name, string className) where T : VisualElement
+        {
+            if (this is T match && (name == null || this.name == name) && (className == null || ClassListContains(className))) yield return match;
+            foreach (var child in _children.ToList())
+            foreach (var found in child.All<T>(name, className))
+                yield return found;
+        }
+
+        /// <summary>The topmost displayed, pickable element of this tree under <paramref name="point"/>.</summary>
+        internal VisualElement Pick(Vector2 point)
+        {
+            if (resolvedStyle.display == DisplayStyle.None) return null;
+            for (var i = _children.Count - 1; i >= 0; i--)
+                if (_children[i].Pick(point) is { } picked) return picked;
+            return pickingMode == PickingMode.Position && world.Contains(point) ? this : null;
+        }
+
+        /// <summary>Runs this element's own callbacks for the event, without passing it on.</summary>
+        internal void Notify(EventBase e)
+        {
+            foreach (var (type, callback, _) in _callbacks.ToList())
+                if (type.IsInstanceOfType(e)) callback(e);
+        }
+
         public void Add(VisualElement child) => contentContainer.hierarchy.Add(child);
 
         public void Insert(int index, VisualElement child) => contentContainer.hierarchy.Insert(index, child);
@@ -93,6 +140,11 @@ namespace UnityEngine.UIElements
         /// <summary>Runs the event's callbacks on this element, then on each ancestor, until one stops it.</summary>
         public void SendEvent(EventBase e)
         {
+            if (e is PointerMoveEvent move && e.target == null && panel is Panel p && p.visualTree == this)
+            {
+                p.MovePointer(move);
+                return;
+            }
             e.target ??= this;
             for (var at = this; at != null && !e.stopped; at = at.parent)
                 foreach (var (type, callback, _) in at._callbacks.ToList())

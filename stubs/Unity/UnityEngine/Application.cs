@@ -8,6 +8,28 @@ namespace UnityEngine
         public static string persistentDataPath { get; } =
             System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Chordzy");
 
+        public static string identifier { get; set; } = "com.chordzy.app";
+
+        /// <summary>The player's log file (the host sets it; empty when there is none).</summary>
+        public static string consoleLogPath { get; set; } = "";
+
+        /// <summary>The link the app was launched with (the host sets it; empty when none).</summary>
+        public static string absoluteURL { get; set; } = "";
+
+        public static event System.Action<string> deepLinkActivated;
+
+        public static event System.Action<bool> focusChanged;
+
+        /// <summary>The host's side: the operating system hands the app a link.</summary>
+        public static void ActivateDeepLink(string url)
+        {
+            absoluteURL = url;
+            deepLinkActivated?.Invoke(url);
+        }
+
+        /// <summary>The host's side: the app's window gains or loses focus.</summary>
+        public static void SetFocus(bool focused) => focusChanged?.Invoke(focused);
+
         /// <summary>Every URL the app asked to open, in order.</summary>
         public static System.Collections.Generic.List<string> OpenedUrls { get; } = new();
 

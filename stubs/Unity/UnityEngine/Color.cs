@@ -14,6 +14,16 @@ namespace UnityEngine
         public static Color clear => new(0f, 0f, 0f, 0f);
     }
 
+    public struct Color32
+    {
+        public byte r, g, b, a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r; this.g = g; this.b = b; this.a = a;
+        }
+    }
+
     public static class ColorUtility
     {
         public static string ToHtmlStringRGBA(Color color) =>

@@ -36,6 +36,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> Running = new();
+        internal readonly System.Threading.CancellationTokenSource destroyCancellation = new();
         private bool _awake, _started, _onEnableCalled;
 
         internal void Activate()
@@ -77,6 +78,7 @@ namespace UnityEngine
         {
             Deactivate();
             if (_awake) Call("OnDestroy");
+            destroyCancellation.Cancel();
             Running.Remove(this);
         }
 

@@ -31,6 +31,36 @@ namespace UnityEngine
             rawData = new byte[width * height * 4];
         }
 
+        /// <summary>The pixels, bottom row first (as Unity reads a texture).</summary>
+        public Color32[] GetPixels32()
+        {
+            var pixels = new Color32[width * height];
+            for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+            {
+                var at = ((height - 1 - y) * width + x) * 4;
+                pixels[y * width + x] = new Color32(rawData[at], rawData[at + 1], rawData[at + 2], rawData[at + 3]);
+            }
+            return pixels;
+        }
+
+        /// <summary>Sets the pixels, given bottom row first.</summary>
+        public void SetPixels32(Color32[] pixels)
+        {
+            var bytes = new byte[pixels.Length * 4];
+            for (var i = 0; i < pixels.Length; i++)
+                (bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]) = (pixels[i].r, pixels[i].g, pixels[i].b, pixels[i].a);
+            LoadRawTextureData(bytes);
+        }
+
+        /// <summary>Sets the pixels from RGBA32 bytes, bottom row first.</summary>
+        public void LoadRawTextureData(byte[] data)
+        {
+            var row = width * 4;
+            for (var y = 0; y < height; y++)
+                System.Array.Copy(data, y * row, rawData, (height - 1 - y) * row, row);
+        }
+
         /// <summary>Unity uploads the pixels to the GPU here; the headless player draws nothing, so the bytes stay as they are.</summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {

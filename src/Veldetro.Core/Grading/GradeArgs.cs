@@ -1,0 +1,29 @@
+using IZ.Core.Contexts;
+using IZ.Core.Data;
+using Veldetro.Core.Grading.Graded;
+using Veldetro.Core.Skills.Levels;
+using Veldetro.Core.Songs;
+
+namespace Veldetro.Core.Grading;
+
+public class PracticeBeginArgs : TransientObject {
+	public IZContext Context { get; set; }
+	public InstrumentType InstrumentType { get; set; }
+	public bool IsReview { get; set; }
+}
+
+public class GradePrepareArgs : TransientObject {
+	public IZContext Context { get; set; }
+	public string PracticeSessionId { get; set; } = "";
+	public string ScoreId { get; set; } = "";
+	public string ScorePartId { get; set; } = "";
+	public SkillLevel Skill { get; set; }
+}
+
+public class GradeFinishArgs : TransientObject {
+	public IZContext Context { get; set; }
+	public string ScoreSessionId { get; set; } = "";
+	public string ClientAttemptId { get; set; } = "";
+	public GradedObject Grade { get; set; } = new();
+	public bool Passed { get; set; }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Veldetro.Core.Songs.Scores;
+
+[Flags]
+public enum NoteFlag {
+	None = 0,
+	Rest = 1,
+}

@@ -1,0 +1,84 @@
+// Stand-in for the game's server: practice sessions and graded attempts, kept in the in-process store. A passed
+// attempt raises the player's passed level on the playable, and finishes an onboarding that waits on it.
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using IZ.Core.Api;
+using IZ.Core.Contexts;
+using Veldetro.Core.Grading.Gradings;
+using Veldetro.Core.Users;
+
+namespace Veldetro.Core.Grading;
+
+[ApiAuthorize]
+public class GradeMutations : ZMutationBase
+{
+    public GradeMutations(IZContext context) : base(context)
+    {
+    }
+
+    /// <summary>Begins practice on an instrument, with the levels passed in earlier sessions.</summary>
+    public IZResult<PracticeSession> PracticeSessionBegin(PracticeBeginArgs args) => Result<PracticeSession>(nameof(PracticeSessionBegin), async _ =>
+    {
+        string userId = ZContexts.CheckCurrentUserId(Context, null);
+        var practice = new PracticeSession
+        {
+            Id = Guid.NewGuid().ToString("N"), UserId = userId, InstrumentType = args.InstrumentType, IsReview = args.IsReview,
+            StartedAt = DateTime.UtcNow, Context = Context,
+        };
+        foreach (var passed in Context.Data.Rows<UserScoreSession>().Where(s => s.UserId == userId && s.Passed)
+                     .GroupBy(s => s.ScoreId + "/" + s.ScorePartId))
+            practice.PassedLevels[passed.Key] = passed.Max(s => s.Skill);
+        await Context.Data.AddAsync(practice);
+        await Context.Data.SaveAsync();
+        return practice;
+    });
+
+    /// <summary>Ends a listening session with the seconds heard.</summary>
+    public IZResult<PracticeSession> PracticeSessionFinish(string practiceSessionId, double listenedSeconds) => Result<PracticeSession>(nameof(PracticeSessionFinish), async _ =>
+    {
+        var practice = Own<PracticeSession>(practiceSessionId, p => p.UserId);
+        practice.ListenedSeconds = listenedSeconds;
+        await Context.Data.SaveAsync();
+        return practice;
+    });
+
+    public IZResult<UserScoreSession> GradePrepare(GradePrepareArgs args) => Result<UserScoreSession>(nameof(GradePrepare), async _ =>
+    {
+        var practice = Own<PracticeSession>(args.PracticeSessionId, p => p.UserId);
+        var session = new UserScoreSession
+        {
+            Id = Guid.NewGuid().ToString("N"), UserId = practice.UserId, PracticeSessionId = practice.Id, ScoreId = args.ScoreId,
+            ScorePartId = args.ScorePartId, Skill = args.Skill, StartedAt = DateTime.UtcNow, Context = Context,
+        };
+        await Context.Data.AddAsync(session);
+        await Context.Data.SaveAsync();
+        return session;
+    });
+
+    public IZResult<GradingResult> GradeFinish(GradeFinishArgs args) => Result<GradingResult>(nameof(GradeFinish), async _ =>
+    {
+        var session = Own<UserScoreSession>(args.ScoreSessionId, s => s.UserId);
+        session.Attempts++;
+        session.LastGrade = args.Grade;
+        session.Passed |= args.Passed;
+        var result = new GradingResult { ScoreSessionId = session.Id, Grade = args.Grade, Passed = args.Passed };
+        var onboarding = Context.Data.Find<TuneUser>(session.UserId)?.Onboardings
+            .FirstOrDefault(o => o.CompletedAt == null && o.PlayableId == session.ScoreId + "/" + session.ScorePartId);
+        if (onboarding != null)
+        {
+            onboarding.AttemptsMade++;
+            if (args.Passed)
+            {
+                onboarding.CompletedAt = DateTime.UtcNow;
+                result.OnboardingCompleted = true;
+            }
+        }
+        await Context.Data.SaveAsync();
+        return result;
+    });
+
+    private T Own<T>(string id, Func<T, string> owner) where T : IZ.Core.Data.ModelId =>
+        Context.Data.Find<T>(id) is { } row && owner(row) == ZContexts.CurrentUserId(Context) ? row
+            : throw new ArgumentException(typeof(T).Name + " " + id + " not found");
+}
