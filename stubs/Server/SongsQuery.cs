@@ -23,4 +23,8 @@ public class SongsQuery : ZQueryBase
         Task.FromResult(Context.Data.Rows<Score>().FirstOrDefault(s => s.ArtistId == artistId && s.Slug == scoreSlug)
                         ?? throw new KeyNotFoundException($"No sheet music {artistId}/{scoreSlug}")));
 
+    /// <summary>The sheet music whose title holds the text.</summary>
+    public IZResult<List<Score>> SearchSheetMusic(string text) => Result<List<Score>>(nameof(SearchSheetMusic), _ =>
+        Task.FromResult(Context.Data.Rows<Score>().Where(s => s.Slug != null && s.Title.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase))
+            .OrderBy(s => s.Title).ToList()));
 }

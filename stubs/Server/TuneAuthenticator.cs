@@ -73,6 +73,20 @@ public class TuneAuthenticator : ITuneAuthenticator
         return Task.FromResult(StartSession(user));
     }
 
+    public async Task<TuneSession> SignInVirtual(Installation install)
+    {
+        string? userId = _context.Data.Rows<UserInstall>().Where(i => i.ClientId == install.ClientId).Select(i => i.UserId).FirstOrDefault();
+        TuneUser? user = userId == null ? null : _context.Data.Find<TuneUser>(userId);
+        if (user == null)
+        {
+            user = new TuneUser { Username = "guest-" + install.ClientId[..Math.Min(8, install.ClientId.Length)], Role = ZUserRole.Lvl10_Virtual, Context = _context };
+            await _context.Data.AddAsync(user);
+            await UserInstall.UpsertUserInstall(user, install);
+            await _context.Data.SaveAsync();
+        }
+        return StartSession(user);
+    }
+
     public Task<TuneSession> Logout(Installation? install)
     {
         TuneSession session = _context.CurrentIdentity.UserSession as TuneSession ?? throw new AuthenticationException("Not signed in.");

@@ -1,3 +1,4 @@
+using IZ.Core.Analytics;
 using IZ.Core.Auth;
 using IZ.Core.Data;
 
@@ -7,6 +8,9 @@ namespace IZ.Core.Contexts;
 public interface IZContext : IHaveLogger
 {
     ZApp App { get; }
+
+    /// <summary>The usage events; null where nothing is collected (the server).</summary>
+    ZAnalytics? Analytics { get; }
 
     /// <summary>The data store.</summary>
     ZDataStore Data { get; }

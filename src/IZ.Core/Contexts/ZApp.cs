@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using IZ.Core.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -31,6 +32,9 @@ public class ZApp
     public ZDataStore Data { get; } = new();
 
     public ILogger Log { get; }
+
+    /// <summary>How long the app has been in use (stopped while it is paused).</summary>
+    public Stopwatch Uptimer { get; } = Stopwatch.StartNew();
 
     public IServiceProvider Services { get; }
 }

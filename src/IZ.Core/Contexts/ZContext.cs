@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using IZ.Core.Analytics;
 using IZ.Core.Auth;
 using IZ.Core.Data;
 using IZ.Core.Json;
@@ -22,6 +23,8 @@ public class ZContext : IZContext
     }
 
     public ZApp App { get; }
+
+    public virtual ZAnalytics? Analytics => null;
 
     public ZDataStore Data => App.Data;
 

@@ -7,10 +7,8 @@ using Components.Pausing;
 using Components.Splash;
 using IZ.Core.Contexts;
 using IZ.Core.Data.Attributes;
-using IZ.Core.Observability.Logging;
 using IZ.Core.Utils;
 using Lib.Behaviours;
-using Lib.TuneUnity.Singleton;
 using Pages.Play.InfiniteScroll;
 using Veldetro.Core.Engraving;
 using Veldetro.Core.Grading.Gradings;
@@ -514,7 +512,7 @@ namespace Pages.Play
         /// through the pager button itself, exactly as a tap would.
         /// Returns the counter text that press produced, or the reason it produced none.
         /// </summary>
-        public (string value, string error) PressPreviewPager(PageChoices to)
+        public (string Node, string Reason) PressPreviewPager(PageChoices to)
         {
             if (_previewFile == null)
                 return (null, "no score preview is open");

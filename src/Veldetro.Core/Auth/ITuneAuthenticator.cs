@@ -12,6 +12,9 @@ public interface ITuneAuthenticator
     Task<TuneSession> SignUp(SignUpArgs args, Installation? install, string? termsVersion, bool? termsAccepted, string? next);
     Task<TuneSession> Login(LoginArgs args, Installation? install);
     Task<TuneSession> Logout(Installation? install);
+
+    /// <summary>Signs an install in as its virtual account (made on its first start), before any sign-up.</summary>
+    Task<TuneSession> SignInVirtual(Installation install);
     Task<TuneSession> RenewSession(string accessToken, string refreshToken);
 
     Task<TuneUser> ChangeUsername(ChangeUsernameArgs args);

@@ -11,4 +11,5 @@ public enum TuneSiteCategory
     Auth,
     Install,
     SheetMusic,
+    Home,
 }

@@ -3,6 +3,8 @@ using System.Linq;
 using Veldetro.Core.Sitemap.Account;
 using Veldetro.Core.Sitemap.Auths;
 using Veldetro.Core.Sitemap.Helps;
+using Veldetro.Core.Sitemap.Home;
+using Veldetro.Core.Sitemap.SheetMusic;
 using Veldetro.Core.Sitemap.Synthesizers;
 using Veldetro.Core.Sitemap.Tools;
 
@@ -11,7 +13,7 @@ namespace Veldetro.Core.Sitemap;
 /// <summary>Every page of the app.</summary>
 public class TuneSitemap
 {
-    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage() };
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage(), new HomePage(), new SheetMusicPage() };
 
     public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
 

@@ -33,6 +33,8 @@ public class TuneUser : ModelId
 
     public List<UserOnboarding> Onboardings { get; set; } = new();
 
+    public List<UserLesson> Lessons { get; set; } = new();
+
     /// <summary>The install the current request comes from, once known.</summary>
     [NotMapped]
     public UserInstall? CurrentRequestInstall { get; set; }

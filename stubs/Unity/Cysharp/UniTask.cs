@@ -32,6 +32,8 @@ namespace Cysharp.Threading.Tasks
         public static UniTask Delay(TimeSpan delay, bool ignoreTimeScale = false, CancellationToken cancellationToken = default) =>
             new(Task.Delay(delay, cancellationToken));
 
+        public static UniTask<T> FromResult<T>(T value) => new(Task.FromResult(value));
+
         public static UniTask WhenAll(params UniTask[] tasks) => new(Task.WhenAll(System.Linq.Enumerable.Select(tasks, t => t.AsTask())));
 
         /// <summary>Completes at the end of the frame: here, when the next one begins.</summary>

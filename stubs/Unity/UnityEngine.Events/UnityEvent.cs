@@ -5,6 +5,7 @@ using System.Linq;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public class UnityEvent
@@ -16,6 +17,18 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (var listener in _listeners.ToList()) listener();
+        }
+    }
+
+    public class UnityEvent<T0, T1>
+    {
+        private readonly List<UnityAction<T0, T1>> _listeners = new();
+
+        public void AddListener(UnityAction<T0, T1> call) => _listeners.Add(call);
+        public void RemoveAllListeners() => _listeners.Clear();
+        public void Invoke(T0 arg0, T1 arg1)
+        {
+            foreach (var listener in _listeners.ToList()) listener(arg0, arg1);
         }
     }
 

@@ -7,13 +7,24 @@ namespace UnityEngine.UIElements
     {
         private T _value;
 
+        private readonly Label _label = new() { name = "unity-label" };
+
         protected BaseField(string label)
         {
+            hierarchy.Add(_label);
             this.label = label;
-            if (label != null) hierarchy.Add(new Label(label) { name = "unity-label" });
         }
 
-        public string label { get; }
+        /// <summary>The field's label line (none when null).</summary>
+        public string label
+        {
+            get => _label.text;
+            set
+            {
+                _label.text = value ?? "";
+                _label.style.display = value == null ? DisplayStyle.None : DisplayStyle.Flex;
+            }
+        }
 
         public virtual T value
         {
@@ -36,6 +47,48 @@ namespace UnityEngine.UIElements
 
         public static void UnregisterValueChangedCallback<T>(this BaseField<T> field, EventCallback<ChangeEvent<T>> callback) =>
             field.UnregisterCallback(callback);
+    }
+
+    public class Toggle : BaseField<bool>
+    {
+        public Toggle(string label = null) : base(label)
+        {
+            RegisterCallback<ClickEvent>(_ => value = !value);
+        }
+    }
+
+    /// <summary>A value from <see cref="lowValue"/> to <see cref="highValue"/>.</summary>
+    public abstract class BaseSlider<T> : BaseField<T> where T : System.IComparable<T>
+    {
+        protected BaseSlider(string label, T low, T high) : base(label)
+        {
+            lowValue = low;
+            highValue = high;
+            SetValueWithoutNotify(low);
+        }
+
+        public T lowValue { get; }
+        public T highValue { get; }
+
+        public override T value
+        {
+            get => base.value;
+            set => base.value = value.CompareTo(lowValue) < 0 ? lowValue : value.CompareTo(highValue) > 0 ? highValue : value;
+        }
+    }
+
+    public class Slider : BaseSlider<float>
+    {
+        public Slider(string label = null, float start = 0f, float end = 10f) : base(label, start, end)
+        {
+        }
+    }
+
+    public class SliderInt : BaseSlider<int>
+    {
+        public SliderInt(string label = null, int start = 0, int end = 10) : base(label, start, end)
+        {
+        }
     }
 
     /// <summary>A choice among strings; <see cref="index"/> is -1 when nothing is chosen.</summary>

@@ -16,6 +16,10 @@ namespace UnityEngine.UIElements
         public override VisualElement contentContainer => _content;
         public Vector2 scrollOffset { get; set; }
 
+        /// <summary>Scrolls so that <paramref name="child"/> is at the top of the view.</summary>
+        public void ScrollTo(VisualElement child) =>
+            scrollOffset = new Vector2(scrollOffset.x, System.Math.Max(0f, child.worldBound.y - _content.worldBound.y));
+
         internal override float Arrange(float x, float y, float width, float height, float? fixedWidth = null, float? fixedHeight = null)
         {
             var (w, h) = OwnSize(width, height, fixedWidth, fixedHeight);

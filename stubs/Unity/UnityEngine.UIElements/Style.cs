@@ -145,6 +145,10 @@ namespace UnityEngine.UIElements
         StyleEnum<Wrap> flexWrap { get; set; }
         StyleFloat flexShrink { get; set; }
         StyleLength paddingTop { get; set; }
+        StyleLength marginTop { get; set; }
+        StyleLength maxWidth { get; set; }
+        StyleLength paddingRight { get; set; }
+        StyleLength paddingLeft { get; set; }
         StyleLength paddingBottom { get; set; }
         StyleLength marginLeft { get; set; }
         StyleLength marginRight { get; set; }
@@ -181,6 +185,10 @@ namespace UnityEngine.UIElements
         public StyleEnum<Wrap> flexWrap { get; set; }
         public StyleFloat flexShrink { get; set; }
         public StyleLength paddingTop { get; set; }
+        public StyleLength marginTop { get; set; }
+        public StyleLength maxWidth { get; set; }
+        public StyleLength paddingRight { get; set; }
+        public StyleLength paddingLeft { get; set; }
         public StyleLength paddingBottom { get; set; }
         public StyleLength marginLeft { get; set; }
         public StyleLength marginRight { get; set; }

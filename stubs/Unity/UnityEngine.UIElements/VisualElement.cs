@@ -67,6 +67,13 @@ namespace UnityEngine.UIElements
 
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
 
+        /// <summary>Drawn (style visibility); a hidden element keeps its place in the layout.</summary>
+        public bool visible
+        {
+            get => resolvedStyle.visibility == Visibility.Visible;
+            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
+        }
+
         public bool focusable { get; set; }
 
         /// <summary>Makes this the panel's focused element: the one before gets FocusOut, this one FocusIn.</summary>
@@ -102,7 +109,7 @@ namespace UnityEngine.UIElements
             if (resolvedStyle.display == DisplayStyle.None) return null;
             for (var i = _children.Count - 1; i >= 0; i--)
                 if (_children[i].Pick(point) is { } picked) return picked;
-            return pickingMode == PickingMode.Position && world.Contains(point) ? this : null;
+            return pickingMode == PickingMode.Position && visible && world.Contains(point) ? this : null;
         }
 
         /// <summary>Runs this element's own callbacks for the event, without passing it on.</summary>

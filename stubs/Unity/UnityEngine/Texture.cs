@@ -5,6 +5,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public class Texture : Object
     {

@@ -24,7 +24,7 @@ public class GradingOptions {
 	public bool IsImprov { get; set; }
 
 	/// <summary>The chord-guessing stretch of the attempt, when it is one.</summary>
-	public object? ChordleChunk { get; set; }
+	public ChordleChunk? ChordleChunk { get; set; }
 
 	public bool IsDrillDownResume { get; set; }
 	public object? DrillDownAttempt { get; set; }

@@ -1,4 +1,5 @@
 using System;
+using Veldetro.Core.Songs.Scores.Changes;
 
 namespace Veldetro.Core.Sounds.Metronome;
 
@@ -44,6 +45,15 @@ public class MetronomeSettings {
 	}
 
 	public MetronomeSettings Copy() => (MetronomeSettings)MemberwiseClone();
+
+	/// <summary>These settings at a score's tempo and time signature.</summary>
+	public MetronomeSettings ForScore(ScoreTempo tempo) {
+		var settings = Copy();
+		settings.Bpm = (int)Math.Round(tempo.Bpm);
+		settings.Numerator = tempo.Numerator;
+		settings.Denominator = tempo.Denominator;
+		return settings.Normalized();
+	}
 
 	public void EmitChange() => Changed?.Invoke(this);
 }

@@ -1,16 +1,43 @@
+using System.IO;
+using Cysharp.Threading.Tasks;
+using IZ.Core.Contexts;
 using Lib.Users;
+using UnityEngine;
+using Veldetro.Core.Auth;
 using Veldetro.Core.Users;
 
 namespace Lib
 {
-    /// <summary>The musician using the app: their account, preferences and known synthesizers.</summary>
+    /// <summary>The musician using the app: their account, preferences, known synthesizers, scores and practice.</summary>
     public class TuneMe
     {
+        private readonly IZContext _context;
+
+        public TuneMe(IZContext context)
+        {
+            _context = context;
+            Cache = new TuneCache(context);
+            PlaySessions = new TunePlaySessions(context);
+        }
+
         public TunePrefs Prefs { get; } = TunePrefs.Load();
 
         /// <summary>The signed-in account, as the server last returned it.</summary>
         public TuneUser CurrentUser { get; set; }
 
         public SynthDefCache SynthDefCache { get; } = new();
+
+        public TuneCache Cache { get; }
+
+        public TunePlaySessions PlaySessions { get; }
+
+        /// <summary>Sends the player's log file to the server (for a support request); nothing when there is none.</summary>
+        public async UniTask SubmitLogFiles()
+        {
+            var path = Application.consoleLogPath;
+            if (string.IsNullOrEmpty(path) || !File.Exists(path) || CurrentUser == null)
+                return;
+            await _context.BeginRequest<AuthMutation>().SubmitLogFile(Path.GetFileName(path), Prefs.ClientId, await File.ReadAllTextAsync(path)).Execute();
+        }
     }
 }

@@ -1,10 +1,11 @@
 using IZ.Core.Contexts;
 using IZ.Core.Navigation;
+using Pages;
 using Veldetro.Core.Sitemap;
 
 namespace Lib
 {
-    /// <summary>The app's navigator: the page shown is kept to restore on the next start.</summary>
+    /// <summary>The app's navigator: links open through the app flow, and the page shown is kept to restore on the next start.</summary>
     public class TuneNavigator : ZNavigator
     {
         private readonly TuneUnity _tune;
@@ -12,7 +13,10 @@ namespace Lib
         public TuneNavigator(TuneUnity tune, TuneSitemap sitemap) : base(tune, sitemap)
         {
             _tune = tune;
+            Opener = (link, isWebNav) => AppFlow.OpenLink(link, isWebNav).AsTask();
         }
+
+        public AppFlow AppFlow => _tune.AppFlow;
 
         /// <summary>The page the app shows now.</summary>
         public TuneDeepLink CurrentPage { get; private set; }

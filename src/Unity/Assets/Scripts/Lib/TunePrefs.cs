@@ -3,6 +3,7 @@ using IZ.Core.Json;
 using IZ.Core.Data.Attributes;
 using UnityEngine;
 using Veldetro.Core.Sitemap;
+using Veldetro.Core.Sounds.Backing;
 using Veldetro.Core.Sounds.Metronome;
 
 namespace Lib
@@ -13,6 +14,7 @@ namespace Lib
         private MetronomeSettings _metronome = new();
         private string _currentMicrophone;
         private bool _optionalCollectionAllowed;
+        private BackingSettings _backing = new();
 
         public static string FilePath => Path.Combine(Application.persistentDataPath, "prefs.json");
 
@@ -33,6 +35,19 @@ namespace Lib
             set
             {
                 _currentMicrophone = value;
+                Save();
+            }
+        }
+
+        /// <summary>This install's id, made on its first start.</summary>
+        public string ClientId { get; set; } = System.Guid.NewGuid().ToString("N");
+
+        public BackingSettings Backing
+        {
+            get => _backing;
+            set
+            {
+                _backing = value;
                 Save();
             }
         }
@@ -64,8 +79,13 @@ namespace Lib
             }
         }
 
-        public static TunePrefs Load() =>
-            File.Exists(FilePath) ? ZJson.DeserializeObject<TunePrefs>(File.ReadAllText(FilePath)) : new TunePrefs();
+        public static TunePrefs Load()
+        {
+            if (File.Exists(FilePath)) return ZJson.DeserializeObject<TunePrefs>(File.ReadAllText(FilePath));
+            var prefs = new TunePrefs();
+            prefs.Save();
+            return prefs;
+        }
 
         private void Save()
         {

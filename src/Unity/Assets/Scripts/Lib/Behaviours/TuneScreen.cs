@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
+using Lib.UI;
 using UnityEngine.UIElements;
 using Veldetro.Core.Sitemap;
 
@@ -12,7 +13,12 @@ namespace Lib.Behaviours
 
         public abstract TuneSitePage Page { get; }
 
-        public bool IsVisible => isActiveAndEnabled && Root.resolvedStyle.display == DisplayStyle.Flex;
+        /// <summary>Shown: switched on and in the layout; setting it takes the screen in or out of the layout.</summary>
+        public bool IsVisible
+        {
+            get => isActiveAndEnabled && Root.resolvedStyle.display == DisplayStyle.Flex;
+            set => Root.SetDisplayVisible(value);
+        }
 
         protected T AddSubPage<T>(T controller) where T : TuneUiController
         {
@@ -24,12 +30,14 @@ namespace Lib.Behaviours
         public virtual UniTask HandleDeepLink(TuneDeepLink link, bool isWebNav)
         {
             Inflate();
+            IsVisible = true;
             RenderData();
+            Navigator.SetCurrentPage(link);
             return UniTask.CompletedTask;
         }
 
         /// <summary>Renders the visible sub pages again.</summary>
-        public virtual void RenderData()
+        protected override void RenderData()
         {
             foreach (var subPage in _subPages)
                 if (subPage.IsVisible) subPage.RenderData();

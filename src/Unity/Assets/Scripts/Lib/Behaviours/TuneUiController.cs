@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Cysharp.Threading.Tasks;
 using IZ.Core.Contexts;
 using Lib.UI;
 using Serilog;
@@ -66,6 +67,13 @@ namespace Lib.Behaviours
         {
             foreach (var (button, callback) in _buttonCallbacks) button.clicked -= callback;
             _buttonCallbacks.Clear();
+        }
+
+        /// <summary>Shows the image at <paramref name="url"/> (cached on disk); nothing when there is no address.</summary>
+        protected async UniTask SetCachedImage(Image image, string url)
+        {
+            if (string.IsNullOrEmpty(url)) return;
+            image.image = await UnityImageCache.GetTexture(Context, url);
         }
 
         public virtual void Dispose() => ClearButtonCallbacks();

@@ -1,11 +1,53 @@
+using Cysharp.Threading.Tasks;
+using Pages.Play;
+using Pages.WebPages;
+using UnityEngine.UIElements;
+using Veldetro.Core.Grading.Training.Trainers;
 using Veldetro.Core.Sitemap;
+using Veldetro.Core.Users;
+using Veldetro.Core.WebPages;
 
 namespace Lib.Behaviours
 {
-    /// <summary>The screen of a page the website has too.</summary>
-    public abstract class WebPageScreen : TuneScreen
+    /// <summary>The screen of a page the website has too: the website's page text (its sections) shows in the
+    /// "content" element, scrolled to the section a link's hash names; a section's playable plays from here.</summary>
+    public abstract class WebPageScreen : TuneScreen, IWebPageDelegate, IPlayBehaviourDelegate
     {
         /// <summary>The sub page the screen shows, when it shows one.</summary>
         public virtual TuneSubPage CurrentSubPage => null;
+
+        /// <summary>The page text shown, or null when the website has none for the page.</summary>
+        public WebPageController CurrentWebPageController { get; private set; }
+
+        public override async UniTask HandleDeepLink(TuneDeepLink link, bool isWebNav)
+        {
+            await base.HandleDeepLink(link, isWebNav);
+            var page = await Context.BeginRequest<WebPagesQuery>().GetPage(link.GetPart(0) ?? "").Execute();
+            if (page == null || Q<VisualElement>("content") is not { } content)
+            {
+                CurrentWebPageController = null;
+                return;
+            }
+            if (CurrentWebPageController?.ItemData?.Id != page.Id)
+            {
+                CurrentWebPageController?.Dispose();
+                CurrentWebPageController = new WebPageController(Context, content, this) { ItemData = page };
+            }
+            if (link.Hash != null)
+            {
+                await UniTask.Yield();
+                CurrentWebPageController.ScrollToSection(link.Hash);
+            }
+        }
+
+        public void OnClickedPlayable(string playId) => Tune.AppFlow.Play.PlayPlayable(this, playId).Forget();
+
+        public void OnClickedListenable(string playId) => Tune.AppFlow.Play.PlayReviewPlayable(this, playId).Forget();
+
+        public void OnBeginningToPlay(IPlayableTrainer trainer) => IsVisible = false;
+
+        public void CaptureAttemptCtaOutcome(UserScoreSession scoreSession) => Tune.Events.CtaRoundCompleted("web_page_play");
+
+        public void OnPlayFinished() => Tune.AppFlow.OnReturnedToScreenAfterPlaying(this);
     }
 }

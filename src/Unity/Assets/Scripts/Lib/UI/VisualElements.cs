@@ -9,13 +9,13 @@ namespace Lib.UI
         public static void SetDisplayVisible(this VisualElement element, bool visible) =>
             element.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
 
-        /// <summary>True when the element is on a panel, enabled, displayed up to its root and inside the screen.</summary>
+        /// <summary>True when the element is on a panel, enabled, displayed and visible up to its root, and inside the screen.</summary>
         public static bool IsOnScreenAndEnabled(this VisualElement element)
         {
             if (element.panel == null || !element.enabledInHierarchy)
                 return false;
             for (var e = element; e != null; e = e.parent)
-                if (e.resolvedStyle.display == DisplayStyle.None)
+                if (e.resolvedStyle.display == DisplayStyle.None || !e.visible)
                     return false;
             var box = element.worldBound;
             return box.width > 0f && box.height > 0f && box.Overlaps(new Rect(0, 0, Screen.width, Screen.height));

@@ -10,6 +10,14 @@ namespace Lib.Users
     {
         public List<InstrumentSynthesizer> PublicSynthesizers { get; private set; } = new();
 
-        public async Task Load(IZContext context) => PublicSynthesizers = await SynthQuery.GetPublicSynths(context);
+        public bool IsLoaded { get; private set; }
+
+        public async Task Load(IZContext context)
+        {
+            PublicSynthesizers = await SynthQuery.GetPublicSynths(context);
+            IsLoaded = true;
+        }
+
+        public Task WaitUntilSynthsLoaded() => IZ.Core.Utils.Tasks.WaitUntil(() => IsLoaded);
     }
 }

@@ -361,6 +361,7 @@ namespace Pages.Play.Prompts
                 root.AddToClassList("marginMd");
 
                 var settings = Tune.Me.Prefs.Metronome;
+                Slider volume = null; DropdownField subdivision = null; SliderInt step = null, bars = null;
 
                 var enabled = new Toggle
                 {
@@ -375,7 +376,7 @@ namespace Pages.Play.Prompts
                     });
                 root.Add(enabled);
 
-                var volume = new Slider("Volume", 0, 100)
+                volume = new Slider("Volume", 0, 100)
                 {
                     value = (float)(settings.Volume * 100)
                 };
@@ -398,7 +399,7 @@ namespace Pages.Play.Prompts
                 });
                 root.Add(count);
 
-                var subdivision = new DropdownField("Subdivision",
+                subdivision = new DropdownField("Subdivision",
                     ((MetronomeSubdivision[])Enum.GetValues(typeof(MetronomeSubdivision)))
                     .Select(o => o.ToText())
                     .ToList(),
@@ -424,7 +425,7 @@ namespace Pages.Play.Prompts
                     });
                 root.Add(trainer);
 
-                var step = new SliderInt("Speed step", 1, 5)
+                step = new SliderInt("Speed step", 1, 5)
                 {
                     value = settings.TrainerStep
                 };
@@ -436,7 +437,7 @@ namespace Pages.Play.Prompts
                 });
                 root.Add(step);
 
-                var bars = new SliderInt("Clean bars per step", 1, 8)
+                bars = new SliderInt("Clean bars per step", 1, 8)
                 {
                     value = settings.TrainerBars
                 };

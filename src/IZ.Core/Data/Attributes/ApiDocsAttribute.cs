@@ -1,9 +1,9 @@
 using System;
 
-namespace IZ.Core.Api;
+namespace IZ.Core.Data.Attributes;
 
-/// <summary>What an API method does, as the API's documentation shows it.</summary>
-[AttributeUsage(AttributeTargets.Method)]
+/// <summary>What an API method (or a class) does, as the documentation shows it.</summary>
+[AttributeUsage(AttributeTargets.Method | AttributeTargets.Class)]
 public sealed class ApiDocsAttribute : Attribute
 {
     public ApiDocsAttribute(string description)

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using IZ.Core.Json;
+using Serilog;
+
+namespace IZ.Core.Analytics;
+
+/// <summary>
+/// The app's usage events. They are optional collection: recorded (and logged) only while the musician allows it.
+/// Sending them on to an analytics service is the host's part; here they are kept in <see cref="Recorded"/>.
+/// </summary>
+public class ZAnalytics
+{
+    private readonly ILogger _log;
+
+    public ZAnalytics(ILogger log)
+    {
+        _log = log;
+    }
+
+    public bool OptionalCollectionAllowed { get; set; }
+
+    public List<(string Name, string Json)> Recorded { get; } = new();
+
+    public void Emit(string name, object parameters)
+    {
+        if (!OptionalCollectionAllowed) return;
+        var json = ZJson.SerializeObject(parameters);
+        Recorded.Add((name, json));
+        _log.Information("[EVENT] {name} {json:l}", name, json);
+    }
+
+    public void ScreenView(string screenName, string screenClass) =>
+        Emit("screen_view", new Dictionary<string, string> { ["screen_name"] = screenName, ["screen_class"] = screenClass });
+}

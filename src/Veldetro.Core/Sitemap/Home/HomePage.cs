@@ -1,0 +1,8 @@
+namespace Veldetro.Core.Sitemap.Home;
+
+/// <summary>The start page: the link with no path.</summary>
+public class HomePage : TuneSitePage {
+	public override string Path => "";
+	public override string Title => "Home";
+	public override TuneSiteCategory Category => TuneSiteCategory.Home;
+}

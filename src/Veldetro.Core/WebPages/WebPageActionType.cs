@@ -1,0 +1,8 @@
+namespace Veldetro.Core.WebPages;
+
+public enum WebPageActionType {
+	Link,
+	DownloadSheetMusicPdf,
+	DownloadReferencePdf,
+	DownloadMidi,
+}
