@@ -1,4 +1,5 @@
-// Stand-in for UI Toolkit's UIDocument and PanelSettings: an enabled document's root fills its panel.
+// Stand-in for UI Toolkit's UIDocument and PanelSettings: an enabled document's root fills its panel (and, as in
+// Unity, is not picked itself, so documents on one panel do not hide each other's elements).
 namespace UnityEngine.UIElements
 {
     public class PanelSettings : Object
@@ -33,6 +34,7 @@ namespace UnityEngine.UIElements
         public VisualElement rootVisualElement => _root ??= new VisualElement
         {
             name = gameObject?.name + "-container",
+            pickingMode = PickingMode.Ignore,
             style = { position = Position.Absolute, left = 0f, top = 0f, right = 0f, bottom = 0f },
         };
 

@@ -10,6 +10,8 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
+        public Transform transform => gameObject.transform;
+
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
     }
 
@@ -81,6 +83,8 @@ namespace UnityEngine
             destroyCancellation.Cancel();
             Running.Remove(this);
         }
+
+        internal void Send(string method) => Call(method);
 
         private void Call(string method)
         {

@@ -38,6 +38,12 @@ namespace UnityEngine
             UnityEngine.UIElements.Panel.LayoutAll();
         }
 
+        /// <summary>The player quits: each live behaviour is sent OnApplicationQuit.</summary>
+        public static void Quit()
+        {
+            foreach (var behaviour in MonoBehaviour.Running.ToArray()) behaviour.Send("OnApplicationQuit");
+        }
+
         /// <summary>Runs frames until <paramref name="done"/> or <paramref name="maxFrames"/>; true when done.</summary>
         public static bool RunUntil(Func<bool> done, int maxFrames = 600)
         {

@@ -21,7 +21,7 @@ namespace Audio.Instruments
             MidiInputDevice = input;
         }
 
-        public string Name => MidiInputDevice.DeviceName;
+        public string Name => MidiInputDevice?.DeviceName ?? "On-screen piano";
 
         public IRecordingInputDevice MidiInputDevice
         {

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Threading;
+using Serilog;
+using UnityEngine;
+
+namespace Chordzy.Player
+{
+    /// <summary>
+    /// The Unity player's part: the scene built, then the frame loop run, each line of standard input handed to the app
+    /// as a link the OS activated (chordzy://...). At the end of the input the app runs for three more seconds, then quits.
+    /// Launch arguments go to the app (e.g. --smoke for the remote-control links, --open-score=FILE).
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Console().CreateLogger();
+            EngineLoop.Install();
+            PlayerScene.Build(logger, Environment.GetEnvironmentVariable("CHORDZY_URL") ?? "http://localhost:5000");
+
+            var lines = new ConcurrentQueue<string>();
+            var ended = false;
+            new Thread(() =>
+            {
+                while (Console.In.ReadLine() is { } line) lines.Enqueue(line.Trim());
+                ended = true;
+            }) { IsBackground = true }.Start();
+
+            Stopwatch endedFor = null;
+            while (endedFor == null || endedFor.Elapsed < TimeSpan.FromSeconds(3))
+            {
+                EngineLoop.Frame();
+                while (lines.TryDequeue(out var link))
+                    if (link.Length > 0) Application.ActivateDeepLink(link);
+                if (ended && lines.IsEmpty) endedFor ??= Stopwatch.StartNew();
+                Thread.Sleep(16);
+            }
+            EngineLoop.Quit();
+            Log.CloseAndFlush();
+            return 0;
+        }
+    }
+}
