@@ -2,44 +2,45 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using IZ.Core.Contexts;
 using Lib;
-using Microsoft.Extensions.DependencyInjection;
 using Pages.Tools;
-using Serilog;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Veldetro.Core.Sitemap;
 using Veldetro.Core.Sounds.Metronome;
 using Xunit;
 
 namespace Chordzy.Unity.Tests;
 
+/// <summary>U8: the metronome tool, through the start.</summary>
 public sealed class MetronomeToolTests : System.IDisposable
 {
+    readonly StartedApp _app;
     readonly TuneUnity _tune;
-    readonly GameObject _host = new("tools");
     readonly ToolsScreen _screen;
 
     public MetronomeToolTests()
     {
         File.Delete(TunePrefs.FilePath);
-        _tune = new TuneUnity(new ZApp("http://localhost", "http://localhost/api", ".", new LoggerConfiguration().CreateLogger(),
-            services => services.AddSingleton<TuneSitemap>()));
-        _host.AddComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/Pages/Tools/ToolsScreen");
-        _screen = _host.AddComponent<ToolsScreen>();
+        _app = new StartedApp();
+        _tune = _app.Tune;
+        _screen = _app.Scene.Screens.AllScreens.OfType<ToolsScreen>().Single();
     }
 
     public void Dispose()
     {
-        Object.Destroy(_host);
+        _app.Dispose();
         File.Delete(TunePrefs.FilePath);
     }
 
-    VisualElement Root => _host.GetComponent<UIDocument>().rootVisualElement;
+    VisualElement Root => _screen.Root;
     string Text(string name) => Root.Q<TextElement>(name).text;
     void Press(string name) => Root.Q<Button>(name).SendEvent(new ClickEvent());
-    Task Open(string path) => _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, path), false).AsTask();
+
+    Task Open(string path)
+    {
+        _app.Open(path);
+        return Task.CompletedTask;
+    }
 
     [Fact]
     public async Task ButtonsEditTheSettingsAndTheyAreSaved()

@@ -55,7 +55,7 @@ namespace Pages.WebPages
         /// <summary>Scrolls the document to its top, its bottom, or a section (by its slug).</summary>
         public (string Result, string Rejection) ScrollDocument(RemoteControlLink link)
         {
-            var sections = _document.Children().ToList();
+            var sections = Content.Sections.Select(s => s.Root).ToList();
             var target = link.ScrollTo switch
             {
                 "top" => sections.FirstOrDefault(),
@@ -70,8 +70,8 @@ namespace Pages.WebPages
 
         public void ScrollToSection(string slug)
         {
-            if (_document.Children().FirstOrDefault(s => s.name == slug) is { } section)
-                _document.ScrollTo(section);
+            if (Content.Sections.FirstOrDefault(s => s.Root.name == slug) is { } section)
+                _document.ScrollTo(section.Root);
         }
     }
 }

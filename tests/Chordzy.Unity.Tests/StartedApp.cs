@@ -1,0 +1,63 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Chordzy.Player;
+using Lib;
+using Serilog;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Chordzy.Unity.Tests;
+
+/// <summary>The app as the player starts it (its scene, the bootstrap, the frame loop), for a test; destroyed after.</summary>
+public sealed class StartedApp : IDisposable
+{
+    public StartedApp()
+    {
+        EngineLoop.Install();
+        Scene = PlayerScene.Build(new LoggerConfiguration().CreateLogger());
+        Until(() => Tune?.IsRunning == true && !Scene.AppFlow.SplashScreen.gameObject.activeSelf);
+    }
+
+    public PlayerScene Scene { get; }
+
+    public TuneUnity Tune => Scene.App.Tune;
+
+    /// <summary>Hands the app a link as the OS would, and waits until it shows.</summary>
+    public void Open(string path)
+    {
+        Application.ActivateDeepLink("chordzy://" + path);
+        Until(() => Tune.Navigator.CurrentPage?.Path == path.Split('#', '?')[0].Trim('/'));
+    }
+
+    /// <summary>The enabled documents' elements of a type, by name.</summary>
+    public T[] All<T>(string name = null) where T : VisualElement =>
+        UnityEngine.Object.FindObjectsByType<UIDocument>().SelectMany(d => d.rootVisualElement.Query<T>(name).ToList()).ToArray();
+
+    public T Find<T>(string name) where T : VisualElement => All<T>(name).First();
+
+    /// <summary>Presses a button (found by name, or by text) as the submit key would, then runs a frame.</summary>
+    public void Press(string nameOrText)
+    {
+        var button = All<Button>().First(b => b.name == nameOrText || b.text == nameOrText);
+        button.SendEvent(new NavigationSubmitEvent());
+        EngineLoop.Frame();
+    }
+
+    public static void Until(Func<bool> done, int milliseconds = 10000)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < milliseconds)
+        {
+            EngineLoop.Frame();
+            Thread.Sleep(2);
+        }
+        Assert.True(done());
+    }
+
+    public void Dispose()
+    {
+        foreach (var gameObject in UnityEngine.Object.FindObjectsByType<GameObject>()) UnityEngine.Object.Destroy(gameObject);
+    }
+}
