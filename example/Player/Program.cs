@@ -10,13 +10,18 @@ namespace Chordzy.Player
     /// <summary>
     /// The Unity player's part: the scene built, then the frame loop run, each line of standard input handed to the app
     /// as a link the OS activated (chordzy://...). At the end of the input the app runs for three more seconds, then quits.
-    /// Launch arguments go to the app (e.g. --smoke for the remote-control links, --open-score=FILE).
+    /// Launch arguments go to the app (e.g. --smoke for the remote-control links, --open-score=FILE). Logs go to the
+    /// console and to the player's log file (Player.log in the app's data folder).
     /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            var logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Console().CreateLogger();
+            Application.consoleLogPath = System.IO.Path.Combine(Application.persistentDataPath, "Player.log");
+            foreach (var old in System.IO.Directory.Exists(Application.persistentDataPath)
+                         ? System.IO.Directory.GetFiles(Application.persistentDataPath, "Player.log*") : System.Array.Empty<string>())
+                System.IO.File.Delete(old);
+            var logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Console().WriteTo.File(Application.consoleLogPath).CreateLogger();
             EngineLoop.Install();
             PlayerScene.Build(logger, Environment.GetEnvironmentVariable("CHORDZY_URL") ?? "http://localhost:5000");
 

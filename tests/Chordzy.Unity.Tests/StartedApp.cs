@@ -16,11 +16,28 @@ public sealed class StartedApp : IDisposable
     public StartedApp()
     {
         EngineLoop.Install();
-        Scene = PlayerScene.Build(new LoggerConfiguration().CreateLogger());
+        Application.absoluteURL = "";
+        Scene = PlayerScene.Build(new LoggerConfiguration().WriteTo.Sink(new Lines(Logs)).CreateLogger());
         Until(() => Tune?.IsRunning == true && !Scene.AppFlow.SplashScreen.gameObject.activeSelf);
     }
 
     public PlayerScene Scene { get; }
+
+    /// <summary>The app's log, one rendered line an event.</summary>
+    public System.Collections.Generic.List<string> Logs { get; } = new();
+
+    private sealed class Lines(System.Collections.Generic.List<string> lines) : Serilog.Core.ILogEventSink
+    {
+        public void Emit(Serilog.Events.LogEvent e)
+        {
+            lock (lines) lines.Add(e.RenderMessage());
+        }
+    }
+
+    public bool Logged(string text)
+    {
+        lock (Logs) return Logs.Any(l => l.Contains(text));
+    }
 
     public TuneUnity Tune => Scene.App.Tune;
 
@@ -45,15 +62,17 @@ public sealed class StartedApp : IDisposable
         EngineLoop.Frame();
     }
 
+    /// <summary>Runs frames until <paramref name="done"/> (asked once a frame) holds.</summary>
     public static void Until(Func<bool> done, int milliseconds = 10000)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < milliseconds)
+        bool ok;
+        while (!(ok = done()) && clock.ElapsedMilliseconds < milliseconds)
         {
             EngineLoop.Frame();
             Thread.Sleep(2);
         }
-        Assert.True(done());
+        Assert.True(ok);
     }
 
     public void Dispose()

@@ -31,7 +31,7 @@ public sealed class WebPageTests : IDisposable
     {
         _app.Open("help");
         Assert.IsType<HelpScreen>(_app.Scene.Screens.CurrentScreen);
-        Assert.Equal(["welcome", "chords", "pdfs", "gear", "faq"], _app.Find<ScrollView>("document").Children().Select(s => s.name).Where(n => n != "actionTooltip"));
+        Assert.Equal(["welcome", "first-song", "chords", "pdfs", "gear", "faq"], _app.Find<ScrollView>("document").Children().Select(s => s.name).Where(n => n != "actionTooltip"));
         var welcome = _app.Find<VisualElement>("welcome");
         Assert.Equal(DisplayStyle.None, welcome.Q<Label>("heading").resolvedStyle.display);
         Assert.Equal(["metronome", "questions"], welcome.Query<LinkElement>().ToList().Select(l => l.text));

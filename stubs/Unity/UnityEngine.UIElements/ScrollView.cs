@@ -16,6 +16,9 @@ namespace UnityEngine.UIElements
         public override VisualElement contentContainer => _content;
         public Vector2 scrollOffset { get; set; }
 
+        /// <summary>Its content is clipped to the view: nothing outside it is picked.</summary>
+        internal override VisualElement Pick(Vector2 point) => world.Contains(point) ? base.Pick(point) : null;
+
         /// <summary>Scrolls so that <paramref name="child"/> is at the top of the view.</summary>
         public void ScrollTo(VisualElement child) =>
             scrollOffset = new Vector2(scrollOffset.x, System.Math.Max(0f, child.worldBound.y - _content.worldBound.y));

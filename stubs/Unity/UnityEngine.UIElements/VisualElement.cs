@@ -104,7 +104,7 @@ namespace UnityEngine.UIElements
         }
 
         /// <summary>The topmost displayed, pickable element of this tree under <paramref name="point"/>.</summary>
-        internal VisualElement Pick(Vector2 point)
+        internal virtual VisualElement Pick(Vector2 point)
         {
             if (resolvedStyle.display == DisplayStyle.None) return null;
             for (var i = _children.Count - 1; i >= 0; i--)

@@ -111,7 +111,7 @@ namespace Pages.Play.InfiniteScroll
             return viewport;
         }
 
-        /// <summary>Shows one page: the engraved things in its ticks. Returns how many there are and how many are on screen.</summary>
+        /// <summary>Shows one page: the engraved things in its ticks. Returns how many notes and rests it has and how many are on screen.</summary>
         public (int Issued, int Drawn) ShowPreviewPage(PreviewWindow window)
         {
             JumpToBeat(window.BeatStart);
@@ -122,7 +122,7 @@ namespace Pages.Play.InfiniteScroll
                 var framing = element.name is "line" or "text" || element.parent == Renderer.Content && element.ClassListContains("part");
                 var shown = framing || (beat >= window.BeatStart && beat < window.BeatEnd);
                 element.SetDisplayVisible(shown);
-                if (framing || !shown) continue;
+                if (framing || !shown || element.name != "glyph") continue;
                 issued++;
                 if (x - left >= 0 && x - left <= Screen.width) drawn++;
             }

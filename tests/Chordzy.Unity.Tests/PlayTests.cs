@@ -1,0 +1,86 @@
+using System;
+using System.Linq;
+using Audio.Synths;
+using UnityEngine.UIElements;
+using Veldetro.Core.Clients;
+using Veldetro.Core.Users;
+using Xunit;
+
+namespace Chordzy.Unity.Tests;
+
+/// <summary>U4 and U6: graded play on the on-screen piano, and listening to a score.</summary>
+public sealed class PlayTests : IDisposable
+{
+    readonly StartedApp _app = new();
+
+    public void Dispose() => _app.Dispose();
+
+    Audio.Midi.VirtualKeyboard.VirtualKeyboardController Keyboard => _app.Scene.Keyboard.Keyboard;
+
+    string Text(string name) => _app.All<Label>(name).FirstOrDefault()?.text;
+
+    /// <summary>Taps the key the keyboard hints, once one is hinted.</summary>
+    void TapHint() => StartedApp.Until(() => Keyboard.TapKey(RemoteControlLink.KeyChoices.Hint, null, 30).Pitch != null);
+
+    void ChooseTheOnScreenPiano()
+    {
+        StartedApp.Until(() => _app.All<Label>("popupTitle").Any(t => t.text == "sound-check"));
+        Assert.Equal(DisplayStyle.Flex, _app.Find<VisualElement>("missing").resolvedStyle.display);
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
+    }
+
+    [Fact]
+    public void PlayedNotesAreGradedAndTheNextLevelIsOffered()
+    {
+        _app.Open("sheet-music/beethoven/ode-to-joy");
+        _app.Press("playBtn");
+        ChooseTheOnScreenPiano();
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
+
+        for (var hit = 1; hit <= 15; hit++)
+        {
+            TapHint();
+            StartedApp.Until(() => Text("grade")?.StartsWith(hit + " of 15 notes") == true);
+        }
+        StartedApp.Until(() => Text("scoreHeadline") == "Level up!");
+        Assert.Equal("15 of 15 notes · 0 extra", Text("counts"));
+        Assert.Equal("Accuracy 100% · Timing 100%", Text("dimensions"));
+        Assert.Equal("Next Up: Ode to Joy · Beginner", Text("nextText"));
+        var session = _app.Tune.Data.Rows<UserScoreSession>().Single();
+        Assert.True(session.Passed);
+
+        _app.Press("returnBtn");
+        StartedApp.Until(() => _app.All<Label>("popupTitle").Any(t => t.text == "Next up"));
+        Assert.Equal("Next: Twinkle, Twinkle, Little Star", _app.All<Button>().First(b => b.text.StartsWith("Next: ")).text);
+        Assert.False(_app.Scene.Play.IsPlaying);
+    }
+
+    [Fact]
+    public void AHintedKeyIsAHitAndAWrongOneAnExtra()
+    {
+        _app.Open("sheet-music/traditional/twinkle-twinkle");
+        _app.Press("playBtn");
+        ChooseTheOnScreenPiano();
+        StartedApp.Until(() => Text("nextText")?.StartsWith("Next Up: Twinkle") == true);
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
+        TapHint();
+        StartedApp.Until(() => Text("grade") == "1 of 14 notes, 0 extra");
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "B5", 30);
+        StartedApp.Until(() => Text("grade") == "1 of 14 notes, 1 extra");
+    }
+
+    [Fact]
+    public void ListeningPlaysTheScoreAndTryItStartsPractice()
+    {
+        _app.Open("help");
+        _app.Find<VisualElement>("first-song").Q<Button>(className: "page-listen-action").SendEvent(new ClickEvent());
+        var prompt = Synthesizer.Created.Last(s => s.Id == "prompt");
+        StartedApp.Until(() => prompt.Notes.Count(n => n.Velocity > 0) >= 2);
+        Assert.Equal([64, 64], prompt.Notes.Where(n => n.Velocity > 0).Take(2).Select(n => n.Pitch));
+        _app.Press("tryIt");
+        ChooseTheOnScreenPiano();
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");
+        Assert.NotNull(_app.Tune.Data.Rows<PracticeSession>().Single(p => p.IsReview).ListenedSeconds);
+    }
+}

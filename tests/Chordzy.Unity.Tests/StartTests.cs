@@ -1,0 +1,107 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Lib;
+using Pages.Help;
+using Pages.SheetMusic;
+using Pages.Tools;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Veldetro.Core.Sitemap.RemoteControlLink;
+using IZ.Core.Auth;
+using Xunit;
+
+namespace Chordzy.Unity.Tests;
+
+/// <summary>U1, U2, U3 and U5: the start, deep links, remote control and a score's preview.</summary>
+public sealed class StartTests : IDisposable
+{
+    StartedApp _app;
+
+    public void Dispose()
+    {
+        _app?.Dispose();
+        Screen.width = 1280;
+        Screen.height = 720;
+    }
+
+    [Fact]
+    public void TheStartSignsInAGuestAndRestoresTheLastPage()
+    {
+        TunePrefs.Load().SaveRestoreLink("help");
+        _app = new StartedApp();
+        Assert.Equal(ZUserRole.Lvl10_Virtual, _app.Tune.Me.CurrentUser.Role);
+        Assert.IsType<HelpScreen>(_app.Scene.Screens.CurrentScreen);
+        Assert.Empty(_app.All<Label>("popupTitle"));
+    }
+
+    [Fact]
+    public void ASmallWindowGetsACompatibilityNotice()
+    {
+        Screen.width = 640;
+        _app = new StartedApp();
+        StartedApp.Until(() => _app.All<Label>("popupTitle").Any(t => t.text == "A small window"));
+        _app.Press("continueBtn");
+        Assert.Empty(_app.All<Label>("popupTitle"));
+    }
+
+    [Fact]
+    public void LinksOpenTheirScreensOnceAndAFailingOneFallsBack()
+    {
+        _app = new StartedApp();
+        _app.Open("tools/metronome");
+        Assert.IsType<ToolsScreen>(_app.Scene.Screens.CurrentScreen);
+        _app.Open("help");
+        _app.Open("help");
+        StartedApp.Until(() => _app.Logged("ignoring duplicate open of \"chordzy://help\""));
+
+        Application.ActivateDeepLink("chordzy://sheet-music/nobody/nothing");
+        StartedApp.Until(() => _app.Logged("falling back on \"chordzy://\""));
+        Assert.Equal("", _app.Tune.Me.Prefs.RestoreLinkPath);
+    }
+
+    [Fact]
+    public void AScorePreviewPagesThroughTheStripAndTheDocument()
+    {
+        Screen.width = 700;
+        _app = new StartedApp();
+        _app.Open("sheet-music/beethoven/ode-to-joy");
+        _app.Press("previewBtn");
+        StartedApp.Until(() => _app.Find<Label>("pageCounter").text == "1/2");
+        Assert.Equal("Ode to Joy", _app.Find<Label>("previewTitle").text);
+        Assert.True(_app.Logged("page 1/2 beats 0–3840 issued=12 drawn=12"));
+        Assert.Equal(("2/2", null), _app.Scene.Play.PressPreviewPager(PageChoices.Next));
+        Assert.Equal((null, "the next button is not on screen and enabled"), _app.Scene.Play.PressPreviewPager(PageChoices.Next));
+
+        _app.Press("previewMode");
+        StartedApp.Until(() => _app.Logged("document page 1/1 issued=23 drawn=23"));
+        Assert.Equal("1/1", _app.Find<Label>("pageCounter").text);
+        _app.Press("cancelPreview");
+        Assert.False(_app.Scene.Play.IsPreviewing);
+    }
+
+    [Fact]
+    public void RemoteControlLinksDriveTheUiOfASmokeLaunch()
+    {
+        var player = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" --smoke --smoke-capture")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true,
+        })!;
+        player.StandardInput.WriteLine("chordzy://help");
+        var output = "";
+        while (!output.Contains("[SCREEN] help"))
+            output += player.StandardOutput.ReadLine() + "\n";
+        foreach (var link in new[] { "remote/scroll?to=faq", "remote/links", "remote/press?button=menuBtn", "remote/tree?max=3", "remote/capture-frame", "remote/fly" })
+            player.StandardInput.WriteLine("chordzy://" + link);
+        player.StandardInput.Close();
+        output += player.StandardOutput.ReadToEnd();
+        player.WaitForExit();
+        Assert.Contains("[REMOTE] press button=menuBtn → submitted visible button menuBtn", output);
+        Assert.Contains("[REMOTE] tree max=3 → 3 element(s)", output);
+        Assert.Contains("[REMOTE] links  → 2 link(s) on screen, 0 off", output);
+        Assert.Contains("[REMOTE] scroll to=faq → scrolled to faq", output);
+        Assert.Contains("[REMOTE] capture-frame  → captured", output);
+        Assert.Contains("rejected remote/fly: unknown action fly", output);
+    }
+}
