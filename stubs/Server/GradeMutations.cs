@@ -1,5 +1,6 @@
 // Stand-in for the game's server: practice sessions and graded attempts, kept in the in-process store. A passed
-// attempt raises the player's passed level on the playable, and finishes an onboarding that waits on it.
+// attempt raises the player's passed level on the playable, counts in their practice stats (minutes, streak, coins)
+// and finishes an onboarding that waits on it.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -63,7 +64,9 @@ public class GradeMutations : ZMutationBase
         session.LastGrade = args.Grade;
         session.Passed |= args.Passed;
         var result = new GradingResult { ScoreSessionId = session.Id, Grade = args.Grade, Passed = args.Passed };
-        var onboarding = Context.Data.Find<TuneUser>(session.UserId)?.Onboardings
+        var user = Context.Data.Find<TuneUser>(session.UserId);
+        user?.Stats.AddPractice(DateTime.UtcNow, args.PlayedSeconds, args.Passed);
+        var onboarding = user?.Onboardings
             .FirstOrDefault(o => o.CompletedAt == null && o.PlayableId == session.ScoreId + "/" + session.ScorePartId);
         if (onboarding != null)
         {

@@ -75,8 +75,8 @@ public class TuneAuthenticator : ITuneAuthenticator
 
     public async Task<TuneSession> SignInVirtual(Installation install)
     {
-        string? userId = _context.Data.Rows<UserInstall>().Where(i => i.ClientId == install.ClientId).Select(i => i.UserId).FirstOrDefault();
-        TuneUser? user = userId == null ? null : _context.Data.Find<TuneUser>(userId);
+        TuneUser? user = _context.Data.Rows<UserInstall>().Where(i => i.ClientId == install.ClientId)
+            .Select(i => _context.Data.Find<TuneUser>(i.UserId)).FirstOrDefault(u => u?.Role == ZUserRole.Lvl10_Virtual);
         if (user == null)
         {
             user = new TuneUser { Username = "guest-" + install.ClientId[..Math.Min(8, install.ClientId.Length)], Role = ZUserRole.Lvl10_Virtual, Context = _context };

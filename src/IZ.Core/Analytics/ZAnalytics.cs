@@ -29,6 +29,8 @@ public class ZAnalytics
         _log.Information("[EVENT] {name} {json:l}", name, json);
     }
 
+    public void Search(string text) => Emit("search", new Dictionary<string, string> { ["search_term"] = text });
+
     public void ScreenView(string screenName, string screenClass) =>
         Emit("screen_view", new Dictionary<string, string> { ["screen_name"] = screenName, ["screen_class"] = screenClass });
 }

@@ -27,6 +27,9 @@ public class ZApp
 
     public string ApiUrl { get; }
 
+    /// <summary>The program's own settings, of its own type.</summary>
+    public object? Settings { get; init; }
+
     public ZStorage Storage { get; }
 
     public ZDataStore Data { get; } = new();

@@ -23,6 +23,9 @@ public static class ZJson
         return JsonSerializer.Serialize(value, value?.GetType() ?? typeof(object), options);
     }
 
+    /// <summary>Reads JSON with every model read bound to <paramref name="context"/>.</summary>
+    public static T DeserializeObject<T>(IZContext context, string json) => DeserializeObject<T>(json, context);
+
     public static T DeserializeObject<T>(string json, IZContext? context = null) =>
         JsonSerializer.Deserialize<T>(json, Options(context, null))!;
 

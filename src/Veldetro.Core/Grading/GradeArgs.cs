@@ -26,4 +26,7 @@ public class GradeFinishArgs : TransientObject {
 	public string ClientAttemptId { get; set; } = "";
 	public GradedObject Grade { get; set; } = new();
 	public bool Passed { get; set; }
+
+	/// <summary>The seconds the attempt was played.</summary>
+	public double PlayedSeconds { get; set; }
 }

@@ -35,6 +35,11 @@ public class TuneUser : ModelId
 
     public List<UserLesson> Lessons { get; set; } = new();
 
+    public Veldetro.Core.Engagement.UserStats Stats { get; set; } = new();
+
+    /// <summary>The browser the musician gets notifications in, when they turned them on.</summary>
+    public Veldetro.Core.Notifications.BrowserPushRegistration? BrowserPush { get; set; }
+
     /// <summary>The install the current request comes from, once known.</summary>
     [NotMapped]
     public UserInstall? CurrentRequestInstall { get; set; }

@@ -15,12 +15,12 @@ public abstract class AuthSubPage : TuneSubPage
     public override string Title { get; }
 }
 
-/// <summary>Signing in: log in, sign up, confirm the email address.</summary>
+/// <summary>Signing in: log in, sign up, confirm the email address, subscribe.</summary>
 public class AuthPage : TuneSitePage<AuthSubPage>
 {
     public AuthPage()
     {
-        SubPages = new TuneSubPage[] { new LoginAuthPage(this), new SignupAuthPage(this), new ConfirmEmailAuthPage(this) };
+        SubPages = new TuneSubPage[] { new LoginAuthPage(this), new SignupAuthPage(this), new ConfirmEmailAuthPage(this), new SubscribeAuthPage(this) };
     }
 
     public override string Path => "auth";
@@ -46,6 +46,13 @@ public class SignupAuthPage : AuthSubPage
 public class ConfirmEmailAuthPage : AuthSubPage
 {
     public ConfirmEmailAuthPage(TuneSitePage page) : base(page, "confirm-email", "Confirm email")
+    {
+    }
+}
+
+public class SubscribeAuthPage : AuthSubPage
+{
+    public SubscribeAuthPage(TuneSitePage page) : base(page, "subscribe", "Subscribe")
     {
     }
 }

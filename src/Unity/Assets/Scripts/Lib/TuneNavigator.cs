@@ -1,6 +1,7 @@
 using IZ.Core.Contexts;
 using IZ.Core.Navigation;
 using Pages;
+using Veldetro.Core.Engagement;
 using Veldetro.Core.Sitemap;
 
 namespace Lib
@@ -17,6 +18,8 @@ namespace Lib
         }
 
         public AppFlow AppFlow => _tune.AppFlow;
+
+        public void OpenRecommendation(Recommendation recommendation) => OpenDeepLink(TuneDeepLink.FromPath(_tune, recommendation.Path));
 
         /// <summary>The page the app shows now.</summary>
         public TuneDeepLink CurrentPage { get; private set; }

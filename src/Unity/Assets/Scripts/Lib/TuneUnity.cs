@@ -91,6 +91,14 @@ namespace Lib
             await RefreshSession();
         }
 
+        /// <summary>Logs the account out; the install goes on as its virtual account, at the start page.</summary>
+        public async UniTask Logout()
+        {
+            await BeginRequest<AuthMutation>().Logout(Install).Execute();
+            await SignIn();
+            Navigator.OpenDeepLink(TuneDeepLink.FromPath(this, ""));
+        }
+
         /// <summary>Reads the signed-in account again from the server.</summary>
         public async UniTask RefreshSession() => Me.CurrentUser = await BeginRequest<AuthMutation>().CurrentUser().Execute();
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Cysharp.Threading.Tasks;
 using Lib.UI;
 using UnityEngine.UIElements;
@@ -20,10 +21,33 @@ namespace Lib.Behaviours
             set => Root.SetDisplayVisible(value);
         }
 
+        private readonly List<TuneUiController> _controllers = new();
+
+        /// <summary>A sub page: rendered with the screen while it is shown.</summary>
         protected T AddSubPage<T>(T controller) where T : TuneUiController
         {
             _subPages.Add(controller);
             return controller;
+        }
+
+        /// <summary>A controller of the screen, disposed with it.</summary>
+        protected T AddController<T>(T controller) where T : TuneUiController
+        {
+            _controllers.Add(controller);
+            return controller;
+        }
+
+        /// <summary>Disposes a controller of the screen; returns null (for the field that held it).</summary>
+        protected T RemoveController<T>(T controller) where T : TuneUiController
+        {
+            if (controller != null && _controllers.Remove(controller)) controller.Dispose();
+            _subPages.Remove(controller);
+            return null;
+        }
+
+        private void OnDestroy()
+        {
+            foreach (var controller in _controllers.Concat(_subPages).Distinct()) controller.Dispose();
         }
 
         /// <summary>Shows the link's place on this page.</summary>

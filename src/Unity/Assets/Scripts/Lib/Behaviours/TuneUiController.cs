@@ -12,6 +12,7 @@ namespace Lib.Behaviours
     public abstract class TuneUiController : IDisposable
     {
         private readonly List<(Button Button, Action Callback)> _buttonCallbacks = new();
+        private readonly List<TuneUiController> _controllers = new();
         private bool _visible, _shown;
 
         protected TuneUiController(IZContext context, VisualElement root)
@@ -29,9 +30,29 @@ namespace Lib.Behaviours
 
         public T Q<T>(string name) where T : VisualElement => Root.Q<T>(name);
 
+        /// <summary>Shows the data; the child controllers shown render theirs.</summary>
         public virtual void RenderData()
         {
+            foreach (var controller in _controllers)
+                if (controller.IsVisible) controller.RenderData();
         }
+
+        /// <summary>A child controller: shown and hidden with this one, and disposed with it.</summary>
+        protected T AddController<T>(T controller) where T : TuneUiController
+        {
+            _controllers.Add(controller);
+            return controller;
+        }
+
+        /// <summary>Disposes a child controller; returns null (for the field that held it).</summary>
+        protected T RemoveController<T>(T controller) where T : TuneUiController
+        {
+            if (controller != null && _controllers.Remove(controller)) controller.Dispose();
+            return null;
+        }
+
+        /// <summary>An error as the musician is told it.</summary>
+        protected static string FormatException(Exception exception) => exception.InnerException?.Message ?? exception.Message;
 
         /// <summary>Shown or taken out of the layout; showing (the first time too) renders the data again.</summary>
         public bool IsVisible
@@ -51,10 +72,15 @@ namespace Lib.Behaviours
             }
         }
 
-        protected virtual void OnBecameVisible() => RenderData();
+        protected virtual void OnBecameVisible()
+        {
+            foreach (var controller in _controllers) controller.IsVisible = true;
+            RenderData();
+        }
 
         protected virtual void OnBecameHidden()
         {
+            foreach (var controller in _controllers) controller.IsVisible = false;
         }
 
         protected void AddButtonCallback(Button button, Action callback)
@@ -76,6 +102,11 @@ namespace Lib.Behaviours
             image.image = await UnityImageCache.GetTexture(Context, url);
         }
 
-        public virtual void Dispose() => ClearButtonCallbacks();
+        public virtual void Dispose()
+        {
+            ClearButtonCallbacks();
+            foreach (var controller in _controllers) controller.Dispose();
+            _controllers.Clear();
+        }
     }
 }

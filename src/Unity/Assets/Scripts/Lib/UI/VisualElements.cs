@@ -9,6 +9,8 @@ namespace Lib.UI
         public static void SetDisplayVisible(this VisualElement element, bool visible) =>
             element.style.display = visible ? DisplayStyle.Flex : DisplayStyle.None;
 
+        public static void SetDisplayHidden(this VisualElement element, bool hidden) => element.SetDisplayVisible(!hidden);
+
         /// <summary>True when the element is on a panel, enabled, displayed and visible up to its root, and inside the screen.</summary>
         public static bool IsOnScreenAndEnabled(this VisualElement element)
         {

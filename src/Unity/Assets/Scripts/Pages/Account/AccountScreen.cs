@@ -1,6 +1,7 @@
 using System.Linq;
 using Lib.Behaviours;
 using Pages.Account.HardwareSettings.Voice;
+using Pages.Account.UserSettings;
 using UnityEngine.UIElements;
 using Veldetro.Core.Sitemap;
 using Veldetro.Core.Sitemap.Account;
@@ -11,16 +12,19 @@ namespace Pages.Account
     public class AccountScreen : TuneScreen<AccountSubPage>
     {
         private VoiceSettingsController _voice;
+        private MyAccountController _me;
 
         public override TuneSitePage<AccountSubPage> SitePage => Tune.Sitemap.GetPage<AccountPage>();
 
         protected override void InflateUI()
         {
-            _voice = AddSubPage(new VoiceSettingsController(this, Q<VisualElement>("voiceSettings"), 0));
+            _me = AddSubPage(new MyAccountController(this, Q<VisualElement>("myAccount"), 0));
+            _voice = AddSubPage(new VoiceSettingsController(this, Q<VisualElement>("voiceSettings"), 1));
         }
 
         protected override void SetCurrentSubPageVisible(TuneDeepLink deepLink)
         {
+            _me.IsVisible = SubPage is MyAccountPage;
             _voice.IsVisible = SubPage is MicrophonesAccountPage;
             foreach (var tab in Q<VisualElement>("tabs").Children())
                 tab.EnableInClassList("selected", tab.name == SubPage?.Path);
