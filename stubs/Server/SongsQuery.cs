@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using IZ.Core.Api;
 using IZ.Core.Contexts;
+using Veldetro.Core.Songs.Args;
 using Veldetro.Core.Songs.Scores;
 
 namespace Veldetro.Core.Songs;
@@ -23,8 +24,8 @@ public class SongsQuery : ZQueryBase
         Task.FromResult(Context.Data.Rows<Score>().FirstOrDefault(s => s.ArtistId == artistId && s.Slug == scoreSlug)
                         ?? throw new KeyNotFoundException($"No sheet music {artistId}/{scoreSlug}")));
 
-    /// <summary>The sheet music whose title holds the text.</summary>
-    public IZResult<List<Score>> SearchSheetMusic(string text) => Result<List<Score>>(nameof(SearchSheetMusic), _ =>
-        Task.FromResult(Context.Data.Rows<Score>().Where(s => s.Slug != null && s.Title.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase))
+    /// <summary>The sheet music whose title holds the query.</summary>
+    public IZResult<List<Score>> SearchScores(SearchSongsArgs args) => Result<List<Score>>(nameof(SearchScores), _ =>
+        Task.FromResult(Context.Data.Rows<Score>().Where(s => s.Slug != null && s.Title.Contains(args.Query.Trim(), StringComparison.OrdinalIgnoreCase))
             .OrderBy(s => s.Title).ToList()));
 }

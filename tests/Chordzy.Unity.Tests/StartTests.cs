@@ -82,6 +82,24 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
+    public void ASearchListsTheSheetMusicFoundAndOpensTheOneClicked()
+    {
+        _app = new StartedApp();
+        _app.Open("sheet-music");
+        var query = _app.Find<TextField>("query");
+        query.value = "twinkle";
+        query.SendEvent(KeyDownEvent.GetPooled('\n', KeyCode.Return));
+        StartedApp.Until(() => _app.Find<ListView>("results").childCount == 1);
+        var row = _app.Find<ListView>("results").Children().Single();
+        Assert.Equal("Twinkle, Twinkle, Little Star", row.Q<Label>("name").text);
+        row.SendEvent(new ClickEvent());
+        StartedApp.Until(() => _app.Tune.Navigator.CurrentPage?.Path == "sheet-music/traditional/twinkle-twinkle");
+        query.value = "sonata";
+        query.SendEvent(KeyDownEvent.GetPooled('\n', KeyCode.Return));
+        StartedApp.Until(() => _app.Find<Label>("noResults").text == "Nothing found for sonata");
+    }
+
+    [Fact]
     public void RemoteControlLinksDriveTheUiOfASmokeLaunch()
     {
         var player = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" --smoke --smoke-capture")

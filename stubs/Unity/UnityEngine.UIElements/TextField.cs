@@ -15,6 +15,13 @@ namespace UnityEngine.UIElements
 
         public bool isReadOnly { get; set; }
 
+        /// <summary>The text typed (the value).</summary>
+        public string text
+        {
+            get => value;
+            set => this.value = value;
+        }
+
         public int maxLength { get; set; } = -1;
 
         public override string value

@@ -6,7 +6,9 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using Veldetro.Core.Sitemap;
 using Veldetro.Core.Sitemap.SheetMusic;
+using Pages.Account.UserSettings.Lists;
 using Veldetro.Core.Songs;
+using Veldetro.Core.Songs.Args;
 using Veldetro.Core.Songs.Scores;
 
 namespace Pages.SheetMusic
@@ -15,7 +17,8 @@ namespace Pages.SheetMusic
     public class SheetMusicScreen : WebPageScreen
     {
         private TextField _query;
-        private VisualElement _results;
+        private ScoreListController _results;
+        private Label _noResults;
         private Score _score;
 
         public override TuneSitePage Page => Tune.Sitemap.GetPage<SheetMusicPage>();
@@ -23,7 +26,9 @@ namespace Pages.SheetMusic
         protected override void InflateUI()
         {
             _query = Q<TextField>("query");
-            _results = Q<VisualElement>("results");
+            _results = new ScoreListController(Context, Q<ListView>("results"),
+                score => Navigator.OpenDeepLink(TuneDeepLink.FromPath(Context, $"sheet-music/{score.ArtistId}/{score.Slug}")));
+            _noResults = Q<Label>("noResults");
             _query.RegisterCallback<KeyDownEvent>(e =>
             {
                 if (e.keyCode == KeyCode.Return) Search(_query.value).Forget();
@@ -43,14 +48,10 @@ namespace Pages.SheetMusic
 
         private async UniTask Search(string text)
         {
-            var found = await Context.BeginRequest<SongsQuery>().SearchSheetMusic(text).Execute();
+            var found = await Context.BeginRequest<SongsQuery>().SearchScores(new SearchSongsArgs { Context = Context, Query = text }).Execute();
             ZContexts.Information(Log, "[SHEET-MUSIC] {query}: {count} found", text, found.Count);
-            _results.Clear();
-            foreach (var score in found)
-                _results.Add(new Button(() => Navigator.OpenDeepLink(TuneDeepLink.FromPath(Context, $"sheet-music/{score.ArtistId}/{score.Slug}")))
-                    { name = "result-" + score.Slug, text = score.Title });
-            if (found.Count == 0)
-                _results.Add(new Label("Nothing found for " + text) { name = "noResults" });
+            _results.SetItems(found);
+            _noResults.text = found.Count == 0 ? "Nothing found for " + text : "";
         }
     }
 }
