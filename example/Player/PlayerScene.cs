@@ -13,6 +13,7 @@ using Pages;
 using Pages.Account;
 using Pages.Auth;
 using Pages.Help;
+using Pages.Home;
 using Pages.Play;
 using Pages.Play.Chordle;
 using Pages.Play.Engraving;
@@ -63,6 +64,7 @@ namespace Chordzy.Player
             var appBar = Ui<AppBarUI>("AppBar", _main);
             var sideMenu = Ui<SideMenuController>("SideMenu", _main, top: ScreenTop);
             Screens = Inactive("Screens").AddComponent<ScreenManager>();
+            Screens.AllScreens.Add(Ui<OnboardingScreen>("Start", _main, "UI/Pages/Home/OnboardingScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<ToolsScreen>("Tools", _main, "UI/Pages/Tools/ToolsScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<HelpScreen>("Help", _main, "UI/Pages/Help/HelpScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<SynthesizersScreen>("Synthesizers", _main, "UI/Pages/Synthesizers/SynthesizersScreen", ScreenTop));

@@ -12,6 +12,9 @@ public class TuneAnalytics : ZAnalytics {
 
 	public static TuneAnalytics? Current { get; private set; }
 
+	/// <summary>This run of the app.</summary>
+	public string SessionId { get; } = System.Guid.NewGuid().ToString("N");
+
 	public static void Emit(string name, object parameters) => ((ZAnalytics?)Current)?.Emit(name, parameters);
 
 	public void CtaSelect(string path) => Cta("select", ("path", path));

@@ -13,7 +13,7 @@ namespace Veldetro.Core.Sitemap;
 /// <summary>Every page of the app.</summary>
 public class TuneSitemap
 {
-    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage(), new HomePage(), new SheetMusicPage() };
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage(), new StartPage(), new SheetMusicPage() };
 
     public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
 

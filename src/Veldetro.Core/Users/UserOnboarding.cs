@@ -7,4 +7,7 @@ public class UserOnboarding {
 	public string PlayableId { get; set; } = "";
 	public int AttemptsMade { get; set; }
 	public DateTime? CompletedAt { get; set; }
+
+	/// <summary>The request that started it (the same answers sent again find it).</summary>
+	public string StartId { get; set; } = "";
 }

@@ -27,6 +27,10 @@ namespace UnityEngine.UIElements
 
         public System.Collections.Generic.List<T> ToList() => new(_found);
 
+        public T AtIndex(int index) => index >= 0 && index < _found.Count ? _found[index] : null;
+
+        public T First() => AtIndex(0);
+
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _found.GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

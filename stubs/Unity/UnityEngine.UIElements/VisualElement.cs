@@ -27,6 +27,7 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; } = "";
         public object userData { get; set; }
+        public string tooltip { get; set; } = "";
         public VisualElement parent { get; private set; }
         public IStyle style { get; }
         public IResolvedStyle resolvedStyle { get; }

@@ -6,3 +6,7 @@ public class HomePage : TuneSitePage {
 	public override string Title => "Home";
 	public override TuneSiteCategory Category => TuneSiteCategory.Home;
 }
+
+/// <summary>The start page, where a new musician is onboarded: the home page as the app opens it.</summary>
+public class StartPage : HomePage {
+}

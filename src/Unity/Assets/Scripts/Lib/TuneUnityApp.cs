@@ -8,6 +8,7 @@ using Pages;
 using Serilog;
 using UnityEngine;
 using Veldetro.Core;
+using Veldetro.Core.Lessons;
 using Veldetro.Core.Songs;
 using Veldetro.Core.Songs.Seeds;
 using Veldetro.Core.Synths;
@@ -56,7 +57,7 @@ namespace Lib
             Singleton = this;
             var resources = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources");
             Tune = new TuneUnity(new ZApp(AppUrl, AppUrl.TrimEnd('/') + "/api", resources, Logger, services => services
-                .AddSingleton<TuneSitemap>().AddSingleton<SynthSeed>().AddSingleton<ScoreSeed>().AddSingleton<WebPageSeed>()
+                .AddSingleton<TuneSitemap>().AddSingleton<SynthSeed>().AddSingleton<ScoreSeed>().AddSingleton<WebPageSeed>().AddSingleton<LessonSeed>()
                 .AddServerStandIns()));
         }
 
@@ -68,6 +69,7 @@ namespace Lib
             await Tune.GetRequiredService<SynthSeed>().SeedAsync(Tune);
             await Tune.GetRequiredService<ScoreSeed>().SeedAsync(Tune);
             await Tune.GetRequiredService<WebPageSeed>().SeedAsync(Tune);
+            await Tune.GetRequiredService<LessonSeed>().SeedAsync(Tune);
             await Tune.SignIn();
             await Tune.Me.SynthDefCache.Load(Tune);
             await Tune.AudioVideo.LoadSynths(Tune.GetRequiredService<SynthSeed>().DefaultForInstrumentCategory(InstrumentCategory.Piano));

@@ -5,7 +5,6 @@ using IZ.Core.Api;
 using IZ.Core.Contexts;
 using Lib.Behaviours;
 using Lib.UI;
-using Veldetro.Client.Tokens;
 using Veldetro.Core.Analytics;
 using Veldetro.Core.Analytics.Events;
 using Veldetro.Core.Engagement;
