@@ -12,6 +12,7 @@ using Lib.Behaviours;
 using Pages;
 using Pages.Account;
 using Pages.Auth;
+using Pages.Exercises;
 using Pages.Help;
 using Pages.Home;
 using Pages.Play;
@@ -70,13 +71,14 @@ namespace Chordzy.Player
             Screens.AllScreens.Add(Ui<SynthesizersScreen>("Synthesizers", _main, "UI/Pages/Synthesizers/SynthesizersScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<AccountScreen>("Account", _main, "UI/Pages/Account/AccountScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<AuthScreen>("Auth", _main, "UI/Pages/Auth/AuthScreen", ScreenTop));
+            Screens.AllScreens.Add(Ui<ExercisesScreen>("Exercises", _main, "UI/Pages/Exercises/ExercisesScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<SheetMusicScreen>("SheetMusic", _main, "UI/Pages/SheetMusic/SheetMusicScreen", ScreenTop));
 
             Play = Inactive("Play").AddComponent<PlayBehaviour>();
             var loading = Ui<LoadingScreen>("Loading", _overlay);
             Play.LoadingScreen = loading;
             var viz = Ui<InfiniteScrollViz>("InfiniteScroll", _main, parent: Play);
-            viz.Renderer = Ui<MusicRenderer>("MusicRenderer", _main, top: ScreenTop, parent: Play);
+            viz.Renderer = Ui<InfiniteScrollContainer>("MusicRenderer", _main, top: ScreenTop, parent: Play);
             viz.Renderer.containerPrefab = new GameObject("DocumentContainer");
             typeof(PlayVisualization).GetField("_playUI", BindingFlags.Instance | BindingFlags.NonPublic)!
                 .SetValue(viz, Ui<PlayUI>("PlayUI", _main, parent: Play));

@@ -6,7 +6,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using IZ.Core.Api;
 using IZ.Core.Contexts;
+using Veldetro.Core.Grading.Exercises;
 using Veldetro.Core.Grading.Gradings;
+using Veldetro.Core.Songs;
+using Veldetro.Core.Songs.Scores;
 using Veldetro.Core.Users;
 
 namespace Veldetro.Core.Grading;
@@ -14,6 +17,8 @@ namespace Veldetro.Core.Grading;
 [ApiAuthorize]
 public class GradeMutations : ZMutationBase
 {
+    public const double ExercisePassScore = 0.8;
+
     public GradeMutations(IZContext context) : base(context)
     {
     }
@@ -52,6 +57,8 @@ public class GradeMutations : ZMutationBase
             Id = Guid.NewGuid().ToString("N"), UserId = practice.UserId, PracticeSessionId = practice.Id, ScoreId = args.ScoreId,
             ScorePartId = args.ScorePartId, Skill = args.Skill, StartedAt = DateTime.UtcNow, Context = Context,
         };
+        if (args.ExerciseKind != ExerciseKind.None && Context.Data.Find<Score>(args.ScoreId)?.Linked().Parts.FirstOrDefault(p => p.Id == args.ScorePartId) is { } part)
+            session.ExercisePreparation = ExerciseFinish.BuildPreparation(part, args.ExerciseKind, args.ExerciseSeed, args.StageId ?? "", args.Skill);
         await Context.Data.AddAsync(session);
         await Context.Data.SaveAsync();
         return session;
@@ -62,6 +69,7 @@ public class GradeMutations : ZMutationBase
         var session = Own<UserScoreSession>(args.ScoreSessionId, s => s.UserId);
         session.Attempts++;
         session.LastGrade = args.Grade;
+        if (args.ExerciseResponse != null) args.Passed = args.ExerciseResponse.Score >= ExercisePassScore;
         session.Passed |= args.Passed;
         var result = new GradingResult { ScoreSessionId = session.Id, Grade = args.Grade, Passed = args.Passed };
         var user = Context.Data.Find<TuneUser>(session.UserId);

@@ -21,7 +21,7 @@ public class ZAnalytics
 
     public List<(string Name, string Json)> Recorded { get; } = new();
 
-    public void Emit(string name, object parameters)
+    public void Record(string name, object parameters)
     {
         if (!OptionalCollectionAllowed) return;
         var json = ZJson.SerializeObject(parameters);
@@ -29,8 +29,8 @@ public class ZAnalytics
         _log.Information("[EVENT] {name} {json:l}", name, json);
     }
 
-    public void Search(string text) => Emit("search", new Dictionary<string, string> { ["search_term"] = text });
+    public void Search(string text) => Record("search", new Dictionary<string, string> { ["search_term"] = text });
 
     public void ScreenView(string screenName, string screenClass) =>
-        Emit("screen_view", new Dictionary<string, string> { ["screen_name"] = screenName, ["screen_class"] = screenClass });
+        Record("screen_view", new Dictionary<string, string> { ["screen_name"] = screenName, ["screen_class"] = screenClass });
 }

@@ -37,6 +37,10 @@ public class ZNavigator
     public void OpenPage<T, TSub>() where T : TuneSitePage where TSub : TuneSubPage =>
         OpenDeepLink(Sitemap.GetPage<T>().GetSubPage<TSub>().GetTuneDeepLink());
 
+    /// <summary>Opens the sub page of <typeparamref name="T"/> at <paramref name="path"/> (a sub page of type <typeparamref name="TSub"/>).</summary>
+    public void OpenPage<T, TSub>(string path) where T : TuneSitePage where TSub : TuneSubPage =>
+        OpenDeepLink(Sitemap.GetPage<T>().GetTuneDeepLink(path));
+
     public void OpenDeepLink(TuneDeepLink link, bool isWebNav = false)
     {
         if (Opener == null) throw new InvalidOperationException("No page can be shown before the app has started.");

@@ -15,7 +15,7 @@ public class TuneAnalytics : ZAnalytics {
 	/// <summary>This run of the app.</summary>
 	public string SessionId { get; } = System.Guid.NewGuid().ToString("N");
 
-	public static void Emit(string name, object parameters) => ((ZAnalytics?)Current)?.Emit(name, parameters);
+	public static void Emit(string name, object parameters) => Current?.Record(name, parameters);
 
 	public void CtaSelect(string path) => Cta("select", ("path", path));
 
@@ -30,6 +30,6 @@ public class TuneAnalytics : ZAnalytics {
 	private void Cta(string step, params (string Key, string Value)[] values) {
 		var parameters = new Dictionary<string, string> { ["step"] = step };
 		foreach (var (key, value) in values) parameters[key] = value;
-		((ZAnalytics)this).Emit("cta", parameters);
+		Record("cta", parameters);
 	}
 }

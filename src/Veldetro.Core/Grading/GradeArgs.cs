@@ -18,6 +18,11 @@ public class GradePrepareArgs : TransientObject {
 	public string ScoreId { get; set; } = "";
 	public string ScorePartId { get; set; } = "";
 	public SkillLevel Skill { get; set; }
+
+	/// <summary>An exercise's round: its kind, seed and stage (prepared by the server).</summary>
+	public ExerciseKind ExerciseKind { get; set; }
+	public int ExerciseSeed { get; set; }
+	public string? StageId { get; set; }
 }
 
 public class GradeFinishArgs : TransientObject {
@@ -26,6 +31,9 @@ public class GradeFinishArgs : TransientObject {
 	public string ClientAttemptId { get; set; } = "";
 	public GradedObject Grade { get; set; } = new();
 	public bool Passed { get; set; }
+
+	/// <summary>An exercise round's answers, instead of a grade.</summary>
+	public Exercises.ExerciseResponse? ExerciseResponse { get; set; }
 
 	/// <summary>The seconds the attempt was played.</summary>
 	public double PlayedSeconds { get; set; }

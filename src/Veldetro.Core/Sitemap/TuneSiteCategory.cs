@@ -12,4 +12,5 @@ public enum TuneSiteCategory
     Install,
     SheetMusic,
     Home,
+    Exercises,
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using Veldetro.Core.Sitemap.Account;
 using Veldetro.Core.Sitemap.Auths;
 using Veldetro.Core.Sitemap.Helps;
+using Veldetro.Core.Sitemap.Exercises;
 using Veldetro.Core.Sitemap.Home;
 using Veldetro.Core.Sitemap.SheetMusic;
 using Veldetro.Core.Sitemap.Synthesizers;
@@ -13,7 +14,7 @@ namespace Veldetro.Core.Sitemap;
 /// <summary>Every page of the app.</summary>
 public class TuneSitemap
 {
-    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage(), new StartPage(), new SheetMusicPage() };
+    public IReadOnlyList<TuneSitePage> Pages { get; } = new TuneSitePage[] { new ToolsPage(), new HelpPage(), new SynthesizersPage(), new AccountPage(), new AuthPage(), new StartPage(), new SheetMusicPage(), new ExercisesPage() };
 
     public T GetPage<T>() where T : TuneSitePage => Pages.OfType<T>().First();
 

@@ -16,4 +16,7 @@ public class UserScoreSession : ModelId {
 	public int Attempts { get; set; }
 	public GradedObject? LastGrade { get; set; }
 	public bool Passed { get; set; }
+
+	/// <summary>The round an exercise session asks, or null.</summary>
+	public Veldetro.Core.Grading.Exercises.ExercisePreparation? ExercisePreparation { get; set; }
 }

@@ -6,6 +6,9 @@ namespace UnityEngine.UIElements
     public abstract class EventBase : System.IDisposable
     {
         public VisualElement target { get; set; }
+
+        /// <summary>When the event was made, in milliseconds of the player's clock.</summary>
+        public long timestamp { get; } = (long)(Time.realtimeSinceStartupAsDouble * 1000);
         internal bool stopped;
 
         public void StopPropagation() => stopped = true;

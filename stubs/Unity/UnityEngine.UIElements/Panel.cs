@@ -7,6 +7,21 @@ namespace UnityEngine.UIElements
 
         /// <summary>The topmost pickable element under the point, or null.</summary>
         VisualElement Pick(Vector2 point);
+
+        FocusController focusController { get; }
+    }
+
+    /// <summary>The panel's focus: the element focused last.</summary>
+    public sealed class FocusController
+    {
+        private readonly Panel _panel;
+
+        internal FocusController(Panel panel)
+        {
+            _panel = panel;
+        }
+
+        public VisualElement focusedElement => _panel.focused;
     }
 
     internal sealed class Panel : IPanel
@@ -22,6 +37,8 @@ namespace UnityEngine.UIElements
         public VisualElement visualTree { get; }
 
         internal VisualElement focused;
+
+        public FocusController focusController => new(this);
         private VisualElement _hovered;
 
         public VisualElement Pick(Vector2 point)

@@ -5,7 +5,7 @@ namespace UnityEngine.UIElements
     {
         private readonly VisualElement _content = new() { name = "unity-content-container" };
 
-        public ScrollView()
+        public ScrollView(ScrollViewMode mode = ScrollViewMode.Vertical)
         {
             contentViewport = new VisualElement { name = "unity-content-viewport" };
             hierarchy.Add(contentViewport);
@@ -15,6 +15,8 @@ namespace UnityEngine.UIElements
         public VisualElement contentViewport { get; }
         public override VisualElement contentContainer => _content;
         public Vector2 scrollOffset { get; set; }
+
+        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
 
         /// <summary>Its content is clipped to the view: nothing outside it is picked.</summary>
         internal override VisualElement Pick(Vector2 point) => world.Contains(point) ? base.Pick(point) : null;

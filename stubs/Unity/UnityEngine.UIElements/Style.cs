@@ -14,6 +14,8 @@ namespace UnityEngine.UIElements
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround }
     public enum Wrap { NoWrap, Wrap, WrapReverse }
     public enum WhiteSpace { Normal, NoWrap }
+    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
 
     public struct Length
     {
@@ -158,6 +160,9 @@ namespace UnityEngine.UIElements
         StyleLength borderBottomLeftRadius { get; set; }
         StyleLength borderBottomRightRadius { get; set; }
         StyleEnum<WhiteSpace> whiteSpace { get; set; }
+        StyleFloat flexGrow { get; set; }
+        StyleLength minWidth { get; set; }
+        StyleEnum<TextAnchor> unityTextAlign { get; set; }
     }
 
     internal sealed class InlineStyle : IStyle
@@ -198,6 +203,9 @@ namespace UnityEngine.UIElements
         public StyleLength borderBottomLeftRadius { get; set; }
         public StyleLength borderBottomRightRadius { get; set; }
         public StyleEnum<WhiteSpace> whiteSpace { get; set; }
+        public StyleFloat flexGrow { get; set; }
+        public StyleLength minWidth { get; set; }
+        public StyleEnum<TextAnchor> unityTextAlign { get; set; }
     }
 
     /// <summary>The style an element is drawn with: its own values, inherited text values, else the defaults.</summary>

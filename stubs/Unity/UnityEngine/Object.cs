@@ -5,6 +5,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    public enum FindObjectsInactive { Exclude, Include }
+
     public class Object
     {
         internal static readonly List<Object> Live = new();
@@ -21,6 +23,10 @@ namespace UnityEngine
         /// <summary>The live, active and enabled objects of a type, in creation order.</summary>
         public static T[] FindObjectsByType<T>() where T : Object =>
             Live.OfType<T>().Where(o => o is not Behaviour b || b.isActiveAndEnabled).Where(o => o is not GameObject g || g.activeInHierarchy).ToArray();
+
+        /// <summary>A live object of a type (switched off ones too, with <see cref="FindObjectsInactive.Include"/>), or null.</summary>
+        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive = FindObjectsInactive.Exclude) where T : Object =>
+            inactive == FindObjectsInactive.Include ? Live.OfType<T>().FirstOrDefault() : FindObjectsByType<T>().FirstOrDefault();
 
         public static void Destroy(Object obj)
         {

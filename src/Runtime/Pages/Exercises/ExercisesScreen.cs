@@ -3,17 +3,10 @@ using Cysharp.Threading.Tasks;
 using IZ.Core.Contexts;
 using Lib.Behaviours;
 using Veldetro.Core.Analytics;
-using Veldetro.Core.Contracts;
-using Veldetro.Core.Contracts.ReelableProviders;
 using Veldetro.Core.Songs;
 using Veldetro.Core.Sitemap;
 using Veldetro.Core.Sitemap.Exercises;
 using Veldetro.Core.Skills.Levels;
-using Veldetro.Core.Songs.Overrides.Instructional;
-using Veldetro.Core.Songs.Reels;
-using Veldetro.Core.Songs.Reels.Providers.Tuning;
-using Veldetro.Core.Songs.Reels.Trackrs.Builders;
-using Veldetro.Core.Songs.Reels.Trackrs.Recorders;
 using Veldetro.Core.Songs.Seeds.Stubs;
 using UnityEngine.UIElements;
 

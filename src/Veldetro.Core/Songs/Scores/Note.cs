@@ -12,5 +12,8 @@ public class Note {
 	/// <summary>The voice of the mark the note belongs to.</summary>
 	public ushort MarkVoice { get; set; }
 
+	/// <summary>The note's id within its score: its tick, voice and pitch.</summary>
+	public string GetScoreUuid() => $"{BeatNumber}:{MarkVoice}:{Pitch}";
+
 	public override string ToString() => $"{Pitch?.ToString() ?? "rest"}@{BeatNumber}";
 }

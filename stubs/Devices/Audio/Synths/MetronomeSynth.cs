@@ -1,5 +1,5 @@
-// Stand-in for the metronome's sound device: nothing is heard; each tick it is asked to sound is recorded
-// with the audio clock's time and logged.
+// Stand-in for the metronome's sound device: nothing is heard; each tick it is asked to sound (now, or scheduled
+// on the audio clock) is recorded with the audio clock's time and logged.
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using Serilog;
@@ -18,6 +18,21 @@ namespace Audio.Synths
 
         /// <summary>Every tick sounded: when (audio clock), its accent, whether it is a subdivision, and how loud.</summary>
         public List<(double Time, int Accent, bool Subdivision, double Volume)> Played { get; } = new();
+
+        /// <summary>Beats scheduled on the audio clock, not yet cancelled: when each sounds.</summary>
+        public List<double> Scheduled { get; } = new();
+
+        /// <summary>Schedules a beat at <paramref name="start"/> plus each offset (seconds of the audio clock).</summary>
+        public void ScheduleBeats(double start, IReadOnlyList<double> offsets)
+        {
+            lock (Scheduled) Scheduled.AddRange(System.Linq.Enumerable.Select(offsets, o => start + o));
+            _log.Information("[METRONOME] scheduled {count} beats from {start:0.000}", offsets.Count, start);
+        }
+
+        public void CancelScheduledBeats()
+        {
+            lock (Scheduled) Scheduled.RemoveAll(t => t > AudioSettings.dspTime);
+        }
 
         public UniTask PlayTick(int accent, bool subdivision, double volume)
         {

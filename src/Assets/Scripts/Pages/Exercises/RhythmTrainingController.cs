@@ -11,8 +11,6 @@ using IZ.Core.Contexts;
 using IZ.Core.Json;
 using Lib;
 using Lib.Users;
-using Melanchall.DryWetMidi.Composing;
-using Melanchall.DryWetMidi.MusicTheory;
 using Pages.Play.InfiniteScroll;
 using Veldetro.Core;
 using Veldetro.Core.Grading;

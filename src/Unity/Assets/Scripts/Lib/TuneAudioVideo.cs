@@ -25,6 +25,9 @@ namespace Lib
 
         public MetronomeSynth Metronome { get; }
 
+        /// <summary>The output's settings.</summary>
+        public TuneUnityPrefs Prefs { get; } = new();
+
         public IMicrophoneManager Microphones { get; }
 
         public TuneInstruments Instruments { get; }

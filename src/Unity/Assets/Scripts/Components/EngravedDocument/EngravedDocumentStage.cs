@@ -24,6 +24,9 @@ namespace Components.EngravedDocument
             public Texture2D Texture { get; init; }
             public int Issued { get; set; }
             public int Drawn { get; set; }
+
+            /// <summary>Each drawn notehead's box on the page, by its note's id.</summary>
+            public Dictionary<string, Rect> NoteHeads { get; } = new();
         }
 
         public List<Page> Pages { get; } = new();
@@ -63,7 +66,9 @@ namespace Components.EngravedDocument
                             page.Issued++;
                             var x = Margin + (int)((note.BeatNumber - from) * (PageWidth - 2 * Margin) / Math.Max(1, to - from));
                             var y = middle - (note.Pitch.Midi - (staff.Number == 1 ? 71 : 50)) * StaffGap / 2;
-                            if (Fill(pixels, x, y - 3, 7, 6)) page.Drawn++;
+                            if (!Fill(pixels, x, y - 3, 7, 6)) continue;
+                            page.Drawn++;
+                            page.NoteHeads[note.GetScoreUuid()] = new Rect(x, y - 3, 7, 6);
                         }
                     }
                 }

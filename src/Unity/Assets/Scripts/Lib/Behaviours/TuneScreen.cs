@@ -2,13 +2,16 @@ using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using Lib.UI;
+using Pages.Play;
+using Veldetro.Core.Grading.Training.Trainers;
+using Veldetro.Core.Users;
 using UnityEngine.UIElements;
 using Veldetro.Core.Sitemap;
 
 namespace Lib.Behaviours
 {
     /// <summary>The screen of one page of the sitemap: it opens the page's deep links and holds a controller per sub page.</summary>
-    public abstract class TuneScreen : TuneView
+    public abstract class TuneScreen : TuneView, IPlayBehaviourDelegate
     {
         private readonly List<TuneUiController> _subPages = new();
 
@@ -66,6 +69,15 @@ namespace Lib.Behaviours
             foreach (var subPage in _subPages)
                 if (subPage.IsVisible) subPage.RenderData();
         }
+
+        /// <summary>Plays a playable from this screen; the screen comes back when play ends.</summary>
+        public UniTask<bool> PlayPlayableId(string playableId) => Tune.AppFlow.Play.PlayPlayable(this, playableId);
+
+        public virtual void OnBeginningToPlay(IPlayableTrainer trainer) => IsVisible = false;
+
+        public virtual void CaptureAttemptCtaOutcome(UserScoreSession scoreSession) => Tune.Events.CtaRoundCompleted(Page.Path);
+
+        public virtual void OnPlayFinished() => Tune.AppFlow.OnReturnedToScreenAfterPlaying(this);
 
         protected virtual void Update()
         {

@@ -16,10 +16,13 @@ namespace Lib.Behaviours
         public override async UniTask HandleDeepLink(TuneDeepLink link, bool isWebNav)
         {
             Inflate();
-            SubPage = SitePage.SubPageFor(link);
+            SubPage = (TSub)await GetSubPage(link);
             SetCurrentSubPageVisible(link);
             await base.HandleDeepLink(link, isWebNav);
         }
+
+        /// <summary>The sub page a link shows (none: the page itself).</summary>
+        protected virtual UniTask<TuneSubPage> GetSubPage(TuneDeepLink link) => UniTask.FromResult<TuneSubPage>(SitePage.SubPageFor(link));
 
         /// <summary>Shows the controller of <see cref="SubPage"/> and hides the others.</summary>
         protected abstract void SetCurrentSubPageVisible(TuneDeepLink deepLink);

@@ -1,17 +1,14 @@
 using Cysharp.Threading.Tasks;
-using Pages.Play;
 using Pages.WebPages;
 using UnityEngine.UIElements;
-using Veldetro.Core.Grading.Training.Trainers;
 using Veldetro.Core.Sitemap;
-using Veldetro.Core.Users;
 using Veldetro.Core.WebPages;
 
 namespace Lib.Behaviours
 {
     /// <summary>The screen of a page the website has too: the website's page text (its sections) shows in the
-    /// "content" element, scrolled to the section a link's hash names; a section's playable plays from here.</summary>
-    public abstract class WebPageScreen : TuneScreen, IWebPageDelegate, IPlayBehaviourDelegate
+    /// "content" element, scrolled to the section a link's hash names.</summary>
+    public abstract class WebPageScreen : TuneScreen, IWebPageDelegate
     {
         /// <summary>The sub page the screen shows, when it shows one.</summary>
         public virtual TuneSubPage CurrentSubPage => null;
@@ -40,14 +37,8 @@ namespace Lib.Behaviours
             }
         }
 
-        public void OnClickedPlayable(string playId) => Tune.AppFlow.Play.PlayPlayable(this, playId).Forget();
+        public void OnClickedPlayable(string playId) => PlayPlayableId(playId).Forget();
 
         public void OnClickedListenable(string playId) => Tune.AppFlow.Play.PlayReviewPlayable(this, playId).Forget();
-
-        public void OnBeginningToPlay(IPlayableTrainer trainer) => IsVisible = false;
-
-        public void CaptureAttemptCtaOutcome(UserScoreSession scoreSession) => Tune.Events.CtaRoundCompleted("web_page_play");
-
-        public void OnPlayFinished() => Tune.AppFlow.OnReturnedToScreenAfterPlaying(this);
     }
 }

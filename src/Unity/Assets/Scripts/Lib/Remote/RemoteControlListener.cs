@@ -39,7 +39,7 @@ namespace Lib
             listener.Start();
             var remote = new RemoteControlListener(listener, link, login);
             Console.Error.WriteLine("[REMOTE] listening on 127.0.0.1:" + remote.Port);
-            remote.Accept().ContinueWith(_ => { });
+            _ = remote.Accept();
             return remote;
         }
 
@@ -48,7 +48,7 @@ namespace Lib
             while (!_stop.IsCancellationRequested)
             {
                 var client = await _listener.AcceptTcpClientAsync(_stop.Token);
-                Serve(client).ContinueWith(_ => client.Dispose());
+                _ = Serve(client).ContinueWith(_ => client.Dispose());
             }
         }
 
