@@ -124,7 +124,7 @@ namespace Pages.Exercises
                 : _game.Answers.Count == 0
                     ? "Example complete — first scored sound"
                     : "Which degree?";
-            _feedback.text = _game.PlaybackError ?? "";
+            _feedback.text = _game.PlaybackError ?? _feedback.text;
             _score.text = $"{_game.Answers.Count} / {12}";
             _buttons.Clear();
             foreach (var button in _game.Buttons)
