@@ -71,6 +71,24 @@ public sealed class PlayTests : IDisposable
     }
 
     [Fact]
+    public void APluggedKeyboardIsChosenByPlayingItAndGraded()
+    {
+        var piano = new Audio.Midi.StandInMidiInput("Stage piano");
+        var device = _app.Tune.AudioVideo.Instruments.Connect(piano);
+        _app.Open("sheet-music/beethoven/ode-to-joy");
+        _app.Press("playBtn");
+        StartedApp.Until(() => _app.All<VisualElement>("prompt").Any(p => p.resolvedStyle.display == DisplayStyle.Flex));
+        piano.Press(60);
+        piano.Release(60);
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");
+        Assert.Same(device, _app.Tune.AudioVideo.Instruments.CurrentInstrument);
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
+        StartedApp.Until(() => _app.Find<Button>("key-E4").ClassListContains("hint"));
+        piano.Press(64);
+        StartedApp.Until(() => Text("grade") == "1 of 15 notes, 0 extra");
+    }
+
+    [Fact]
     public void ListeningPlaysTheScoreAndTryItStartsPractice()
     {
         _app.Open("help");

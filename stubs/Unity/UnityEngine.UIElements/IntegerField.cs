@@ -8,7 +8,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>A bar filled from <see cref="lowValue"/> to <see cref="value"/> of <see cref="highValue"/>, with a title.</summary>
+    /// <summary>A bar filled to <see cref="value"/> of <see cref="highValue"/>, with a title.</summary>
     public class ProgressBar : VisualElement
     {
         private readonly Label _title = new() { name = "unity-progress-bar__title" };
@@ -18,7 +18,6 @@ namespace UnityEngine.UIElements
             hierarchy.Add(_title);
         }
 
-        public float lowValue { get; set; }
         public float highValue { get; set; } = 100f;
         public float value { get; set; }
 

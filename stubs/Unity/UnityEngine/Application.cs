@@ -18,7 +18,10 @@ namespace UnityEngine
 
         public static event System.Action<string> deepLinkActivated;
 
+        /// <summary>The app's window gained (true) or lost focus; the headless player's window never changes focus.</summary>
+#pragma warning disable CS0067
         public static event System.Action<bool> focusChanged;
+#pragma warning restore CS0067
 
         /// <summary>The host's side: the operating system hands the app a link.</summary>
         public static void ActivateDeepLink(string url)
@@ -26,9 +29,6 @@ namespace UnityEngine
             absoluteURL = url;
             deepLinkActivated?.Invoke(url);
         }
-
-        /// <summary>The host's side: the app's window gains or loses focus.</summary>
-        public static void SetFocus(bool focused) => focusChanged?.Invoke(focused);
 
         /// <summary>Every URL the app asked to open, in order.</summary>
         public static System.Collections.Generic.List<string> OpenedUrls { get; } = new();

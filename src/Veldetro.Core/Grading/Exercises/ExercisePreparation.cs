@@ -13,8 +13,6 @@ public class ExercisePreparation {
 	public int Seed { get; set; }
 	public string StageId { get; set; } = "";
 	public int TempoBpm { get; set; }
-	public ExerciseKind Kind { get; set; }
-	public SkillLevel Level { get; set; }
 	public List<int> TargetIds { get; set; } = new();
 
 	/// <summary>The seed a launch link names (?seed=N), or null.</summary>
@@ -32,7 +30,7 @@ public static class ExerciseFinish {
 		var random = new Random(seed);
 		var stage = stageId.Split('|');
 		return new ExercisePreparation {
-			Seed = seed, StageId = stage[0], Kind = kind, Level = level,
+			Seed = seed, StageId = stage[0],
 			TempoBpm = stage.Length > 1 && int.TryParse(stage[1], out var bpm) ? bpm : (int)Math.Round(part.GetTempo(0).Bpm),
 			TargetIds = kind == ExerciseKind.EarTraining
 				? Enumerable.Range(0, EarTrainingTargets).Select(_ => random.Next(notes)).ToList()

@@ -21,6 +21,7 @@ namespace Lib
             Microphones = new MicrophoneManager(prefs);
             Instruments = new TuneInstruments(context);
             Midi = new MidiPorts(context.Log);
+            Speakers.CurrentDevice = new BassNetSpeaker(context.Log, "Default output");
         }
 
         public MetronomeSynth Metronome { get; }

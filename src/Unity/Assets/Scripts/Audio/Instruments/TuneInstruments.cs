@@ -31,12 +31,5 @@ namespace Audio.Instruments
             _context.Log.Information("[MIDI] connected {device}", input.DeviceName);
             return device;
         }
-
-        public void Disconnect(InstrumentDevice device)
-        {
-            ConnectedMidiDevices.Remove(device);
-            if (CurrentInstrument == device) CurrentInstrument = null;
-            _context.Log.Information("[MIDI] disconnected {device}", device.Name);
-        }
     }
 }
