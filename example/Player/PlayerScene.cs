@@ -48,18 +48,20 @@ namespace Chordzy.Player
         public PlayBehaviour Play { get; private set; }
         public VirtualKeyboardUI Keyboard { get; private set; }
 
-        public static PlayerScene Build(ILogger logger, string appUrl = "http://localhost:5000")
+        /// <param name="soundStorage">The server's folder of .sf2 banks, or null.</param>
+        public static PlayerScene Build(ILogger logger, string appUrl = "http://localhost:5000", string soundStorage = null)
         {
             var scene = new PlayerScene();
-            scene.Load(logger, appUrl);
+            scene.Load(logger, appUrl, soundStorage);
             return scene;
         }
 
-        private void Load(ILogger logger, string appUrl)
+        private void Load(ILogger logger, string appUrl, string soundStorage)
         {
             App = Inactive("App").AddComponent<TuneUnityApp>();
             App.Logger = logger;
             App.AppUrl = appUrl;
+            App.SoundStorage = soundStorage;
             App.gameObject.SetActive(true);
 
             var appBar = Ui<AppBarUI>("AppBar", _main);

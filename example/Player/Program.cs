@@ -11,7 +11,8 @@ namespace Chordzy.Player
     /// The Unity player's part: the scene built, then the frame loop run, each line of standard input handed to the app
     /// as a link the OS activated (chordzy://...). At the end of the input the app runs for three more seconds, then quits.
     /// Launch arguments go to the app (e.g. --smoke for the remote-control links, --open-score=FILE). Logs go to the
-    /// console and to the player's log file (Player.log in the app's data folder).
+    /// console and to the player's log file (Player.log in the app's data folder). CHORDZY_URL sets the website's address,
+    /// CHORDZY_SOUNDS the server's folder of .sf2 banks.
     /// </summary>
     public static class Program
     {
@@ -23,7 +24,8 @@ namespace Chordzy.Player
                 System.IO.File.Delete(old);
             var logger = new LoggerConfiguration().MinimumLevel.Information().WriteTo.Console().WriteTo.File(Application.consoleLogPath).CreateLogger();
             EngineLoop.Install();
-            PlayerScene.Build(logger, Environment.GetEnvironmentVariable("CHORDZY_URL") ?? "http://localhost:5000");
+            PlayerScene.Build(logger, Environment.GetEnvironmentVariable("CHORDZY_URL") ?? "http://localhost:5000",
+                Environment.GetEnvironmentVariable("CHORDZY_SOUNDS"));
 
             var lines = new ConcurrentQueue<string>();
             var ended = false;

@@ -35,6 +35,9 @@ namespace Lib
 
         [SerializeField] public AppFlow AppFlow;
 
+        /// <summary>The server's folder of .sf2 banks (synthesizers are built from them); none: the server has no storage.</summary>
+        [SerializeField] public string SoundStorage;
+
         /// <summary>The Serilog logger the app writes to (the player's console).</summary>
         public ILogger Logger { get; set; } = Serilog.Core.Logger.None;
 
@@ -58,7 +61,7 @@ namespace Lib
             var resources = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources");
             Tune = new TuneUnity(new ZApp(AppUrl, AppUrl.TrimEnd('/') + "/api", resources, Logger, services => services
                 .AddSingleton<TuneSitemap>().AddSingleton<SynthSeed>().AddSingleton<ScoreSeed>().AddSingleton<WebPageSeed>().AddSingleton<LessonSeed>()
-                .AddServerStandIns()));
+                .AddServerStandIns(string.IsNullOrEmpty(SoundStorage) ? null : SoundStorage)));
         }
 
         private void Start() => StartApp().Forget();

@@ -1,9 +1,9 @@
+// Stand-in for the web page's browser-notification script (called when the player runs in a browser): the desktop
+// player has no browser, so "prepare" answers that notifications are not supported, and nothing else is asked.
 using Cysharp.Threading.Tasks;
 
 namespace Veldetro.Client
 {
-    /// <summary>The page's browser-notification script, when the player runs in a browser. The desktop player has no
-    /// browser: "prepare" answers that notifications are not supported, and nothing else is asked.</summary>
     public static class BrowserPushInterop
     {
         public static UniTask<string> Invoke(string method, string argument) =>
