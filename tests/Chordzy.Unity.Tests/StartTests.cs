@@ -99,19 +99,42 @@ public sealed class StartTests : IDisposable
         StartedApp.Until(() => _app.Find<Label>("noResults").text == "Nothing found for sonata");
     }
 
+    /// <summary>The player as a process, with launch arguments; its output is read line by line.</summary>
+    static Process Player(string arguments) => Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" " + arguments)
+    {
+        RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+    })!;
+
+    static string ReadUntil(Process player, string text)
+    {
+        var output = "";
+        while (!output.Contains(text) && player.StandardOutput.ReadLine() is { } line)
+            output += line + "\n";
+        return output;
+    }
+
     [Fact]
     public void RemoteControlLinksDriveTheUiOfASmokeLaunch()
     {
-        var player = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" --smoke --smoke-capture")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true,
-        })!;
+        var player = Player("--smoke --smoke-capture --smoke-login --remote-port=0");
+        var port = int.Parse(player.StandardError.ReadLine()!.Split(':').Last());
         player.StandardInput.WriteLine("chordzy://help");
-        var output = "";
-        while (!output.Contains("[SCREEN] help"))
-            output += player.StandardOutput.ReadLine() + "\n";
+        var output = ReadUntil(player, "[SCREEN] help");
         foreach (var link in new[] { "remote/scroll?to=faq", "remote/links", "remote/press?button=menuBtn", "remote/tree?max=3", "remote/capture-frame", "remote/fly" })
             player.StandardInput.WriteLine("chordzy://" + link);
+        output += ReadUntil(player, "remote/fly");
+        using (var remote = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+        {
+            var writer = new StreamWriter(remote.GetStream()) { AutoFlush = true };
+            var reader = new StreamReader(remote.GetStream());
+            writer.WriteLine("chordzy://auth/login");
+            Assert.Equal("[NAV] dispatched auth/login", reader.ReadLine());
+            output += ReadUntil(player, "[SCREEN] auth");
+            writer.WriteLine("login-submit ann\ta long password");
+            Assert.Equal("[REMOTE] login-submit submitted", reader.ReadLine());
+            writer.WriteLine("login-submit ann\ta long password");
+            Assert.Equal("[REMOTE] rejected login-submit", reader.ReadLine());
+        }
         player.StandardInput.Close();
         output += player.StandardOutput.ReadToEnd();
         player.WaitForExit();
@@ -121,5 +144,25 @@ public sealed class StartTests : IDisposable
         Assert.Contains("[REMOTE] scroll to=faq → scrolled to faq", output);
         Assert.Contains("[REMOTE] capture-frame  → captured", output);
         Assert.Contains("rejected remote/fly: unknown action fly", output);
+        Assert.Contains("[AUTH] LoginController refused: Wrong username or password.", output);
+    }
+
+    [Fact]
+    public void AScoreNamedAtLaunchOpensItsPreviewAndAnUnreadableOneIsRefused()
+    {
+        var good = Path.Combine(Path.GetTempPath(), "two-hands.musicxml");
+        var bad = Path.Combine(Path.GetTempPath(), "broken.musicxml");
+        File.WriteAllText(good, "<score-partwise><work><work-title>Two hands</work-title></work><part id=\"P1\"><measure number=\"1\">" +
+            "<attributes><divisions>1</divisions></attributes><note><pitch><step>C</step><octave>4</octave></pitch><duration>4</duration></note></measure></part></score-partwise>");
+        File.WriteAllText(bad, "<html/>");
+        foreach (var (file, expected) in new[] { (good, "[OPEN-SCORE] opened " + good + " → 1 parts, 1 measures"), (bad, "[OPEN-SCORE] rejected " + bad + ": not a partwise MusicXML score") })
+        {
+            var player = Player("--open-score=" + file);
+            var output = ReadUntil(player, "[OPEN-SCORE] ");
+            player.StandardInput.Close();
+            output += player.StandardOutput.ReadToEnd();
+            player.WaitForExit();
+            Assert.Contains(expected, output);
+        }
     }
 }
