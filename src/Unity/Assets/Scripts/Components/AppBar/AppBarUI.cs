@@ -30,15 +30,7 @@ namespace Components.AppBar
         public void FocusMenuButton() => _menu.Focus();
 
         /// <summary>Presses the menu button as a tap would; false when it is not on screen and enabled.</summary>
-        public bool PressMenuButton()
-        {
-            if (_menu == null || !_menu.IsOnScreenAndEnabled())
-                return false;
-            using var press = NavigationSubmitEvent.GetPooled();
-            press.target = _menu;
-            _menu.SendEvent(press);
-            return true;
-        }
+        public bool PressMenuButton() => _menu.Submit();
 
         /// <summary>Asks whether optional usage data may be collected, and applies the answer.</summary>
         public void OpenPrivacyChoices() => AskPrivacy().Forget();

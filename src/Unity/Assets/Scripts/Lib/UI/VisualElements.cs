@@ -22,5 +22,16 @@ namespace Lib.UI
             var box = element.worldBound;
             return box.width > 0f && box.height > 0f && box.Overlaps(new Rect(0, 0, Screen.width, Screen.height));
         }
+
+        /// <summary>Presses the button as the submit key would; false when it is not on screen and enabled.</summary>
+        public static bool Submit(this Button button)
+        {
+            if (button == null || !button.IsOnScreenAndEnabled())
+                return false;
+            using var press = NavigationSubmitEvent.GetPooled();
+            press.target = button;
+            button.SendEvent(press);
+            return true;
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Components.EngravedDocument;
 using Cysharp.Threading.Tasks;
 using Lib.Behaviours;
 using Lib.UI;
@@ -18,7 +19,8 @@ namespace Pages.Play.InfiniteScroll
     {
         public static readonly int[] ReviewSpeeds = { 50, 75, 100 };
 
-        private VisualElement _preview, _band, _document, _review;
+        private VisualElement _preview, _band, _review;
+        private EngravedDocument _document;
         private Label _title, _counter, _reason, _reviewComplete;
         private Button _previous, _next, _mode, _confirm, _cancel;
         private Toggle _loop;
@@ -36,7 +38,7 @@ namespace Pages.Play.InfiniteScroll
             _reason = Add(_preview, new Label { name = "previewReason" });
             _band = Add(_preview, new VisualElement { name = "previewBand" });
             _band.style.height = Screen.height / 2f;
-            _document = Add(_preview, new VisualElement { name = "document" });
+            _document = Add(_preview, new EngravedDocument { name = "document" });
             var pager = Add(_preview, new VisualElement { name = "pager" });
             _previous = Add(pager, new Button(() => _showPage?.Invoke(_page - 1)) { name = "previousPage", text = "Previous" });
             _counter = Add(pager, new Label { name = "pageCounter" });
@@ -100,9 +102,7 @@ namespace Pages.Play.InfiniteScroll
         {
             DocumentShown = true;
             _band.SetDisplayVisible(false);
-            _document.Clear();
-            foreach (var (page, index) in pages.Select((p, i) => (p, i)))
-                _document.Add(new Image { name = "documentPage-" + (index + 1), image = page });
+            _document.SetPages(pages);
             _document.SetDisplayVisible(true);
             _mode.text = "Strip";
         }
@@ -123,16 +123,7 @@ namespace Pages.Play.InfiniteScroll
         }
 
         /// <summary>Presses a pager button as a tap would; false when it is not on screen and enabled.</summary>
-        public bool PressPagerButton(PageChoices to)
-        {
-            var button = to == PageChoices.Next ? _next : _previous;
-            if (button == null || !button.IsOnScreenAndEnabled())
-                return false;
-            using var press = NavigationSubmitEvent.GetPooled();
-            press.target = button;
-            button.SendEvent(press);
-            return true;
-        }
+        public bool PressPagerButton(PageChoices to) => (to == PageChoices.Next ? _next : _previous).Submit();
 
         public void HidePreview()
         {
