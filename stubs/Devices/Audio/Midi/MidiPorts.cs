@@ -1,5 +1,5 @@
-// Stand-in for the device's MIDI output ports: the host names the ports there are; choosing one and resetting the
-// output (all notes off) are recorded and logged.
+// Stand-in for the device's MIDI output ports (a virtual port, and those the host names): choosing one and resetting
+// the output (all notes off) are recorded and logged.
 using System.Collections.Generic;
 using Serilog;
 
@@ -34,8 +34,8 @@ namespace Audio.Midi
             Log = log;
         }
 
-        /// <summary>The ports the device has (the host adds them).</summary>
-        public List<string> Available { get; } = new();
+        /// <summary>The ports the device has: a virtual port, and those the host adds.</summary>
+        public List<string> Available { get; } = new() { "Virtual MIDI out" };
 
         public string Selected { get; private set; }
 
