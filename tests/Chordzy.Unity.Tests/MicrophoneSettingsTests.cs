@@ -3,22 +3,18 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Audio.Wave;
-using IZ.Core.Contexts;
 using Lib;
-using Microsoft.Extensions.DependencyInjection;
 using Pages.Account;
-using Serilog;
-using UnityEngine;
 using UnityEngine.UIElements;
-using Veldetro.Core.Sitemap;
 using Xunit;
 
 namespace Chordzy.Unity.Tests;
 
+/// <summary>U12: the account's microphones tab, through the start.</summary>
 public sealed class MicrophoneSettingsTests : IDisposable
 {
+    readonly StartedApp _app;
     readonly TuneUnity _tune;
-    readonly GameObject _host = new("account");
     readonly AccountScreen _screen;
     readonly MicrophoneManager _manager;
     readonly StandInMicrophone _desk, _headset;
@@ -26,29 +22,31 @@ public sealed class MicrophoneSettingsTests : IDisposable
     public MicrophoneSettingsTests()
     {
         File.Delete(TunePrefs.FilePath);
-        _tune = new TuneUnity(new ZApp("http://localhost", "http://localhost/api", ".", new LoggerConfiguration().CreateLogger(),
-            services => services.AddSingleton<TuneSitemap>()));
+        _app = new StartedApp();
+        _tune = _app.Tune;
         _manager = (MicrophoneManager)_tune.AudioVideo.Microphones;
         _desk = new StandInMicrophone(_manager, _tune.Log, "Desk mic", "usb-1");
         _headset = new StandInMicrophone(_manager, _tune.Log, "Headset", "bt-2");
         _manager.Add(_desk);
-        _host.AddComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/Pages/Account/AccountScreen");
-        _screen = _host.AddComponent<AccountScreen>();
-        _tune.Navigator.Opener = (link, web) => _screen.HandleDeepLink(link, web).AsTask();
+        _screen = _app.Scene.Screens.AllScreens.OfType<AccountScreen>().Single();
     }
 
     public void Dispose()
     {
-        UnityEngine.Object.Destroy(_host);
+        _app.Dispose();
         File.Delete(TunePrefs.FilePath);
     }
 
-    VisualElement Root => _host.GetComponent<UIDocument>().rootVisualElement;
+    VisualElement Root => _screen.Root;
     DropdownField Choices => Root.Q<DropdownField>("microphones");
     float Meter => Root.Q<VisualElement>("level").style.width.value.value;
     static byte[] Pcm(short amplitude) => Enumerable.Range(0, 64).SelectMany(i => BitConverter.GetBytes((short)(i % 2 == 0 ? amplitude : -amplitude))).ToArray();
 
-    Task Open(string path) => _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, path), false).AsTask();
+    Task Open(string path)
+    {
+        _app.Open(path);
+        return Task.CompletedTask;
+    }
 
     [Fact]
     public async Task ChoosingAMicrophoneListensToItAndTheMeterShowsItsLevel()

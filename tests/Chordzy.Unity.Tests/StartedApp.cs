@@ -13,11 +13,12 @@ namespace Chordzy.Unity.Tests;
 /// <summary>The app as the player starts it (its scene, the bootstrap, the frame loop), for a test; destroyed after.</summary>
 public sealed class StartedApp : IDisposable
 {
-    public StartedApp()
+    /// <param name="soundStorage">The server's folder of .sf2 banks, or null.</param>
+    public StartedApp(string soundStorage = null)
     {
         EngineLoop.Install();
         Application.absoluteURL = "";
-        Scene = PlayerScene.Build(new LoggerConfiguration().WriteTo.Sink(new Lines(Logs)).CreateLogger());
+        Scene = PlayerScene.Build(new LoggerConfiguration().WriteTo.Sink(new Lines(Logs)).CreateLogger(), soundStorage: soundStorage);
         Until(() => Tune?.IsRunning == true && !Scene.AppFlow.SplashScreen.gameObject.activeSelf);
     }
 

@@ -6,14 +6,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Audio.Synths;
 using IZ.Core.Auth.Args;
-using IZ.Core.Contexts;
 using Lib;
-using Microsoft.Extensions.DependencyInjection;
 using Pages.Synthesizers;
-using Serilog;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Veldetro.Core;
 using Veldetro.Core.Auth;
 using Veldetro.Core.Sitemap;
 using Veldetro.Core.Synths;
@@ -26,10 +22,11 @@ namespace Chordzy.Unity.Tests;
 public sealed class SynthesizersScreenTests : IDisposable
 {
     readonly string _storage = Path.Combine(Path.GetTempPath(), "chordzy-sounds-" + Guid.NewGuid().ToString("N"));
+    readonly StartedApp _app;
     readonly TuneUnity _tune;
-    readonly GameObject _host = new("synthesizers");
     readonly SynthesizersScreen _screen;
 
+    /// <summary>The app as the player starts it, its server given a folder with one bank (a piano and a drum kit).</summary>
     public SynthesizersScreenTests()
     {
         Directory.CreateDirectory(_storage);
@@ -38,22 +35,18 @@ public sealed class SynthesizersScreenTests : IDisposable
         Sf2Writer.Write(bank, [new Sf2Preset { Name = "Stereo Grand", Zones = [new Sf2Zone { Samples = tone, SampleEnd = 200 }] },
             new Sf2Preset { Name = "Standard Drum Kit", Preset = 1, Zones = [new Sf2Zone { Samples = tone, SampleEnd = 200 }] }]);
         File.WriteAllBytes(Path.Combine(_storage, "GeneralUserGS.sf2"), bank.ToArray());
-        _tune = new TuneUnity(new ZApp("http://localhost:5000", "http://localhost:5000/api", Path.Combine(AppContext.BaseDirectory, "Resources"),
-            new LoggerConfiguration().CreateLogger(), s => s.AddSingleton<TuneSitemap>().AddSingleton<SynthSeed>().AddServerStandIns(_storage)));
-        _tune.GetRequiredService<SynthSeed>().SeedAsync(_tune).Wait();
-        _tune.Me.SynthDefCache.Load(_tune).Wait();
-        _host.AddComponent<UIDocument>().visualTreeAsset = Resources.Load<VisualTreeAsset>("UI/Pages/Synthesizers/SynthesizersScreen");
-        _screen = _host.AddComponent<SynthesizersScreen>();
-        _tune.Navigator.Opener = (link, web) => _screen.HandleDeepLink(link, web).AsTask();
+        _app = new StartedApp(_storage);
+        _tune = _app.Tune;
+        _screen = _app.Scene.Screens.AllScreens.OfType<SynthesizersScreen>().Single();
     }
 
     public void Dispose()
     {
-        UnityEngine.Object.Destroy(_host);
+        _app.Dispose();
         Directory.Delete(_storage, true);
     }
 
-    VisualElement Body => _host.GetComponent<UIDocument>().rootVisualElement.Q<ScrollView>("synths");
+    VisualElement Body => _screen.Root.Q<ScrollView>("synths");
     IEnumerable<VisualElement> All(VisualElement e) => e.hierarchy.Children().SelectMany(c => All(c).Prepend(c));
     List<string> Texts() => All(Body).OfType<TextElement>().Where(t => t.parent is not BaseField<string>).Select(t => t.text).ToList();
     T Field<T>(string label) where T : BaseField<string> => All(Body).OfType<T>().First(f => f.label == label);
