@@ -93,7 +93,7 @@ public sealed class MetronomeToolTests : System.IDisposable
         Press("toggle");
         Assert.Equal("Stop", Text("toggle"));
 
-        Assert.True(EngineLoop.RunUntil(() => played.Count >= 5, 2000));
+        StartedApp.Until(() => played.Count >= 5);
         var ticks = played.Take(5).ToList();
         Assert.Equal([(2, false), (0, true), (0, false), (0, true), (2, false)], ticks.Select(t => (t.Accent, t.Subdivision)));
         Assert.All(ticks, t => Assert.Equal(0.5, t.Volume));

@@ -5,8 +5,8 @@ using Serilog;
 namespace IZ.Core.Analytics;
 
 /// <summary>
-/// The app's usage events. They are optional collection: recorded (and logged) only while the musician allows it.
-/// Sending them on to an analytics service is the host's part; here they are kept in <see cref="Recorded"/>.
+/// The app's usage events. They are optional collection: recorded only while the musician allows it. Sending them on
+/// to an analytics service is the host's part; here they are written to the log.
 /// </summary>
 public class ZAnalytics
 {
@@ -19,14 +19,10 @@ public class ZAnalytics
 
     public bool OptionalCollectionAllowed { get; set; }
 
-    public List<(string Name, string Json)> Recorded { get; } = new();
-
     public void Record(string name, object parameters)
     {
         if (!OptionalCollectionAllowed) return;
-        var json = ZJson.SerializeObject(parameters);
-        Recorded.Add((name, json));
-        _log.Information("[EVENT] {name} {json:l}", name, json);
+        _log.Information("[EVENT] {name} {json:l}", name, ZJson.SerializeObject(parameters));
     }
 
     public void Search(string text) => Record("search", new Dictionary<string, string> { ["search_term"] = text });

@@ -1,10 +1,11 @@
 namespace Veldetro.Core.Songs;
 
 /// <summary>What a song is practised as: played along (or not an exercise), read, heard, or tapped.</summary>
-public enum ExerciseKind {
-	None,
-	PlayAlong,
-	SightReading,
-	EarTraining,
-	RhythmTraining,
+public enum ExerciseKind
+{
+    None,
+    PlayAlong,
+    SightReading,
+    EarTraining,
+    RhythmTraining,
 }

@@ -1,8 +1,9 @@
 namespace Veldetro.Core.WebPages;
 
-public enum WebPageActionType {
-	Link,
-	DownloadSheetMusicPdf,
-	DownloadReferencePdf,
-	DownloadMidi,
+public enum WebPageActionType
+{
+    Link,
+    DownloadSheetMusicPdf,
+    DownloadReferencePdf,
+    DownloadMidi,
 }

@@ -44,18 +44,6 @@ namespace UnityEngine
             foreach (var behaviour in MonoBehaviour.Running.ToArray()) behaviour.Send("OnApplicationQuit");
         }
 
-        /// <summary>Runs frames until <paramref name="done"/> or <paramref name="maxFrames"/>; true when done.</summary>
-        public static bool RunUntil(Func<bool> done, int maxFrames = 600)
-        {
-            for (int i = 0; i < maxFrames; i++)
-            {
-                if (done()) return true;
-                Frame();
-                if (!done()) Thread.Sleep(1);
-            }
-            return done();
-        }
-
         private sealed class FrameContext : SynchronizationContext
         {
             private readonly Queue<(SendOrPostCallback, object)> _posted = new();

@@ -3,7 +3,8 @@ using System;
 namespace Veldetro.Core.Songs.Scores;
 
 [Flags]
-public enum NoteFlag {
-	None = 0,
-	Rest = 1,
+public enum NoteFlag
+{
+    None = 0,
+    Rest = 1,
 }

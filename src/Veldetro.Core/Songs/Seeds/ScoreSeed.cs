@@ -10,12 +10,14 @@ using Veldetro.Core.TuneLib;
 namespace Veldetro.Core.Songs.Seeds;
 
 /// <summary>The sheet music the app ships (scores/scores.json), and the exercises' scores.</summary>
-public class ScoreSeed : DataSeed<Score, ScoreStub> {
-	public static string ScoresJsonResourcePath => Path.Combine("scores", "scores.json");
+public class ScoreSeed : DataSeed<Score, ScoreStub>
+{
+    public static string ScoresJsonResourcePath => Path.Combine("scores", "scores.json");
 
-	protected override Task<List<ScoreStub>> GetStubs() {
-		var json = Context.App.Storage.Assets.GetResourceText(ScoresJsonResourcePath) ?? "[]";
-		return Task.FromResult(Context.DeserializeObject<List<Score>>(json).Select(s => new ScoreStub(s.Linked()))
-			.Concat(ExercisesSeed.All.SelectMany(e => e.Songs).SelectMany(song => song.Scores)).ToList());
-	}
+    protected override Task<List<ScoreStub>> GetStubs()
+    {
+        var json = Context.App.Storage.Assets.GetResourceText(ScoresJsonResourcePath) ?? "[]";
+        return Task.FromResult(Context.DeserializeObject<List<Score>>(json).Select(s => new ScoreStub(s.Linked()))
+            .Concat(ExercisesSeed.All.SelectMany(e => e.Songs).SelectMany(song => song.Scores)).ToList());
+    }
 }

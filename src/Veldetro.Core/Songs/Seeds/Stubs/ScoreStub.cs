@@ -4,9 +4,10 @@ using Veldetro.Core.Songs.Scores;
 
 namespace Veldetro.Core.Songs.Seeds.Stubs;
 
-public class ScoreStub : DataStubId<Score>, ICardItem {
-	public ScoreStub(Score score) : base(score.Id, score) { }
+public class ScoreStub : DataStubId<Score>, ICardItem
+{
+    public ScoreStub(Score score) : base(score.Id, score) { }
 
-	public string CardTitle => Data.Title;
-	public string? CardSubtitle => Data.Subtitle;
+    public string CardTitle => Data.Title;
+    public string? CardSubtitle => Data.Subtitle;
 }

@@ -1,19 +1,19 @@
+using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.Threading;
 using Cysharp.Threading.Tasks;
 using Veldetro.Core.Sounds.Backing;
 
 namespace Audio.Synths
 {
-    /// <summary>Plays the backing of an attempt on a synthesizer: each cue held for its length, all released on demand.</summary>
+    /// <summary>Plays the backing of an attempt on its own synthesizer: each cue held for its length, all released on demand.</summary>
     public class BackingPlayer
     {
-        private readonly Synthesizer _synth;
-        private readonly HashSet<int> _held = new();
+        private readonly PromptSynth _voice;
 
         public BackingPlayer(Synthesizer synth)
         {
-            _synth = synth;
+            _voice = new PromptSynth(synth);
         }
 
         /// <summary>Readies a new plan: what still sounds from the last one is released.</summary>
@@ -26,23 +26,9 @@ namespace Audio.Synths
         public void Play(IEnumerable<BackingCue> cues)
         {
             foreach (var cue in cues)
-            {
-                _synth.PressNote(cue.Midi, 1, cue.Velocity);
-                _held.Add(cue.Midi);
-                Release(cue).Forget();
-            }
+                _voice.PlayMidiAsync(cue.Midi, TimeSpan.FromSeconds(cue.DurationSeconds), cue.Velocity, CancellationToken.None).Forget();
         }
 
-        private async UniTask Release(BackingCue cue)
-        {
-            await UniTask.Delay(System.TimeSpan.FromSeconds(cue.DurationSeconds));
-            if (_held.Remove(cue.Midi)) _synth.ReleaseNote(cue.Midi, 1);
-        }
-
-        public void ReleaseAll()
-        {
-            foreach (var midi in _held.ToList()) _synth.ReleaseNote(midi, 1);
-            _held.Clear();
-        }
+        public void ReleaseAll() => _voice.ReleaseAll();
     }
 }
