@@ -18,11 +18,11 @@ public class SynthQuery : ZQueryBase
     {
     }
 
-    /// <summary>The public gallery: catalogue synthesizers listed (PublicOrder above zero), in their order.</summary>
+    /// <summary>The catalogue synthesizers with an order: listed (above zero) and kept out (below), in their order.</summary>
     public static async Task<List<InstrumentSynthesizer>> GetPublicSynths(IZContext context)
     {
         List<InstrumentSynthesizer> synths = await DataModelLoader.LoadDataModelsAsync(
-            context.QueryFor<InstrumentSynthesizer>().Filter(s => s.UserId == null && s.PublicOrder > 0));
+            context.QueryFor<InstrumentSynthesizer>().Filter(s => s.UserId == null && s.PublicOrder != 0));
         return synths.OrderBy(s => s.PublicOrder).ThenBy(s => s.Name).ToList();
     }
 

@@ -31,7 +31,11 @@ public class Sf2Tests
     {
         var zone = new SoundFontZoneInput { KeyLow = 40, KeyHigh = 80, Transpose = 2, AttackMs = 500, LoopStart = 100, LoopEnd = 900, Pan = -250 };
         var preset = Sf2Composer.Compose("Recorded instrument name", [Recorded(zone, Tone(1000))]);
-        var file = Read(Sf2Composer.Write(preset, new Dictionary<string, string> { ["INAM"] = "Bank" }));
+        var bytes = Sf2Composer.Write(preset, new Dictionary<string, string> { ["INAM"] = "Bank" });
+        var file = Read(bytes);
+        // Other SoundFont readers refuse an INFO sub-chunk of odd size.
+        for (int at = 24, end = 20 + BitConverter.ToInt32(bytes, 16); at < end; at += 8 + BitConverter.ToInt32(bytes, at + 4))
+            Assert.Equal(0, BitConverter.ToInt32(bytes, at + 4) % 2);
 
         Assert.Equal("Bank", file.Info["INAM"]);
         var read = Assert.Single(file.Presets);

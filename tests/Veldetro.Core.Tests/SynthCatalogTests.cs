@@ -46,7 +46,7 @@ public class SynthCatalogTests
         var order = context.Data.Rows<InstrumentSynthesizer>().ToDictionary(s => s.Id, s => s.PublicOrder);
         Assert.Equal(new Dictionary<string, int> { [Grand] = 1, [Yamaha] = 0, [WoodBlock] = -1, [DrumKit] = 1 }, order);
         Assert.Equal(4, context.Data.Rows<InstrumentSynthFile>().Count());
-        Assert.Equal([Grand, DrumKit], (await SynthQuery.GetPublicSynths(context)).Select(s => s.Id).Order());
+        Assert.Equal([Grand, WoodBlock, DrumKit], (await SynthQuery.GetPublicSynths(context)).Select(s => s.Id).Order());
 
         // Seeding again keeps the stored rows.
         var again = new SynthSeed();
@@ -64,7 +64,7 @@ public class SynthCatalogTests
 
         var saved = await SynthSeed.SavePublicSynths(context);
 
-        Assert.Equal([Grand, DrumKit], saved.Select(s => s.Id));
+        Assert.Equal([WoodBlock, Grand, DrumKit], saved.Select(s => s.Id));
         var directory = context.App.Storage.Assets.ResourceDirectory;
         var catalog = File.ReadAllText(Path.Combine(directory, SynthSeed.SynthPublicCatalogJsonResourcePath));
         Assert.DoesNotContain("\n", catalog);
@@ -74,6 +74,7 @@ public class SynthCatalogTests
         File.WriteAllText(Path.Combine(next.App.Storage.Assets.ResourceDirectory, SynthSeed.SynthPublicCatalogJsonResourcePath), catalog);
         await next.GetRequiredService<SynthSeed>().SeedAsync(next);
         Assert.Equal(2, next.Data.Find<InstrumentSynthesizer>(DrumKit)!.PublicOrder);
+        Assert.Equal(-1, next.Data.Find<InstrumentSynthesizer>(WoodBlock)!.PublicOrder);
     }
 
     [Fact]

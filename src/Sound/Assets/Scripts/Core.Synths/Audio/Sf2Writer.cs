@@ -26,7 +26,7 @@ public static class Sf2Writer {
 				if (!strings.ContainsKey("INAM")) strings["INAM"] = "Chordzy SoundFont";
 				foreach (var item in strings.OrderBy(p => p.Key, StringComparer.Ordinal)) {
 					if (item.Key.Length != 4 || item.Key == "ifil" || item.Key == "iver") continue;
-					Chunk(writer, item.Key, () => { writer.Write(Encoding.ASCII.GetBytes(item.Value)); writer.Write((byte)0); });
+					Chunk(writer, item.Key, () => { writer.Write(Encoding.ASCII.GetBytes(item.Value)); writer.Write((byte)0); if (item.Value.Length % 2 == 0) writer.Write((byte)0); });
 				}
 			});
 			var zones = new List<WrittenZone>();

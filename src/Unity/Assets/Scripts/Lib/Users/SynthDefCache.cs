@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using IZ.Core.Contexts;
 using Veldetro.Core.Synths;
@@ -14,7 +15,7 @@ namespace Lib.Users
 
         public async Task Load(IZContext context)
         {
-            PublicSynthesizers = await SynthQuery.GetPublicSynths(context);
+            PublicSynthesizers = (await SynthQuery.GetPublicSynths(context)).Where(s => s.PublicOrder > 0).ToList();
             IsLoaded = true;
         }
 
