@@ -65,7 +65,7 @@ namespace Chordzy.Player
             App.gameObject.SetActive(true);
 
             var appBar = Ui<AppBarUI>("AppBar", _main);
-            var sideMenu = Ui<SideMenuController>("SideMenu", _main, top: ScreenTop);
+            var sideMenu = Ui<SideMenuController>("SideMenu", _overlay, top: ScreenTop);  // above the screens
             Screens = Inactive("Screens").AddComponent<ScreenManager>();
             Screens.AllScreens.Add(Ui<OnboardingScreen>("Start", _main, "UI/Pages/Home/OnboardingScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<ToolsScreen>("Tools", _main, "UI/Pages/Tools/ToolsScreen", ScreenTop));

@@ -99,6 +99,44 @@ public sealed class StartTests : IDisposable
         StartedApp.Until(() => _app.Find<Label>("noResults").text == "Nothing found for sonata");
     }
 
+    [Fact]
+    public void ThePlayersInputLinesReachWhatIsShownAndPlugDevices()
+    {
+        _app = new StartedApp();
+        var os = new Chordzy.Player.OsInput(_app.Scene, _app.Tune.Log);
+        bool Frame(bool done)
+        {
+            os.Frame();
+            return done;
+        }
+        _app.Open("sheet-music");
+        Assert.True(os.Handle("type query=twinkle"));
+        os.Handle("key Return");
+        StartedApp.Until(() => _app.Find<ListView>("results").childCount == 1);
+        os.Handle("click Twinkle, Twinkle, Little Star");
+        StartedApp.Until(() => _app.Tune.Navigator.CurrentPage?.Path == "sheet-music/traditional/twinkle-twinkle");
+        os.Handle("click Menu");
+        os.Handle("click playBtn");                             // covered by the side menu's first entry
+        StartedApp.Until(() => _app.Tune.Navigator.CurrentPage?.Path == "help");
+        Assert.False(_app.Logged("[POPUP] sound-check"));
+
+        var wav = Path.Combine(Path.GetTempPath(), "loud.wav");
+        File.WriteAllBytes(wav, Veldetro.Core.Synths.Sf2.WavFile.WriteMono16(Enumerable.Range(0, 800).Select(i => (short)(i % 2 * 40000 - 20000)).ToArray(), 8000));
+        os.Handle("plug mic Desk " + wav);
+        _app.Open("account/microphones");
+        os.Handle("pick microphones=Desk");
+        StartedApp.Until(() => Frame(_app.Find<VisualElement>("level").style.width.value.value > 90));
+        os.Handle("unplug mic Desk");
+
+        os.Handle("plug midi Stage");
+        _app.Open("sheet-music/beethoven/ode-to-joy");
+        os.Handle("click Play");
+        StartedApp.Until(() => _app.All<VisualElement>("prompt").Any(p => p.resolvedStyle.display == DisplayStyle.Flex));
+        os.Handle("midi C4");
+        StartedApp.Until(() => Frame(_app.Tune.AudioVideo.Instruments.CurrentInstrument?.Name == "Stage"));
+        File.Delete(TunePrefs.FilePath);
+    }
+
     /// <summary>The player as a process, with launch arguments; its output is read line by line.</summary>
     static Process Player(string arguments) => Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" " + arguments)
     {

@@ -30,7 +30,7 @@ namespace UnityEngine.UIElements
 
         public Panel()
         {
-            visualTree = new VisualElement { name = "panel-root", ownPanel = this };
+            visualTree = new VisualElement { name = "panel-root", ownPanel = this, pickingMode = PickingMode.Ignore };
             All.Add(this);
         }
 

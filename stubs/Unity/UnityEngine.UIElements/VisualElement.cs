@@ -1,7 +1,8 @@
 // Stand-in for UI Toolkit's VisualElement: a tree of named elements with classes and an inline style, laid
 // out simply: a panel is Screen.width × Screen.height; children stack top to bottom at their parent's
-// width; a text, button or field is one line high; an element with a set width or height keeps it; an
-// absolutely positioned one is placed by left/top/right/bottom and takes no room.
+// width, or side by side in equal shares of it in a row (flex-direction: row); a text, button or field is
+// one line high; an element with a set width or height keeps it; an absolutely positioned one is placed
+// by left/top/right/bottom and takes no room.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -206,7 +207,7 @@ namespace UnityEngine.UIElements
         {
             var (w, h) = OwnSize(width, height, fixedWidth, fixedHeight);
             world = new Rect(x, y, w, h ?? 0f);
-            float content = ArrangeChildren(_children, x, y, w, h ?? height);
+            float content = ArrangeChildren(_children, x, y, w, h ?? height, style.flexDirection.isSet && style.flexDirection.value == FlexDirection.Row);
             float minimum = style.minHeight.isSet ? style.minHeight.value.Resolve(height) : 0f;
             world = new Rect(x, y, w, h ?? System.Math.Max(System.Math.Max(content, IntrinsicHeight), minimum));
             return world.height;
@@ -219,9 +220,11 @@ namespace UnityEngine.UIElements
 
         internal virtual float IntrinsicHeight => 0f;
 
-        internal static float ArrangeChildren(IEnumerable<VisualElement> children, float x, float y, float width, float height)
+        internal static float ArrangeChildren(IEnumerable<VisualElement> children, float x, float y, float width, float height, bool row = false)
         {
-            float cursor = 0f;
+            float cursor = 0f, across = 0f;
+            float share = width / System.Math.Max(1, children.Count(c => c.resolvedStyle.display != DisplayStyle.None &&
+                                                                         !(c.style.position.isSet && c.style.position.value == Position.Absolute)));
             foreach (var child in children)
             {
                 if (child.resolvedStyle.display == DisplayStyle.None)
@@ -238,7 +241,9 @@ namespace UnityEngine.UIElements
                     child.Arrange(x + left, y + top, width - left, height - top, w, h);
                     continue;
                 }
-                cursor += child.Arrange(x, y + cursor, width, height);
+                if (!row) cursor += child.Arrange(x, y + cursor, width, height);
+                else cursor = System.Math.Max(cursor, child.Arrange(x + across, y, share, height, share));
+                across += share;
             }
             return cursor;
         }

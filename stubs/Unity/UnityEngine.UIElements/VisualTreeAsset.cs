@@ -1,5 +1,6 @@
 // Stand-in for UI Toolkit's VisualTreeAsset: a UXML document, cloned into elements by tag (the UIElements
-// type of that name) with their name, class and text attributes; other attributes and style sheets are not read.
+// type of that name) with their name, class, text and label attributes; other attributes and style sheets are
+// not read.
 using System.Linq;
 using System.Xml.Linq;
 
@@ -38,6 +39,7 @@ namespace UnityEngine.UIElements
             foreach (var className in ((string)node.Attribute("class") ?? "").Split(' ', System.StringSplitOptions.RemoveEmptyEntries))
                 element.AddToClassList(className);
             if (element is TextElement text && node.Attribute("text") is { } value) text.text = value.Value;
+            if (node.Attribute("label") is { } label) type.GetProperty("label")?.SetValue(element, label.Value);
             parent.Add(element);
             foreach (var child in node.Elements()) Add(element, child);
         }

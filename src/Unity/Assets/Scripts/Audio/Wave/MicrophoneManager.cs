@@ -21,10 +21,11 @@ namespace Audio.Wave
         public UnityEvent OnDevicesChanged { get; } = new();
         public UnityEvent<IMicrophoneDevice, byte[], int> OnDataReceived { get; } = new();
 
-        /// <summary>A microphone was plugged in.</summary>
+        /// <summary>A microphone was plugged in; the remembered one is listened to.</summary>
         public void Add(IMicrophoneDevice device)
         {
             _devices.Add(device);
+            if (CurrentDevice == null && device.DeviceKey == _prefs.CurrentMicrophone) device.Start();
             OnDevicesChanged.Invoke();
         }
 

@@ -8,12 +8,14 @@ namespace Components.Volume
     /// <summary>A bar as loud as the last audio heard: its 16-bit PCM's RMS level, from -60 dBFS (empty) to 0 dBFS (full).</summary>
     public class VolumeMeter : TuneUiController
     {
-        private readonly VisualElement _level = new() { name = "level" };
+        private readonly VisualElement _level = new() { name = "level", style = { backgroundColor = new UnityEngine.Color(0.2f, 0.7f, 0.3f) } };
         private readonly bool _vertical;
 
         public VolumeMeter(IZContext context, VisualElement root, bool vertical) : base(context, root)
         {
             _vertical = vertical;
+            if (vertical) _level.style.width = 8;
+            else _level.style.height = 8;
             root.Add(_level);
             UpdateVolume(Array.Empty<byte>());
         }

@@ -29,7 +29,7 @@ namespace Audio.Midi.VirtualKeyboard
         {
             _prompt = new Label("Tap a key to continue") { name = "nextPrompt" };
             Root.Add(_prompt);
-            var keys = new VisualElement { name = "keys" };
+            var keys = new VisualElement { name = "keys", style = { flexDirection = FlexDirection.Row } };
             Root.Add(keys);
             for (var midi = LowestKey; midi <= HighestKey; midi++)
             {
