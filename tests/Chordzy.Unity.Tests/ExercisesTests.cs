@@ -42,6 +42,10 @@ public sealed class ExercisesTests : IDisposable
             ExerciseFinish.BuildPreparation(part, ExerciseKind.EarTraining, 7, "tonic-triad", SkillLevel.TotalBeginner).TargetIds);
         _app.Open("exercises/ear-training?seed=7");
         StartedApp.Until(() => Text("earPrompt") == "Worked example — not scored" && _app.Find<Button>("answer-1").enabledInHierarchy);
+        // The cadence's last chord (I after V) keeps each of its notes until its own end.
+        var notes = Audio.Synths.Synthesizer.Created.Last(s => s.Id == "prompt").Notes.ToList();
+        foreach (var (press, at) in notes.Select((n, i) => (n, i)).Where(p => p.n.Velocity > 0).Skip(9).Take(3))
+            Assert.DoesNotContain(notes.Skip(at + 1), n => n.Velocity == 0 && n.Pitch == press.Pitch && n.Time < press.Time + 0.5);
         _app.Press("earReveal");
         Assert.Equal($"It was degree {targets[0].Degree}.", Text("earFeedback"));
         StartedApp.Until(() => Text("earPrompt") == "Example complete — first scored sound" && _app.Find<Button>("answer-1").enabledInHierarchy);

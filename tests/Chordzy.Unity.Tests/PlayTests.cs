@@ -96,6 +96,9 @@ public sealed class PlayTests : IDisposable
         var prompt = Synthesizer.Created.Last(s => s.Id == "prompt");
         StartedApp.Until(() => prompt.Notes.Count(n => n.Velocity > 0) >= 2);
         Assert.Equal([64, 64], prompt.Notes.Where(n => n.Velocity > 0).Take(2).Select(n => n.Pitch));
+        Assert.Equal("Melody", _app.Find<DropdownField>("reviewHands").value);      // a beginner hears the melody
+        _app.Find<DropdownField>("reviewHands").value = "Both hands";
+        StartedApp.Until(() => prompt.Notes.Any(n => n.Velocity > 0 && n.Pitch < 55));
         _app.Press("tryIt");
         ChooseTheOnScreenPiano();
         StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");

@@ -158,7 +158,7 @@ public sealed class StartTests : IDisposable
         var port = int.Parse(player.StandardError.ReadLine()!.Split(':').Last());
         player.StandardInput.WriteLine("chordzy://help");
         var output = ReadUntil(player, "[SCREEN] help");
-        foreach (var link in new[] { "remote/scroll?to=faq", "remote/links", "remote/press?button=menuBtn", "remote/tree?max=3", "remote/capture-frame", "remote/fly" })
+        foreach (var link in new[] { "remote/hover?target=toc-link", "remote/scroll?to=faq", "remote/links", "remote/scroll?to=bottom", "remote/hover?target=related-link", "remote/press?button=menuBtn", "remote/tree?max=3", "remote/capture-frame", "remote/fly" })
             player.StandardInput.WriteLine("chordzy://" + link);
         output += ReadUntil(player, "remote/fly");
         using (var remote = new System.Net.Sockets.TcpClient("127.0.0.1", port))
@@ -178,8 +178,10 @@ public sealed class StartTests : IDisposable
         player.WaitForExit();
         Assert.Contains("[REMOTE] press button=menuBtn → submitted visible button menuBtn", output);
         Assert.Contains("[REMOTE] tree max=3 → 3 element(s)", output);
-        Assert.Contains("[REMOTE] links  → 2 link(s) on screen, 0 off", output);
+        Assert.Contains("[REMOTE] links  → 3 link(s) on screen, 0 off", output);
         Assert.Contains("[REMOTE] scroll to=faq → scrolled to faq", output);
+        Assert.Contains("hover target=toc-link → hovered toc-link \"Your first song\"", output);
+        Assert.Contains("hover target=related-link → hovered related-link \"Tools\"", output);
         Assert.Contains("[REMOTE] capture-frame  → captured", output);
         Assert.Contains("rejected remote/fly: unknown action fly", output);
         Assert.Contains("[AUTH] LoginController refused: Wrong username or password.", output);

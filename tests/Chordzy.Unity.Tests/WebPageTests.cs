@@ -31,7 +31,13 @@ public sealed class WebPageTests : IDisposable
     {
         _app.Open("help");
         Assert.IsType<HelpScreen>(_app.Scene.Screens.CurrentScreen);
-        Assert.Equal(["welcome", "first-song", "chords", "pdfs", "gear", "faq"], _app.Find<ScrollView>("document").Children().Select(s => s.name).Where(n => n != "actionTooltip"));
+        var document = _app.Find<ScrollView>("document");
+        Assert.Equal(["toc", "welcome", "first-song", "chords", "pdfs", "gear", "faq", "related"], document.Children().Select(s => s.name).Where(n => n != "actionTooltip"));
+        var contents = _app.Find<VisualElement>("toc").Query<Label>(className: "toc-entry").ToList();
+        Assert.Equal("Your first song", contents[0].text);
+        contents.Last().SendEvent(new ClickEvent());
+        Assert.Equal(_app.Find<VisualElement>("faq").worldBound.y, document.worldBound.y);
+        Assert.Equal(["Tools"], _app.Find<VisualElement>("related").Query<LinkElement>().ToList().Select(l => l.text));
         var welcome = _app.Find<VisualElement>("welcome");
         Assert.Equal(DisplayStyle.None, welcome.Q<Label>("heading").resolvedStyle.display);
         Assert.Equal(["metronome", "questions"], welcome.Query<LinkElement>().ToList().Select(l => l.text));

@@ -770,8 +770,10 @@ namespace Pages.Play
                     settingsChanged = true;
                 }
 
+                var hand = selectedVoices.Count == 0 || part.AllVoices.All(selectedVoices.Contains) ? 0
+                    : selectedVoices.All(part.MelodyVoices.Contains) ? 1 : selectedVoices.All(part.BassVoices.Contains) ? 2 : 0;
                 _infiniteScrollUi.ShowReview(() => _reviewTryItRequested = true, speedPercent,
-                    part.MelodyVoices.Count > 0, part.BassVoices.Count > 0, applySettings);
+                    part.MelodyVoices.Count > 0, part.BassVoices.Count > 0, applySettings, hand);
 
                 TuneAnalytics.Emit("review_start", new ReviewParams { ContentId = opts.PlayableId });
 

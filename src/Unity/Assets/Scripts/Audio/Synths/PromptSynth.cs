@@ -13,7 +13,7 @@ namespace Audio.Synths
     {
         public const int Velocity = 80;
         private readonly Synthesizer _synth;
-        private readonly HashSet<int> _held = new();
+        private readonly List<int> _held = new();  // a pitch once for each sounding note
 
         public PromptSynth(Synthesizer synth)
         {
@@ -39,13 +39,13 @@ namespace Audio.Synths
             }
             finally
             {
-                if (_held.Remove(midi)) _synth.ReleaseNote(midi, 0);
+                if (_held.Remove(midi) && !_held.Contains(midi)) _synth.ReleaseNote(midi, 0);
             }
         }
 
         public void ReleaseAll()
         {
-            foreach (var midi in _held.ToList()) _synth.ReleaseNote(midi, 0);
+            foreach (var midi in _held.Distinct().ToList()) _synth.ReleaseNote(midi, 0);
             _held.Clear();
         }
     }

@@ -135,7 +135,8 @@ namespace Pages.Play.InfiniteScroll
         }
 
         /// <summary>The listening controls: speed, hands (melody 1, bass 2, both 0), loop, and "Try it".</summary>
-        public void ShowReview(Action tryIt, int speedPercent, bool hasMelody, bool hasBass, Action<int, int> applySettings)
+        /// <param name="hand">The hands playing: 1 the melody, 2 the bass, anything else both.</param>
+        public void ShowReview(Action tryIt, int speedPercent, bool hasMelody, bool hasBass, Action<int, int> applySettings, int hand = 0)
         {
             Inflate();
             _review.Clear();
@@ -143,7 +144,7 @@ namespace Pages.Play.InfiniteScroll
             var handChoices = new List<string> { "Both hands" };
             if (hasMelody) handChoices.Add("Melody");
             if (hasBass) handChoices.Add("Bass");
-            var hands = new DropdownField("Hands", handChoices, 0) { name = "reviewHands" };
+            var hands = new DropdownField("Hands", handChoices, Math.Max(0, handChoices.IndexOf(hand == 1 ? "Melody" : hand == 2 ? "Bass" : ""))) { name = "reviewHands" };
             void Apply() => applySettings(ReviewSpeeds[Math.Max(0, speed.index)], hands.value == "Melody" ? 1 : hands.value == "Bass" ? 2 : 0);
             speed.RegisterValueChangedCallback(_ => Apply());
             hands.RegisterValueChangedCallback(_ => Apply());
