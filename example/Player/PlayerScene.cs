@@ -62,6 +62,7 @@ namespace Chordzy.Player
             App.Logger = logger;
             App.AppUrl = appUrl;
             App.SoundStorage = soundStorage;
+            App.VapidPublicKey = System.Environment.GetEnvironmentVariable("CHORDZY_VAPID_PUBLIC_KEY");
             App.gameObject.SetActive(true);
 
             var appBar = Ui<AppBarUI>("AppBar", _main);

@@ -13,7 +13,7 @@ namespace Chordzy.Player
     /// the app runs for three more seconds, then quits. -screen-width N -screen-height N set the window's size. Launch
     /// arguments go to the app (e.g. --smoke for the remote-control links, --open-score=FILE). Logs go to the
     /// console and to the player's log file (Player.log in the app's data folder). CHORDZY_URL sets the website's address,
-    /// CHORDZY_SOUNDS the server's folder of .sf2 banks.
+    /// CHORDZY_SOUNDS the server's folder of .sf2 banks, CHORDZY_VAPID_PUBLIC_KEY the key browser notifications are signed with.
     /// </summary>
     public static class Program
     {

@@ -11,6 +11,7 @@ using IZ.Core.Contexts;
 using IZ.Core.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Veldetro.Core.Synths.Sf2;
+using Veldetro.Core.Users;
 using Veldetro.Core.Users.Instruments;
 
 namespace Veldetro.Core.Synths;
@@ -41,6 +42,16 @@ public class SynthMutation : ZMutationBase
         await Context.Data.AddAsync(synth);
         await Context.Data.SaveAsync();
         return synth;
+    });
+
+    /// <summary>Adds a keyboard to the caller's keyboards; it plays the default synthesizer.</summary>
+    [ApiAuthorize]
+    public IZResult<UserInstrument> AddInstrument(string displayName) => Result<UserInstrument>(nameof(AddInstrument), async _ =>
+    {
+        var instrument = new UserInstrument { UserId = ZContexts.CheckCurrentUserId(Context, null), DisplayName = displayName };
+        (await DataModelLoader.LoadRequiredModelId<TuneUser>(Context, instrument.UserId, false)).Instruments.Add(instrument);
+        await Context.Data.SaveAsync();
+        return instrument;
     });
 
     /// <summary>Makes one of the caller's keyboards play a synthesizer they may play.</summary>

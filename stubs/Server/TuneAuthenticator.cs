@@ -1,6 +1,6 @@
 // Stand-in for the sign-in service (ITuneAuthenticator): accounts live in the in-process store, and the
 // service keeps its own records (password hashes, sessions, codes, sign-up links) in memory. Email is not
-// sent: each message is logged and kept in the Outbox.
+// sent: each message is logged with its code or link and kept in the Outbox.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -305,7 +305,7 @@ public class TuneAuthenticator : ITuneAuthenticator
     private void Mail(string to, string subject, string secret)
     {
         lock (_accounts.Lock) _accounts.Outbox.Add((to, subject, secret));
-        _context.Log.Information("[MAIL] to {to}: {subject}", to, subject);
+        _context.Log.Information("[MAIL] to {to}: {subject} (code {secret})", to, subject, secret);
     }
 
     private static string Token(int bytes = 24) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes));

@@ -12,7 +12,7 @@ namespace Chordzy.Unity.Tests;
 /// <summary>U12: the my-account card, through the start.</summary>
 public sealed class AccountCardTests : IDisposable
 {
-    readonly StartedApp _app = new();
+    StartedApp _app = new();
 
     public void Dispose() => _app.Dispose();
 
@@ -40,6 +40,39 @@ public sealed class AccountCardTests : IDisposable
 
         _app.Press("nextBtn");
         StartedApp.Until(() => _app.Tune.Navigator.CurrentPage?.Path == "sheet-music/beethoven/ode-to-joy");
+    }
+
+    [Fact]
+    public void TheNotificationButtonSubscribesAndUnsubscribes()
+    {
+        _app.Dispose();
+        Environment.SetEnvironmentVariable("CHORDZY_VAPID_PUBLIC_KEY", "BPublicKey");
+        _app = new StartedApp();
+        Environment.SetEnvironmentVariable("CHORDZY_VAPID_PUBLIC_KEY", null);
+        _app.Open("account/me");
+        StartedApp.Until(() => Shown("browserPush") && Text("browserPushBtn") == "Enable notifications");
+        _app.Press("browserPushBtn");
+        StartedApp.Until(() => Text("browserPushBtn") == "Turn off notifications");
+        Assert.NotNull(_app.Tune.Data.Find<TuneUser>(_app.Tune.Me.CurrentUser.Id).BrowserPush);
+        _app.Press("browserPushBtn");
+        StartedApp.Until(() => Text("browserPushBtn") == "Enable notifications");
+        Assert.Null(_app.Tune.Data.Find<TuneUser>(_app.Tune.Me.CurrentUser.Id).BrowserPush);
+    }
+
+    [Fact]
+    public void ASignUpIsConfirmedWithTheMailedCode()
+    {
+        _app.Open("auth/signup");
+        var form = _app.Find<VisualElement>("signup");
+        (form.Q<TextField>("email").value, form.Q<TextField>("username").value, form.Q<TextField>("password").value) = ("kim@example.org", "kim", "a long password");
+        form.Q<Button>("signupBtn").SendEvent(new NavigationSubmitEvent());
+        StartedApp.Until(() => _app.Logged("[MAIL]"));
+        string mail;
+        lock (_app.Logs) mail = _app.Logs.Last(l => l.Contains("[MAIL]"));
+        _app.Open("auth/confirm-email");
+        _app.Find<TextField>("code").value = System.Text.RegularExpressions.Regex.Match(mail, @"code \W?(\w+)").Groups[1].Value;
+        _app.Press("confirmBtn");
+        StartedApp.Until(() => _app.Tune.Me.CurrentUser.Role == IZ.Core.Auth.ZUserRole.Lvl30_Registered);
     }
 
     [Fact]

@@ -78,24 +78,24 @@ public sealed class MicrophoneSettingsTests : IDisposable
     }
 
     [Fact]
-    public async Task TheRememberedMicrophoneIsShownAndLeavingStopsTheMeter()
+    public async Task TheRememberedMicrophoneIsListenedToWhenPluggedInAndLeavingStopsTheMeter()
     {
-        _tune.Me.Prefs.CurrentMicrophone = "usb-1";
+        _tune.Me.Prefs.CurrentMicrophone = "bt-2";                // as after a restart
+        _manager.Add(_headset);                                  // the remembered microphone plugged in is listened to
         await Open("account/microphones");
-        Assert.Equal("Desk mic", Choices.value);
-        _desk.Start();
-        _desk.Capture(Pcm(3277), 1);
+        Assert.Equal("Headset", Choices.value);
+        _headset.Capture(Pcm(3277), 1);
         Assert.Equal(67f, Meter);
 
         await Open("account");
         Assert.Equal(DisplayStyle.None, Root.Q<VisualElement>("voiceSettings").resolvedStyle.display);
-        _desk.Capture(Pcm(32767), 1);
+        _headset.Capture(Pcm(32767), 1);
         Assert.Equal(67f, Meter);
 
         Root.Q<VisualElement>("tabs").Q<Button>("microphones").SendEvent(new ClickEvent());
         Assert.Equal(DisplayStyle.Flex, Root.Q<VisualElement>("voiceSettings").resolvedStyle.display);
-        _manager.Remove(_desk);
-        Assert.Equal(["None"], Choices.choices);
+        _manager.Remove(_headset);
+        Assert.Equal(["None", "Desk mic"], Choices.choices);
         Assert.Equal("None", Choices.value);
     }
 }

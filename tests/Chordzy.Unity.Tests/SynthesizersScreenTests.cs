@@ -131,6 +131,21 @@ public sealed class SynthesizersScreenTests : IDisposable
     }
 
     [Fact]
+    public void APluggedKeyboardAddedOnTheInstrumentsTabSoundsThroughTheSynthesizerUsedOnIt()
+    {
+        var stage = new Audio.Midi.StandInMidiInput("Stage");
+        _tune.AudioVideo.Instruments.Connect(stage);
+        _app.Open("account/instruments");
+        _app.Press("Add Stage");
+        StartedApp.Until(() => _app.All<Label>().Any(l => l.text == "Stage plays the default synthesizer"));
+        _app.Open("synthesizers/GeneralUserGS-128-000-Standard");
+        Press("Use on Stage");
+        Until(() => Texts().Contains("Stage now plays Standard Drum Kit."));
+        stage.Press(60);
+        Assert.Equal((60, 80), Synthesizer.Created.Last(s => s.Id == "Stage").Notes.Select(n => (n.Pitch, n.Velocity)).Single());
+    }
+
+    [Fact]
     public async Task LinkSynthesizersNeedTheirKeyAndVisitorsCannotSave()
     {
         await _screen.HandleDeepLink(TuneDeepLink.FromPath(_tune, "synthesizers/new"), false);

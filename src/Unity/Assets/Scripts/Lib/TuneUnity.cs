@@ -99,8 +99,12 @@ namespace Lib
             Navigator.OpenDeepLink(TuneDeepLink.FromPath(this, ""));
         }
 
-        /// <summary>Reads the signed-in account again from the server.</summary>
-        public async UniTask RefreshSession() => Me.CurrentUser = await BeginRequest<AuthMutation>().CurrentUser().Execute();
+        /// <summary>Reads the signed-in account again from the server; its plugged keyboards play their synthesizers.</summary>
+        public async UniTask RefreshSession()
+        {
+            Me.CurrentUser = await BeginRequest<AuthMutation>().CurrentUser().Execute();
+            await AudioVideo.Instruments.PlayUserSynths(Me.CurrentUser.Instruments);
+        }
 
         /// <summary>Optional usage data is collected when the musician allows it and the host (the OS's tracking
         /// permission), when it answered, authorized it.</summary>

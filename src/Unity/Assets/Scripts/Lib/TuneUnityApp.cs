@@ -8,6 +8,7 @@ using Pages;
 using Serilog;
 using UnityEngine;
 using Veldetro.Core;
+using Veldetro.Core.Clients;
 using Veldetro.Core.Lessons;
 using Veldetro.Core.Songs;
 using Veldetro.Core.Songs.Seeds;
@@ -38,6 +39,9 @@ namespace Lib
         /// <summary>The server's folder of .sf2 banks (synthesizers are built from them); none: the server has no storage.</summary>
         [SerializeField] public string SoundStorage;
 
+        /// <summary>The public key browser notifications are signed with; none: no notifications.</summary>
+        [SerializeField] public string VapidPublicKey;
+
         /// <summary>The Serilog logger the app writes to (the player's console).</summary>
         public ILogger Logger { get; set; } = Serilog.Core.Logger.None;
 
@@ -61,7 +65,7 @@ namespace Lib
             var resources = System.IO.Path.Combine(AppContext.BaseDirectory, "Resources");
             Tune = new TuneUnity(new ZApp(AppUrl, AppUrl.TrimEnd('/') + "/api", resources, Logger, services => services
                 .AddSingleton<TuneSitemap>().AddSingleton<SynthSeed>().AddSingleton<ScoreSeed>().AddSingleton<WebPageSeed>().AddSingleton<LessonSeed>()
-                .AddServerStandIns(string.IsNullOrEmpty(SoundStorage) ? null : SoundStorage)));
+                .AddServerStandIns(string.IsNullOrEmpty(SoundStorage) ? null : SoundStorage)) { Settings = new TuneClientAppSettings { VapidPublicKey = VapidPublicKey } });
         }
 
         private void Start() => StartApp().Forget();

@@ -57,7 +57,7 @@ namespace Audio.Instruments
 
         private void Sound(PlayedNote note, bool pressed)
         {
-            if (!UsesSynth || Synth == null) return;
+            if (Synth == null) return;
             if (pressed) Synth.PressNote(note.Midi, 0, note.Velocity);
             else Synth.ReleaseNote(note.Midi, 0);
         }

@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
 using Audio.Midi;
+using Cysharp.Threading.Tasks;
 using IZ.Core.Contexts;
+using Veldetro.Core.Synths;
+using Veldetro.Core.Users.Instruments;
 using Veldetro.Midi.Recording;
 
 namespace Audio.Instruments
@@ -23,11 +27,22 @@ namespace Audio.Instruments
 
         public InstrumentDevice CurrentInstrument { get; set; }
 
+        /// <summary>Each plugged keyboard that is one of the musician's and set to a synthesizer sounds through it.</summary>
+        public async UniTask PlayUserSynths(IEnumerable<UserInstrument> keyboards)
+        {
+            foreach (var keyboard in keyboards.Where(k => k.SynthId != null))
+            foreach (var device in ConnectedMidiDevices.Where(d => d.Name == keyboard.DisplayName))
+                await device.ChangeSynth(_context.Data.Find<InstrumentSynthesizer>(keyboard.SynthId));
+        }
+
+        public event System.Action Connected;
+
         /// <summary>A MIDI keyboard was plugged in.</summary>
         public InstrumentDevice Connect(IRecordingInputDevice input)
         {
             var device = new InstrumentDevice(_context, input, usesSynth: false);
             ConnectedMidiDevices.Add(device);
+            Connected?.Invoke();
             _context.Log.Information("[MIDI] connected {device}", input.DeviceName);
             return device;
         }

@@ -1,5 +1,6 @@
 using System.Linq;
 using Lib.Behaviours;
+using Pages.Account.HardwareSettings.Instruments;
 using Pages.Account.HardwareSettings.Voice;
 using Pages.Account.UserSettings;
 using UnityEngine.UIElements;
@@ -12,6 +13,7 @@ namespace Pages.Account
     public class AccountScreen : TuneScreen<AccountSubPage>
     {
         private VoiceSettingsController _voice;
+        private InstrumentsSettingsController _instruments;
         private MyAccountController _me;
 
         public override TuneSitePage<AccountSubPage> SitePage => Tune.Sitemap.GetPage<AccountPage>();
@@ -19,12 +21,14 @@ namespace Pages.Account
         protected override void InflateUI()
         {
             _me = AddSubPage(new MyAccountController(this, Q<VisualElement>("myAccount"), 0));
-            _voice = AddSubPage(new VoiceSettingsController(this, Q<VisualElement>("voiceSettings"), 1));
+            _instruments = AddSubPage(new InstrumentsSettingsController(this, Q<VisualElement>("instrumentSettings"), 1));
+            _voice = AddSubPage(new VoiceSettingsController(this, Q<VisualElement>("voiceSettings"), 2));
         }
 
         protected override void SetCurrentSubPageVisible(TuneDeepLink deepLink)
         {
             _me.IsVisible = SubPage is MyAccountPage;
+            _instruments.IsVisible = SubPage is InstrumentsAccountPage;
             _voice.IsVisible = SubPage is MicrophonesAccountPage;
             foreach (var tab in Q<VisualElement>("tabs").Children())
                 tab.EnableInClassList("selected", tab.name == SubPage?.Path);
