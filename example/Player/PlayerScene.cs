@@ -14,6 +14,7 @@ using Pages.Account;
 using Pages.Auth;
 using Pages.Exercises;
 using Pages.Help;
+using Pages.Lessons;
 using Pages.Home;
 using Pages.Play;
 using Pages.Play.Chordle;
@@ -76,6 +77,7 @@ namespace Chordzy.Player
             Screens.AllScreens.Add(Ui<AuthScreen>("Auth", _main, "UI/Pages/Auth/AuthScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<ExercisesScreen>("Exercises", _main, "UI/Pages/Exercises/ExercisesScreen", ScreenTop));
             Screens.AllScreens.Add(Ui<SheetMusicScreen>("SheetMusic", _main, "UI/Pages/SheetMusic/SheetMusicScreen", ScreenTop));
+            Screens.AllScreens.Add(Ui<LessonScreen>("Lessons", _main, "UI/Pages/Lessons/LessonScreen", ScreenTop));
 
             Play = Inactive("Play").AddComponent<PlayBehaviour>();
             var loading = Ui<LoadingScreen>("Loading", _overlay);
@@ -91,7 +93,7 @@ namespace Chordzy.Player
             var playNotes = Inactive("PlayNotesPrompt", Play).AddComponent<PlayNotesPrompt>();
             var chordle = Ui<ChordlePrompt>("ChordlePrompt", _overlay, parent: Play);
             var pause = Ui<PauseScreen>("PauseScreen", _overlay, parent: Play);
-            Keyboard = Ui<VirtualKeyboardUI>("VirtualKeyboard", _overlay, top: 480f);
+            Keyboard = Ui<VirtualKeyboardUI>("VirtualKeyboard", _overlay, top: Screen.height - 2 * VisualElement.LineHeight);  // at the bottom
 
             AppFlow = Inactive("AppFlow").AddComponent<AppFlow>();
             AppFlow.SplashScreen = Ui<SplashScreen>("Splash", _overlay);

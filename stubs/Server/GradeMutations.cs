@@ -8,6 +8,7 @@ using IZ.Core.Api;
 using IZ.Core.Contexts;
 using Veldetro.Core.Grading.Exercises;
 using Veldetro.Core.Grading.Gradings;
+using Veldetro.Core.Lessons;
 using Veldetro.Core.Songs;
 using Veldetro.Core.Songs.Scores;
 using Veldetro.Core.Users;
@@ -84,6 +85,16 @@ public class GradeMutations : ZMutationBase
                 onboarding.CompletedAt = DateTime.UtcNow;
                 result.OnboardingCompleted = true;
             }
+        }
+        // A passed lesson challenge keeps the level it was cleared at.
+        var played = Context.Data.Rows<Lesson>().SelectMany(l => l.Challenges).Where(c => c.PlayableId == session.ScoreId + "/" + session.ScorePartId);
+        foreach (var challenge in args.Passed && user != null ? played : Enumerable.Empty<LessonChallenge>())
+        {
+            var lesson = user.Lessons.FirstOrDefault(l => l.LessonId == challenge.LessonId) ?? new UserLesson { LessonId = challenge.LessonId };
+            var cleared = lesson.Challenges.FirstOrDefault(c => c.ChallengeId == challenge.Id) ?? new UserLessonChallenge { ChallengeId = challenge.Id };
+            cleared.ClearedLevels.Add(args.Skill);
+            if (!lesson.Challenges.Contains(cleared)) lesson.Challenges.Add(cleared);
+            if (!user.Lessons.Contains(lesson)) user.Lessons.Add(lesson);
         }
         await Context.Data.SaveAsync();
         return result;

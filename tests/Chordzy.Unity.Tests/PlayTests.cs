@@ -50,10 +50,46 @@ public sealed class PlayTests : IDisposable
         var session = _app.Tune.Data.Rows<UserScoreSession>().Single();
         Assert.True(session.Passed);
 
-        _app.Press("returnBtn");
+        _app.Press("returnBtn");                                  // "Done": home, not back to the score
         StartedApp.Until(() => _app.All<Label>("popupTitle").Any(t => t.text == "Next up"));
+        Assert.IsType<Pages.Home.OnboardingScreen>(_app.Scene.Screens.CurrentScreen);
         Assert.Equal("Next: Twinkle, Twinkle, Little Star", _app.All<Button>().First(b => b.text.StartsWith("Next: ")).text);
         Assert.False(_app.Scene.Play.IsPlaying);
+    }
+
+    [Fact]
+    public void ALessonChallengePlayedAtItsLevelEarnsAStarShownOnTheLessonPage()
+    {
+        _app.Open("lessons/nonexistent");
+        Assert.Equal("Lesson not found", Text("lessonTitle"));
+        _app.Open("lessons/first-steps");
+        const string challenge = "ode-to-joy/piano at Beginner: ";
+        StartedApp.Until(() => _app.All<Label>().Any(l => l.text == challenge + "0 of 3 stars"));
+        _app.Press("Play ode-to-joy/piano");
+        ChooseTheOnScreenPiano();
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");
+        Assert.Equal(DisplayStyle.Flex, _app.Find<VisualElement>("skillLevel").resolvedStyle.display);
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
+        for (var hit = 1; hit <= 15; hit++)
+        {
+            TapHint();
+            StartedApp.Until(() => Text("grade")?.StartsWith(hit + " of 15 notes") == true);
+        }
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Beginner");
+        Assert.Equal("Best: 0 stars", Text("outcomeStars"));                // passed below the challenge's level
+        _app.Press("continueBtn");
+        StartedApp.Until(() => Text("attemptText") == "Ode to Joy · Beginner");
+        var melody = new[] { "E4", "E4", "F4", "G4", "G4", "F4", "E4", "D4", "C4", "C4", "D4", "E4", "E4", "D4", "D4" };
+        for (var hit = 1; hit <= 15; hit++)
+        {
+            Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, melody[hit - 1], 30);
+            StartedApp.Until(() => Text("grade")?.StartsWith(hit + " of 15 notes") == true);
+            var released = System.Diagnostics.Stopwatch.StartNew();
+            StartedApp.Until(() => released.ElapsedMilliseconds > 650);       // the music reaches the next note
+        }
+        StartedApp.Until(() => Text("outcomeStars") == "This try: 1 star · best: 1");
+        _app.Press("returnBtn");
+        StartedApp.Until(() => _app.All<Label>().Any(l => l.text == challenge + "1 of 3 stars"));
     }
 
     [Fact]

@@ -32,6 +32,9 @@ public class GradeFinishArgs : TransientObject {
 	public GradedObject Grade { get; set; } = new();
 	public bool Passed { get; set; }
 
+	/// <summary>The level the attempt was played at.</summary>
+	public SkillLevel Skill { get; set; }
+
 	/// <summary>An exercise round's answers, instead of a grade.</summary>
 	public Exercises.ExerciseResponse? ExerciseResponse { get; set; }
 

@@ -13,4 +13,5 @@ public enum TuneSiteCategory
     SheetMusic,
     Home,
     Exercises,
+    Lessons,
 }

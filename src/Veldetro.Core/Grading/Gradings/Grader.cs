@@ -73,7 +73,7 @@ public class Grader : IDisposable {
 			_engraver.OnAttemptFinished(this, attempt);
 			var result = await _context.BeginRequest<GradeMutations>().GradeFinish(new GradeFinishArgs {
 				Context = _context, ScoreSessionId = _scoreSession.Id, ClientAttemptId = attempt.Id, Grade = grade,
-				Passed = ScorePlayableTrainer.Passes(grade), PlayedSeconds = Math.Max(0, attempt.Timer.Seconds),
+				Passed = ScorePlayableTrainer.Passes(grade), Skill = attempt.Skill, PlayedSeconds = Math.Max(0, attempt.Timer.Seconds),
 			}).Execute();
 			_context.Log.Information("[GRADE] attempt {id}: accuracy {accuracy} timing {timing} hit {hit}/{count} extra {extra} passed {passed}",
 				attempt.Id, grade.Accuracy, grade.Timing, grade.NotesHit, grade.NoteCount, grade.NotesExtra, result.Passed);

@@ -645,10 +645,14 @@ namespace Pages
             return null;
         }
 
-        public void OnReturnedToScreenAfterPlaying(TuneScreen screen)
+        /// <param name="restore">Whether the screen comes back (false when play opened another page).</param>
+        public void OnReturnedToScreenAfterPlaying(TuneScreen screen, bool restore = true)
         {
-            screen.IsVisible = true;
-            Screens.SetCurrentScreen(screen, restore: true);
+            if (restore)
+            {
+                screen.IsVisible = true;
+                Screens.SetCurrentScreen(screen, restore: true);
+            }
 
             _appBar.RestoreDefaultTitle();
 

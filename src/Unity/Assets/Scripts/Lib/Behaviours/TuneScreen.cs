@@ -25,6 +25,7 @@ namespace Lib.Behaviours
         }
 
         private readonly List<TuneUiController> _controllers = new();
+        private TuneDeepLink _playedFrom;
 
         /// <summary>A sub page: rendered with the screen while it is shown.</summary>
         protected T AddSubPage<T>(T controller) where T : TuneUiController
@@ -73,11 +74,16 @@ namespace Lib.Behaviours
         /// <summary>Plays a playable from this screen; the screen comes back when play ends.</summary>
         public UniTask<bool> PlayPlayableId(string playableId) => Tune.AppFlow.Play.PlayPlayable(this, playableId);
 
-        public virtual void OnBeginningToPlay(IPlayableTrainer trainer) => IsVisible = false;
+        public virtual void OnBeginningToPlay(IPlayableTrainer trainer)
+        {
+            _playedFrom = Navigator.CurrentPage;
+            IsVisible = false;
+        }
 
         public virtual void CaptureAttemptCtaOutcome(UserScoreSession scoreSession) => Tune.Events.CtaRoundCompleted(Page.Path);
 
-        public virtual void OnPlayFinished() => Tune.AppFlow.OnReturnedToScreenAfterPlaying(this);
+        /// <summary>Play ended: the screen comes back, unless play opened another page.</summary>
+        public virtual void OnPlayFinished() => Tune.AppFlow.OnReturnedToScreenAfterPlaying(this, Navigator.CurrentPage == _playedFrom);
 
         protected virtual void Update()
         {
