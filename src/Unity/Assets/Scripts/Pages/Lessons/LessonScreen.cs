@@ -13,13 +13,13 @@ namespace Pages.Lessons
     /// button to play it.</summary>
     public class LessonScreen : TuneScreen
     {
+        private string _lessonId;
+
         public override TuneSitePage Page => Tune.Sitemap.GetPage<LessonsPage>();
 
         protected override void InflateUI()
         {
         }
-
-        private string _lessonId;
 
         public override async UniTask HandleDeepLink(TuneDeepLink link, bool isWebNav)
         {
@@ -52,7 +52,6 @@ namespace Pages.Lessons
             }
             Q<Label>("lessonTitle").text = lesson.Title;
             Q<Label>("lessonDescription").text = lesson.Description ?? "";
-            await Tune.RefreshSession();
             var progress = Tune.Me.CurrentUser?.Lessons.FirstOrDefault(l => l.LessonId == lesson.Id);
             foreach (var challenge in lesson.Challenges)
             {
