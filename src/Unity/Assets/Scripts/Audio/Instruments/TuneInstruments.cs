@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Audio.Midi;
@@ -35,7 +36,8 @@ namespace Audio.Instruments
                 await device.ChangeSynth(_context.Data.Find<InstrumentSynthesizer>(keyboard.SynthId));
         }
 
-        public event System.Action Connected;
+        /// <summary>A MIDI keyboard was plugged in (after it is in <see cref="ConnectedMidiDevices"/>).</summary>
+        public event Action Connected;
 
         /// <summary>A MIDI keyboard was plugged in.</summary>
         public InstrumentDevice Connect(IRecordingInputDevice input)
