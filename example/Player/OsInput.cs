@@ -149,7 +149,7 @@ namespace Chordzy.Player
 
         private void Plug(string what)
         {
-            var words = what.Split(' ');
+            var words = what.Split(' ', 2);
             var tune = _scene.App.Tune;
             if (words[0] == "midi")
             {
@@ -157,16 +157,17 @@ namespace Chordzy.Player
                 tune.AudioVideo.Instruments.Connect(keyboard);
                 return;
             }
-            var wav = WavFile.Read(File.ReadAllBytes(words[2]));
+            var (name, file) = (words[1][..words[1].LastIndexOf(' ')], words[1][(words[1].LastIndexOf(' ') + 1)..]);
+            var wav = WavFile.Read(File.ReadAllBytes(file));
             var manager = (MicrophoneManager)tune.AudioVideo.Microphones;
-            var mic = _microphones[words[1]] = new Microphone { Device = new StandInMicrophone(manager, tune.Log, words[1], words[1]), Samples = wav.ToMono(), Rate = wav.SampleRate };
+            var mic = _microphones[name] = new Microphone { Device = new StandInMicrophone(manager, tune.Log, name, name), Samples = wav.ToMono(), Rate = wav.SampleRate };
             manager.Add(mic.Device);
-            _log.Information("[OS] plugged microphone {name} hearing {file}", words[1], words[2]);
+            _log.Information("[OS] plugged microphone {name} hearing {file}", name, file);
         }
 
         private void Unplug(string what)
         {
-            var words = what.Split(' ');
+            var words = what.Split(' ', 2);
             var tune = _scene.App.Tune;
             if (words[0] == "midi")
             {

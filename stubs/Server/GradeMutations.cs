@@ -2,10 +2,12 @@
 // attempt raises the player's passed level on the playable, counts in their practice stats (minutes, streak, coins)
 // and finishes an onboarding that waits on it.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using IZ.Core.Api;
 using IZ.Core.Contexts;
+using IZ.Core.Json;
 using Veldetro.Core.Grading.Exercises;
 using Veldetro.Core.Grading.Gradings;
 using Veldetro.Core.Lessons;
@@ -71,6 +73,7 @@ public class GradeMutations : ZMutationBase
         session.Attempts++;
         session.LastGrade = args.Grade;
         if (args.ExerciseResponse != null) args.Passed = args.ExerciseResponse.Score >= ExercisePassScore;
+        if (args.Passed && (!session.Passed || args.Skill > session.Skill)) session.Skill = args.Skill;   // the level passed at
         session.Passed |= args.Passed;
         var result = new GradingResult { ScoreSessionId = session.Id, Grade = args.Grade, Passed = args.Passed };
         var user = Context.Data.Find<TuneUser>(session.UserId);
@@ -86,7 +89,9 @@ public class GradeMutations : ZMutationBase
                 result.OnboardingCompleted = true;
             }
         }
-        // A passed lesson challenge keeps the level it was cleared at.
+        // A passed lesson challenge keeps the level it was cleared at, in a new record: the app's copy of the account
+        // shows it once the app reads the account again.
+        if (args.Passed && user != null) user.Lessons = ZJson.DeserializeObject<List<UserLesson>>(ZJson.SerializeObject(user.Lessons));
         var played = Context.Data.Rows<Lesson>().SelectMany(l => l.Challenges).Where(c => c.PlayableId == session.ScoreId + "/" + session.ScorePartId);
         foreach (var challenge in args.Passed && user != null ? played : Enumerable.Empty<LessonChallenge>())
         {

@@ -44,7 +44,7 @@ public class SynthMutation : ZMutationBase
         return synth;
     });
 
-    /// <summary>Adds a keyboard to the caller's keyboards; it plays the default synthesizer.</summary>
+    /// <summary>Adds a keyboard to the caller's keyboards; it plays no synthesizer (its own sound).</summary>
     [ApiAuthorize]
     public IZResult<UserInstrument> AddInstrument(string displayName) => Result<UserInstrument>(nameof(AddInstrument), async _ =>
     {
@@ -66,7 +66,7 @@ public class SynthMutation : ZMutationBase
         return instrument;
     });
 
-    /// <summary>Deletes one of the caller's synthesizers; keyboards that played it go back to their default, its own file is marked deleted.</summary>
+    /// <summary>Deletes one of the caller's synthesizers; keyboards that played it play none, its own file is marked deleted.</summary>
     [ApiAuthorize]
     public IZResult<InstrumentSynthesizer> DeleteSynth(string id) => Result<InstrumentSynthesizer>(nameof(DeleteSynth), async _ =>
     {

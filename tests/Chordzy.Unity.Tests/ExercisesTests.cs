@@ -56,6 +56,8 @@ public sealed class ExercisesTests : IDisposable
         Assert.Equal($"Yes, degree {targets[1].Degree}.", Text("earFeedback"));
         Assert.Equal("1 / 12", Text("earScore"));
         Assert.NotNull(_app.Tune.Data.Rows<UserScoreSession>().Single().ExercisePreparation);
+        _app.Open("exercises/ear-training?seed=42");                           // another round on the page shown
+        StartedApp.Until(() => Text("earPrompt") == "Worked example — not scored" && Text("earScore") == "0 / 12");
     }
 
     [Fact]
@@ -65,6 +67,8 @@ public sealed class ExercisesTests : IDisposable
         StartedApp.Until(() => Text("readingPrompt")?.StartsWith("Note 1 of 8: the note ") == true);
         for (var i = 0; i < 8; i++) _app.Press("answer-C");
         Assert.Equal("Round complete: 2 of 8 right.", Text("readingPrompt"));
+        _app.Open("exercises/sight-reading?seed=22");                          // another round on the page shown
+        StartedApp.Until(() => Text("readingPrompt")?.StartsWith("Note 1 of 8: the note ") == true);
     }
 
     [Fact]
@@ -73,12 +77,12 @@ public sealed class ExercisesTests : IDisposable
         _app.Open("exercises/rhythm-training");
         _app.Press("100 BPM");
         _app.Press("Start");
-        StartedApp.Until(() => Text("rhythmStatus") is "Tap the rhythm" or "Not calibrated yet.", 20000);
+        StartedApp.Until(() => Text("rhythmStatus") == "4", 20000);                // the count-in's last beat
         var pad = _app.Find<VisualElement>("rhythmPad");
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        for (var tap = 0; tap < 8; tap++)
+        for (var tap = 0; tap < 8; tap++)                                       // 60 ms early, the first in the count-in
         {
-            while (clock.Elapsed.TotalSeconds < tap * 0.6) { EngineLoop.Frame(); Thread.Sleep(1); }
+            while (clock.Elapsed.TotalSeconds < (tap + 1) * 0.6 - 0.06) { EngineLoop.Frame(); Thread.Sleep(1); }
             pad.SendEvent(new PointerDownEvent());
         }
         StartedApp.Until(() => Text("rhythmScore")?.StartsWith("Timing ") == true, 10000);

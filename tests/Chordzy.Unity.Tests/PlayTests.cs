@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Audio.Synths;
+using Lib.UI;
 using UnityEngine.UIElements;
 using Veldetro.Core.Clients;
 using Veldetro.Core.Users;
@@ -49,12 +50,45 @@ public sealed class PlayTests : IDisposable
         Assert.Equal("Next Up: Ode to Joy · Beginner", Text("nextText"));
         var session = _app.Tune.Data.Rows<UserScoreSession>().Single();
         Assert.True(session.Passed);
+        _app.Press("continueBtn");                                // "Next level"
+        PlayTheMelody();
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Intermediate");
 
         _app.Press("returnBtn");                                  // "Done": home, not back to the score
         StartedApp.Until(() => _app.All<Label>("popupTitle").Any(t => t.text == "Next up"));
         Assert.IsType<Pages.Home.OnboardingScreen>(_app.Scene.Screens.CurrentScreen);
         Assert.Equal("Next: Twinkle, Twinkle, Little Star", _app.All<Button>().First(b => b.text.StartsWith("Next: ")).text);
         Assert.False(_app.Scene.Play.IsPlaying);
+        _app.Press("closeBtn");
+
+        var piano = new Audio.Midi.StandInMidiInput("Stage piano");            // both hands: a keyboard, not the on-screen piano
+        _app.Tune.AudioVideo.Instruments.Connect(piano);
+        _app.Open("sheet-music/beethoven/ode-to-joy");            // play again: above the level passed after "Next level"
+        _app.Press("playBtn");
+        StartedApp.Until(() => _app.All<Label>("popupTitle").Any(t => t.text == "sound-check"));
+        piano.Press(60);
+        piano.Release(60);
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Intermediate" && _app.Find<Button>("practiceOptions").IsOnScreenAndEnabled());
+        _app.Press("practiceOptions");
+        _app.All<DropdownField>().Single(d => d.label == "Count-in").value = "2 bars";
+        _app.All<Label>("popupTitle").Single(t => t.text == "Practice options").parent.Q<Button>("closeBtn").SendEvent(new NavigationSubmitEvent());
+        var logged = _app.Logs.Count;
+        Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
+        StartedApp.Until(() => { lock (_app.Logs) return _app.Logs.Skip(logged).Any(l => l.Contains("Intermediate beats 0-7680 count-in 3840")); });
+    }
+
+    /// <summary>Plays Ode to Joy's melody at a level that waits for each note.</summary>
+    void PlayTheMelody()
+    {
+        StartedApp.Until(() => Text("attemptText") == "Ode to Joy · Beginner");
+        var melody = new[] { "E4", "E4", "F4", "G4", "G4", "F4", "E4", "D4", "C4", "C4", "D4", "E4", "E4", "D4", "D4" };
+        for (var hit = 1; hit <= 15; hit++)
+        {
+            Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, melody[hit - 1], 30);
+            StartedApp.Until(() => Text("grade")?.StartsWith(hit + " of 15 notes") == true);
+            var released = System.Diagnostics.Stopwatch.StartNew();
+            StartedApp.Until(() => released.ElapsedMilliseconds > 650);       // the music reaches the next note
+        }
     }
 
     [Fact]
@@ -78,16 +112,10 @@ public sealed class PlayTests : IDisposable
         StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Beginner");
         Assert.Equal("Best: 0 stars", Text("outcomeStars"));                // passed below the challenge's level
         _app.Press("continueBtn");
-        StartedApp.Until(() => Text("attemptText") == "Ode to Joy · Beginner");
-        var melody = new[] { "E4", "E4", "F4", "G4", "G4", "F4", "E4", "D4", "C4", "C4", "D4", "E4", "E4", "D4", "D4" };
-        for (var hit = 1; hit <= 15; hit++)
-        {
-            Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, melody[hit - 1], 30);
-            StartedApp.Until(() => Text("grade")?.StartsWith(hit + " of 15 notes") == true);
-            var released = System.Diagnostics.Stopwatch.StartNew();
-            StartedApp.Until(() => released.ElapsedMilliseconds > 650);       // the music reaches the next note
-        }
+        PlayTheMelody();
         StartedApp.Until(() => Text("outcomeStars") == "This try: 1 star · best: 1");
+        Assert.Equal("New star!", Text("scoreHeadline"));
+        Assert.Equal("A new best for this challenge", Text("pointsLine"));
         _app.Press("returnBtn");
         StartedApp.Until(() => _app.All<Label>().Any(l => l.text == challenge + "1 of 3 stars"));
     }

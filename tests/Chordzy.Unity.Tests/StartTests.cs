@@ -137,11 +137,17 @@ public sealed class StartTests : IDisposable
         File.Delete(TunePrefs.FilePath);
     }
 
-    /// <summary>The player as a process, with launch arguments; its output is read line by line.</summary>
-    static Process Player(string arguments) => Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" " + arguments)
+    /// <summary>The player as a process, with launch arguments; its output is read line by line. A player still running
+    /// after two minutes is ended, so that a fault fails its test instead of holding the run.</summary>
+    static Process Player(string arguments)
     {
-        RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-    })!;
+        var player = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Player.dll")}\" " + arguments)
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        })!;
+        System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ => player.Kill(true));
+        return player;
+    }
 
     static string ReadUntil(Process player, string text)
     {
@@ -158,7 +164,7 @@ public sealed class StartTests : IDisposable
         var port = int.Parse(player.StandardError.ReadLine()!.Split(':').Last());
         player.StandardInput.WriteLine("chordzy://help");
         var output = ReadUntil(player, "[SCREEN] help");
-        foreach (var link in new[] { "remote/hover?target=toc-link", "remote/scroll?to=faq", "remote/links", "remote/scroll?to=bottom", "remote/hover?target=related-link", "remote/press?button=menuBtn", "remote/tree?max=3", "remote/capture-frame", "remote/fly" })
+        foreach (var link in new[] { "remote/scroll?to=faq", "remote/links", "remote/scroll?to=top", "remote/hover?target=toc-link", "remote/scroll?to=bottom", "remote/hover?target=related-link", "remote/press?button=menuBtn", "remote/tree?max=3", "remote/capture-frame", "remote/fly" })
             player.StandardInput.WriteLine("chordzy://" + link);
         output += ReadUntil(player, "remote/fly");
         using (var remote = new System.Net.Sockets.TcpClient("127.0.0.1", port))
@@ -178,7 +184,7 @@ public sealed class StartTests : IDisposable
         player.WaitForExit();
         Assert.Contains("[REMOTE] press button=menuBtn → submitted visible button menuBtn", output);
         Assert.Contains("[REMOTE] tree max=3 → 3 element(s)", output);
-        Assert.Contains("[REMOTE] links  → 3 link(s) on screen, 0 off", output);
+        Assert.Contains("[REMOTE] links  → 1 link(s) on screen, 0 off", output);
         Assert.Contains("[REMOTE] scroll to=faq → scrolled to faq", output);
         Assert.Contains("hover target=toc-link → hovered toc-link \"Your first song\"", output);
         Assert.Contains("hover target=related-link → hovered related-link \"Tools\"", output);

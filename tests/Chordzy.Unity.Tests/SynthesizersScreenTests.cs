@@ -110,8 +110,10 @@ public sealed class SynthesizersScreenTests : IDisposable
         using (var stream = File.OpenRead(Path.Combine(_storage, font.FileId + ".sf2")))
             Assert.Equal([(0, 62, 0), (63, 127, 12)], Sf2File.Read(stream).Presets[0].Zones.Select(z => ((int)z.KeyLow, (int)z.KeyHigh, z.CoarseTune)));
 
+        var keyboard = _tune.AudioVideo.Instruments.Connect(new Audio.Midi.StandInMidiInput("Keyboard"));
         Press("Use on Keyboard");
         Until(() => Texts().Contains("Keyboard now plays Split Grand."));
+        Assert.NotNull(keyboard.Synth);
         Assert.Equal(saved.Id, _tune.Me.CurrentUser.Instruments[0].SynthId);
         Press("Copy link");
         Assert.Equal("http://localhost:5000/synthesizers/" + saved.Id, GUIUtility.systemCopyBuffer);
@@ -128,6 +130,7 @@ public sealed class SynthesizersScreenTests : IDisposable
         Until(() => Texts().Contains("Shared by learners"));
         Assert.DoesNotContain(_tune.Data.Rows<InstrumentSynthesizer>(), s => s.UserId != null);
         Assert.Null(_tune.Me.CurrentUser.Instruments[0].SynthId);
+        Assert.Null(keyboard.Synth);                                      // it no longer sounds through the deleted one
     }
 
     [Fact]
@@ -137,7 +140,7 @@ public sealed class SynthesizersScreenTests : IDisposable
         _tune.AudioVideo.Instruments.Connect(stage);
         _app.Open("account/instruments");
         _app.Press("Add Stage");
-        StartedApp.Until(() => _app.All<Label>().Any(l => l.text == "Stage plays the default synthesizer"));
+        StartedApp.Until(() => _app.All<Label>().Any(l => l.text == "Stage plays no synthesizer"));
         _app.Open("synthesizers/GeneralUserGS-128-000-Standard");
         Press("Use on Stage");
         Until(() => Texts().Contains("Stage now plays Standard Drum Kit."));

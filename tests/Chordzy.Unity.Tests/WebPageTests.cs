@@ -52,6 +52,8 @@ public sealed class WebPageTests : IDisposable
         Assert.Equal("https://example.com/keyboards/61", Application.OpenedUrls.Last());
         welcome.Query<LinkElement>().First().SendEvent(new ClickEvent());
         StartedApp.Until(() => _app.Scene.Screens.CurrentScreen is ToolsScreen);
+        _app.Open("help#faq");                                                  // a section, from another screen
+        StartedApp.Until(() => _app.Find<VisualElement>("faq").worldBound.y == document.worldBound.y);
     }
 
     [Fact]
@@ -65,7 +67,7 @@ public sealed class WebPageTests : IDisposable
     }
 
     [Fact]
-    public async Task APdfWithoutADownloadRouteShowsTheErrorToast()
+    public async Task AConfirmedMusiciansPaidPdfIsRequestedFromItsDownloadRoute()
     {
         await _app.Tune.BeginRequest<AuthMutation>().SignUp(new SignUpArgs { Email = "ann@example.org", Username = "ann", Password = "a long password" }).Execute();
         await _app.Tune.BeginRequest<AuthMutation>().UserVerify(new VerifyUserCodeArgs { Email = "ann@example.org", Code = Accounts.Outbox.Last().Secret }).Execute();
@@ -73,7 +75,7 @@ public sealed class WebPageTests : IDisposable
         _app.Open("help");
         Action("SCALE BOOK").SendEvent(new NavigationSubmitEvent());
         StartedApp.Until(() => Toasts().Length > 0);
-        Assert.Equal(["PDF download: That PDF could not be saved. Please try again."], Toasts());
+        Assert.Equal(["PDF download: That PDF could not be downloaded. Please try again."], Toasts());  // no server here
     }
 
     [Fact]

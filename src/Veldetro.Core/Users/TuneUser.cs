@@ -43,4 +43,7 @@ public class TuneUser : ModelId
     /// <summary>The install the current request comes from, once known.</summary>
     [NotMapped]
     public UserInstall? CurrentRequestInstall { get; set; }
+
+    /// <summary>The account as a reply carries it: the server's later changes to its fields do not show in the copy.</summary>
+    public TuneUser Copy() => (TuneUser)MemberwiseClone();
 }

@@ -18,12 +18,12 @@ namespace BrewedInk.MarkdownSupport
 
         public string href { get; }
 
-        /// <summary>Every link shown on an enabled document, with what is wrong with it (null when nothing): no text, no
+        /// <summary>Every link shown in the window on an enabled document, with what is wrong with it (null when nothing): no text, no
         /// address, or an address that is neither absolute nor a path.</summary>
         public static List<(string Title, string Fault)> InspectShown() =>
             UnityEngine.Object.FindObjectsByType<UIDocument>().Where(d => d.rootVisualElement.panel != null)
                 .SelectMany(d => d.rootVisualElement.Query<LinkElement>().ToList())
-                .Where(l => l.resolvedStyle.display == DisplayStyle.Flex && l.worldBound.width > 0)
+                .Where(l => l.resolvedStyle.display == DisplayStyle.Flex && l.worldBound.width > 0 && l.worldBound.Overlaps(new Rect(0, 0, Screen.width, Screen.height)))
                 .Select(l => (l.text, Fault(l))).ToList();
 
         private static string Fault(LinkElement link) =>

@@ -6,7 +6,7 @@ namespace UnityEngine
     {
         /// <summary>Where the app keeps its files between runs.</summary>
         public static string persistentDataPath { get; } =
-            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Chordzy");
+            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create), "Chordzy");
 
         public static string identifier { get; set; } = "com.chordzy.app";
 

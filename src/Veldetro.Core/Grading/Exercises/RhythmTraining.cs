@@ -80,9 +80,10 @@ public class RhythmTrainingGame {
 		return !echo;
 	}
 
-	/// <summary>A tap, seconds after the phrase's first onset.</summary>
+	/// <summary>A tap, seconds after the phrase's first onset; a tap of the count-in within <see cref="Window"/> of the
+	/// first onset counts for it.</summary>
 	public void Tap(double seconds) {
-		if (Phase == RhythmPhase.Tap) _taps.Add(seconds);
+		if (Phase == RhythmPhase.Tap || Phase == RhythmPhase.CountIn && seconds >= -Window) _taps.Add(seconds);
 	}
 
 	public RhythmResult? Finish() {

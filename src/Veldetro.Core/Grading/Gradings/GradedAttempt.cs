@@ -29,8 +29,7 @@ public class GradedAttempt {
 		Options = options;
 		var stop = Math.Min(options.BeatStop, part.BeatDuration);
 		BeatRange = new BeatSpan(options.BeatStart, Math.Max(0, stop - options.BeatStart));
-		CountInBeats = options.WaitForMe ? 0 : options.CountInBars * part.GetTempoAtBeatNumber(options.BeatStart).MeasureBeatDuration;
-		Timer = new AttemptTimer(part, options.BeatStart, CountInBeats);
+		CountIn();
 		AllMarks = part.Staves.SelectMany(s => s.Measures).SelectMany(m => m.Marks)
 			.Where(m => options.Voices.Count == 0 || options.Voices.Contains(m.Voice))
 			.Select(m => new GradedMark(m, m.Notes
@@ -48,9 +47,9 @@ public class GradedAttempt {
 	public ScorePart ExpectedScorePart { get; }
 	public SkillLevel Skill => Options.Skill;
 	public IConstrainedBeatSpan BeatRange { get; }
-	public long CountInBeats { get; }
+	public long CountInBeats { get; private set; }
 	public object? DrillDown => Options.DrillDownAttempt;
-	public AttemptTimer Timer { get; }
+	public AttemptTimer Timer { get; private set; }
 	public List<GradedMark> AllMarks { get; }
 	public List<PlayedNote> Extras { get; } = new();
 	public IncrementalGrade LastGrade { get; private set; }
@@ -71,6 +70,12 @@ public class GradedAttempt {
 		: $"{Math.Round(ExpectedScorePart.GetTempoAtBeatNumber(Options.BeatStart).Bpm * (Options.Speed > 0 ? Options.Speed / 100.0 : 1))} beats per minute";
 
 	private bool ShowsKeyboardAlways => Options.IsImprov || Skill <= SkillLevel.TotalBeginner;
+
+	/// <summary>Sets the timer at the count-in that the options ask for now (the prompt sets them before play).</summary>
+	public void CountIn() {
+		CountInBeats = Options.WaitForMe ? 0 : Options.CountInBars * ExpectedScorePart.GetTempoAtBeatNumber(Options.BeatStart).MeasureBeatDuration;
+		Timer = new AttemptTimer(ExpectedScorePart, Options.BeatStart, CountInBeats);
+	}
 
 	/// <summary>Moves the timer on by <paramref name="seconds"/> of music; with WaitForMe, no further than the first unplayed note.</summary>
 	public void Update(double seconds) {

@@ -61,7 +61,9 @@ public class Grader : IDisposable {
 			CurrentAttempt = attempt;
 			await _engraver.OnAttemptBeginning(this, attempt);
 			if (_ended) break;
-			_context.Log.Information("[GRADE] attempt {id} {skill} beats {start}-{stop}", attempt.Id, attempt.Skill, options.BeatStart, attempt.BeatRange.BeatNumber + attempt.BeatRange.BeatDuration);
+			attempt.CountIn();
+			_context.Log.Information("[GRADE] attempt {id} {skill} beats {start}-{stop} count-in {countIn}", attempt.Id, attempt.Skill, options.BeatStart,
+				attempt.BeatRange.BeatNumber + attempt.BeatRange.BeatDuration, attempt.CountInBeats);
 			while (_recording.TryTakeNote(out _, out _)) { }
 			_clock.Restart();
 			_attemptComplete = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -22,8 +22,14 @@ namespace Lib
 
         public TunePrefs Prefs { get; } = TunePrefs.Load();
 
-        /// <summary>The signed-in account, as the server last returned it.</summary>
-        public TuneUser CurrentUser { get; set; }
+        private TuneUser _currentUser;
+
+        /// <summary>The signed-in account, as the server last returned it (a copy, as over the wire).</summary>
+        public TuneUser CurrentUser
+        {
+            get => _currentUser;
+            set => _currentUser = value?.Copy();
+        }
 
         public SynthDefCache SynthDefCache { get; } = new();
 

@@ -201,6 +201,7 @@ namespace Pages.Synthesizers
             try
             {
                 await Requests.DeleteSynth(synth.Id);
+                await Tune.RefreshSession();
                 Tune.Navigator.OpenDeepLink(Page.GetTuneDeepLink());
             }
             catch (Exception e)

@@ -45,7 +45,7 @@ namespace Audio.Instruments
             IsLoadingSynth = true;
             try
             {
-                var loaded = await Synthesizer.CreateSynth(_context, Name, synth, 1f);
+                var loaded = synth == null ? null : await Synthesizer.CreateSynth(_context, Name, synth, 1f);
                 Synth?.Dispose();
                 Synth = loaded;
             }

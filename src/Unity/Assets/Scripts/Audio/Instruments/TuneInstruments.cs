@@ -28,12 +28,13 @@ namespace Audio.Instruments
 
         public InstrumentDevice CurrentInstrument { get; set; }
 
-        /// <summary>Each plugged keyboard that is one of the musician's and set to a synthesizer sounds through it.</summary>
+        /// <summary>Each plugged keyboard that is one of the musician's sounds through the synthesizer set on it, or through
+        /// none when it has none.</summary>
         public async UniTask PlayUserSynths(IEnumerable<UserInstrument> keyboards)
         {
-            foreach (var keyboard in keyboards.Where(k => k.SynthId != null))
+            foreach (var keyboard in keyboards)
             foreach (var device in ConnectedMidiDevices.Where(d => d.Name == keyboard.DisplayName))
-                await device.ChangeSynth(_context.Data.Find<InstrumentSynthesizer>(keyboard.SynthId));
+                await device.ChangeSynth(keyboard.SynthId == null ? null : _context.Data.Find<InstrumentSynthesizer>(keyboard.SynthId));
         }
 
         /// <summary>A MIDI keyboard was plugged in (after it is in <see cref="ConnectedMidiDevices"/>).</summary>

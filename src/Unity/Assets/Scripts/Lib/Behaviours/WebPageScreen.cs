@@ -30,11 +30,15 @@ namespace Lib.Behaviours
                 CurrentWebPageController?.Dispose();
                 CurrentWebPageController = new WebPageController(Context, content, this) { ItemData = page };
             }
-            if (link.Hash != null)
-            {
-                await UniTask.Yield();
-                CurrentWebPageController.ScrollToSection(link.Hash);
-            }
+            if (link.Hash != null) ScrollWhenShown(CurrentWebPageController, link.Hash).Forget();
+        }
+
+        /// <summary>Scrolls to a section once the screen shows and lays it out: a link opens its screen after handling it.</summary>
+        private async UniTask ScrollWhenShown(WebPageController controller, string hash)
+        {
+            await UniTask.WaitUntil(() => IsVisible);
+            await UniTask.Yield();
+            controller.ScrollToSection(hash);
         }
 
         public void OnClickedPlayable(string playId) => PlayPlayableId(playId).Forget();

@@ -37,7 +37,12 @@ namespace Pages.Exercises
 
         public SongStub ItemData { get; set; }
 
-        public void ApplyLaunch(string query) => _launchQuery = query;
+        /// <summary>The link's query; another one while the page shows starts its round as the page shows again.</summary>
+        public void ApplyLaunch(string query)
+        {
+            if (IsVisible && query != _launchQuery) IsVisible = false;
+            _launchQuery = query;
+        }
 
         protected override void OnBecameVisible()
         {

@@ -52,6 +52,7 @@ namespace Pages.Lessons
             }
             Q<Label>("lessonTitle").text = lesson.Title;
             Q<Label>("lessonDescription").text = lesson.Description ?? "";
+            await Tune.RefreshSession();
             var progress = Tune.Me.CurrentUser?.Lessons.FirstOrDefault(l => l.LessonId == lesson.Id);
             foreach (var challenge in lesson.Challenges)
             {

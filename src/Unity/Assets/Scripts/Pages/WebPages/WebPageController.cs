@@ -58,7 +58,7 @@ namespace Pages.WebPages
             var sections = Content.Sections.Select(s => s.Root).ToList();
             var target = link.ScrollTo switch
             {
-                "top" => sections.FirstOrDefault(),
+                "top" => _document.Children().FirstOrDefault(),
                 "bottom" => sections.LastOrDefault(),
                 _ => sections.FirstOrDefault(s => s.name == link.ScrollTo),
             };

@@ -33,7 +33,7 @@ namespace Pages.Account.HardwareSettings.Instruments
             var keyboards = Tune.Me.CurrentUser?.Instruments ?? new();
             Root.Add(new Label(keyboards.Count == 0 ? "You have no keyboards yet." : "Your keyboards"));
             foreach (var keyboard in keyboards)
-                Root.Add(new Label(keyboard.DisplayName + " plays " + (keyboard.SynthId == null ? "the default synthesizer"
+                Root.Add(new Label(keyboard.DisplayName + " plays " + (keyboard.SynthId == null ? "no synthesizer"
                     : Context.Data.Find<InstrumentSynthesizer>(keyboard.SynthId)?.Name ?? keyboard.SynthId)));
             foreach (var device in Tune.AudioVideo.Instruments.ConnectedMidiDevices.Where(d => keyboards.All(k => k.DisplayName != d.Name)))
                 Root.Add(new Button(() => Add(device.Name).Forget()) { text = "Add " + device.Name });
