@@ -20,7 +20,7 @@ public sealed class MetronomeToolTests : System.IDisposable
 
     public MetronomeToolTests()
     {
-        if (File.Exists(TunePrefs.FilePath)) File.Delete(TunePrefs.FilePath);
+        File.Delete(TunePrefs.FilePath);
         _app = new StartedApp();
         _tune = _app.Tune;
         _screen = _app.Scene.Screens.AllScreens.OfType<ToolsScreen>().Single();

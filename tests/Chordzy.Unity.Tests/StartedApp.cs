@@ -42,9 +42,10 @@ public sealed class StartedApp : IDisposable
 
     public TuneUnity Tune => Scene.App.Tune;
 
-    /// <summary>Hands the app a link as the OS would, and waits until it shows.</summary>
+    /// <summary>Hands the app a link as the OS would, on the player's thread, and waits until it shows.</summary>
     public void Open(string path)
     {
+        EngineLoop.Install();                                   // xunit sets a context of its own for each test body
         Application.ActivateDeepLink("chordzy://" + path);
         Until(() => Tune.Navigator.CurrentPage?.Path == path.Split('#', '?')[0].Trim('/'));
     }
@@ -78,6 +79,7 @@ public sealed class StartedApp : IDisposable
 
     public void Dispose()
     {
+        EngineLoop.Quit();
         foreach (var gameObject in UnityEngine.Object.FindObjectsByType<GameObject>()) UnityEngine.Object.Destroy(gameObject);
     }
 }

@@ -4,9 +4,9 @@ namespace UnityEngine
 {
     public static class Application
     {
-        /// <summary>Where the app keeps its files between runs.</summary>
-        public static string persistentDataPath { get; } =
-            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create), "Chordzy");
+        /// <summary>Where the app keeps its files between runs; made, as Unity makes it, when first asked.</summary>
+        public static string persistentDataPath { get; } = System.IO.Directory.CreateDirectory(
+            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create), "Chordzy")).FullName;
 
         public static string identifier { get; set; } = "com.chordzy.app";
 

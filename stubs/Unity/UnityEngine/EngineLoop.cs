@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        private static readonly FrameContext Main = new();
+        private static FrameContext Main = new();
         private static List<TaskCompletionSource> _nextFrame = new();
 
         /// <summary>Makes the calling thread the main thread: continuations posted there run in <see cref="Frame"/>.</summary>
@@ -38,10 +38,12 @@ namespace UnityEngine
             UnityEngine.UIElements.Panel.LayoutAll();
         }
 
-        /// <summary>The player quits: each live behaviour is sent OnApplicationQuit.</summary>
+        /// <summary>The player quits: each live behaviour is sent OnApplicationQuit, and its frame loop stops: what waits
+        /// for a frame or was posted to it never runs. A player started after it gets a loop of its own.</summary>
         public static void Quit()
         {
             foreach (var behaviour in MonoBehaviour.Running.ToArray()) behaviour.Send("OnApplicationQuit");
+            lock (Main) (Main, _nextFrame) = (new(), new());
         }
 
         private sealed class FrameContext : SynchronizationContext
