@@ -117,6 +117,7 @@ namespace Chordzy.Player
                     break;
                 }
             picked.SendEvent(new PointerDownEvent { position = point });
+            picked.SendEvent(new PointerUpEvent { position = point });
             picked.SendEvent(new ClickEvent());
         }
 

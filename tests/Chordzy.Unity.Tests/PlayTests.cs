@@ -14,7 +14,11 @@ public sealed class PlayTests : IDisposable
 {
     readonly StartedApp _app = new();
 
-    public void Dispose() => _app.Dispose();
+    public void Dispose()
+    {
+        _app.Dispose();
+        UnityEngine.Screen.width = 1280;
+    }
 
     Audio.Midi.VirtualKeyboard.VirtualKeyboardController Keyboard => _app.Scene.Keyboard.Keyboard;
 
@@ -101,17 +105,10 @@ public sealed class PlayTests : IDisposable
         StartedApp.Until(() => _app.All<Label>().Any(l => l.text == challenge + "0 of 3 stars"));
         _app.Press("Play ode-to-joy/piano");
         ChooseTheOnScreenPiano();
-        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");
+        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Beginner");      // the challenge's level first
         Assert.Equal(DisplayStyle.Flex, _app.Find<VisualElement>("skillLevel").resolvedStyle.display);
         Keyboard.TapKey(RemoteControlLink.KeyChoices.Pitch, "C4", 30);
-        for (var hit = 1; hit <= 15; hit++)
-        {
-            TapHint();
-            StartedApp.Until(() => Text("grade")?.StartsWith(hit + " of 15 notes") == true);
-        }
-        StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Beginner");
-        Assert.Equal("Best: 0 stars", Text("outcomeStars"));                // passed below the challenge's level
-        _app.Press("continueBtn");
+        StartedApp.Until(() => _app.Logged("[GRADE] attempt"));
         PlayTheMelody();
         StartedApp.Until(() => Text("outcomeStars") == "This try: 1 star · best: 1");
         Assert.Equal("New star!", Text("scoreHeadline"));
@@ -155,17 +152,28 @@ public sealed class PlayTests : IDisposable
     [Fact]
     public void ListeningPlaysTheScoreAndTryItStartsPractice()
     {
+        UnityEngine.Screen.width = 700;                                             // the strip in two pages
         _app.Open("help");
         _app.Find<VisualElement>("first-song").Q<Button>(className: "page-listen-action").SendEvent(new ClickEvent());
         var prompt = Synthesizer.Created.Last(s => s.Id == "prompt");
         StartedApp.Until(() => prompt.Notes.Count(n => n.Velocity > 0) >= 2);
         Assert.Equal([64, 64], prompt.Notes.Where(n => n.Velocity > 0).Take(2).Select(n => n.Pitch));
         Assert.Equal("Melody", _app.Find<DropdownField>("reviewHands").value);      // a beginner hears the melody
+        StartedApp.Until(() => _app.Logged("page 2/2"));
+        var logged = _app.Logs.Count;
         _app.Find<DropdownField>("reviewHands").value = "Both hands";
         StartedApp.Until(() => prompt.Notes.Any(n => n.Velocity > 0 && n.Pitch < 55));
+        lock (_app.Logs) Assert.Contains(_app.Logs.Skip(logged), l => l.Contains("page 1/2"));     // from the first page again
         _app.Press("tryIt");
         ChooseTheOnScreenPiano();
         StartedApp.Until(() => Text("nextText") == "Next Up: Ode to Joy · Total Beginner");
         Assert.NotNull(_app.Tune.Data.Rows<PracticeSession>().Single(p => p.IsReview).ListenedSeconds);
+
+        var clock = System.Diagnostics.Stopwatch.StartNew();      // a pitch sounded again after a release of all keeps its length
+        _ = _app.Tune.AudioVideo.Prompt.PlayMidiAsync(84, TimeSpan.FromMilliseconds(50), 80, default);
+        _app.Tune.AudioVideo.Prompt.ReleaseAll();
+        _ = _app.Tune.AudioVideo.Prompt.PlayMidiAsync(84, TimeSpan.FromSeconds(5), 80, default);
+        StartedApp.Until(() => clock.ElapsedMilliseconds > 300);
+        Assert.Equal(80, prompt.Notes.Last(n => n.Pitch == 84).Velocity);
     }
 }

@@ -62,6 +62,8 @@ public class GradingRulesTests
         Assert.Equal(1.2m, BeatToTime.GetTimeOfBeatNumber(part, 960));
         Assert.Equal(1.2m + 0.5m, BeatToTime.GetTimeOfBeatNumber(part, 1440));
         Assert.Equal(120, BeatToTime.GetTempoAtBeatNumber(part, 1000).Bpm);
+        var halves = MusicXmlReader.Read(Xml.Replace("<beat-type>4", "<beat-type>2"), "x").Parts[0];     // the sound's tempo counts quarters
+        Assert.Equal(0.5m, BeatToTime.GetTimeOfBeatNumber(halves, 480));
     }
 
     [Fact]
@@ -106,6 +108,9 @@ public class GradingRulesTests
         Assert.True(trainer.CreateSkillMap()[SkillLevel.Expert]);
         Assert.True(ScorePlayableTrainer.Passes(new() { Accuracy = 9000, Timing = 6000 }));
         Assert.False(ScorePlayableTrainer.Passes(new() { Accuracy = 9000, Timing = 5999 }));
+        var challenge = new Veldetro.Core.Lessons.LessonChallenge { PlayableId = "two-hands/P1", PassingLevel = SkillLevel.Intermediate };
+        var lesson = new Grading.Training.Trainers.LessonChallengeTrainer(new UserTrainingState(null!, new PracticeSession()), part, challenge);
+        Assert.Equal(SkillLevel.Intermediate, lesson.GetNextGradingOptions().Result!.Skill);      // a lesson starts at its passing level
     }
 
     [Fact]

@@ -824,6 +824,8 @@ namespace Pages.Play
                                    / (speedPercent / 100d);
                         position = 0;
                         nextNote = 0;
+                        page = 0;
+                        ShowPreviewPage(0);
                         settingsChanged = false;
                     }
 

@@ -91,6 +91,10 @@ namespace UnityEngine.UIElements
     {
     }
 
+    public class PointerUpEvent : PointerEventBase<PointerUpEvent>
+    {
+    }
+
     public class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
     {
     }

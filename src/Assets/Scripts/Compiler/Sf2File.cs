@@ -201,7 +201,7 @@ namespace Veldetro.Core.Synths.Sf2
                 return (low, high);
             }
             int Total(ushort id, int fallback = 0) => Get(ig, id, fallback) + Get(pg, id);
-            long TotalIndex(ushort fine, ushort coarse) => Total(fine, 0) + (32768L * Total(coarse, 0));
+            long TotalIndex(ushort fine, ushort coarse) => Get(ig, fine) + (32768L * Get(ig, coarse));     // instrument level only
             var (keyLow, keyHigh) = Range(pg, ig, SoundFontGenerators.KeyRange);
             var (velocityLow, velocityHigh) = Range(pg, ig, SoundFontGenerators.VelocityRange);
             var root = Get(ig, SoundFontGenerators.OverridingRootKey, -1);

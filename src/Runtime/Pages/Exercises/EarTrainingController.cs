@@ -30,6 +30,7 @@ namespace Pages.Exercises
         private CancellationTokenSource _playCts;
         private string _launchQuery;
         private string _startedQuery;
+        private int _round;     // a new round each time the page shows; an older one still loading stops
 
         public SongStub ItemData { get; set; }
 
@@ -76,6 +77,7 @@ namespace Pages.Exercises
 
         protected override void OnBecameHidden()
         {
+            _round++;
             CancelPlayback();
             base.OnBecameHidden();
         }
@@ -83,6 +85,8 @@ namespace Pages.Exercises
         private async UniTask StartRound()
         {
             _startedQuery = _launchQuery;
+            _game = null;
+            var round = _round;
             var song = ItemData ?? ExercisesSeed.EarTraining.Songs.First();
             var score = song.Scores.First().Data;
             var part = score.Parts.First();
@@ -91,6 +95,7 @@ namespace Pages.Exercises
                 Context = Context,
                 InstrumentType = InstrumentType.Piano
             }).Execute();
+            if (round != _round) return;
             var launchSeed = ExercisePreparation.ParseSeed(_launchQuery);
             var seed = launchSeed ?? new System.Random().Next(1, int.MaxValue);
             var session = await Context.BeginRequest<GradeMutations>().GradePrepare(new GradePrepareArgs
@@ -103,6 +108,7 @@ namespace Pages.Exercises
                 ExerciseSeed = seed,
                 StageId = "tonic-triad"
             }).Execute();
+            if (round != _round) return;
             _sessionId = session.Id;
             _clientAttemptId = Guid.NewGuid().ToString("N");
             var prepared = session.ExercisePreparation

@@ -106,9 +106,10 @@ public static class MusicXmlReader
 
     private static long Ticks(XElement item, int divisions) => (long)((decimal?)item.Element("duration") ?? 0) * Divisions / Math.Max(1, divisions);
 
+    /// <summary>A tempo from <paramref name="bpm"/> quarters a minute (as MusicXML's sound counts), in the meter's beats.</summary>
     private static void AddTempo(ScorePart part, long at, double bpm, int numerator, int denominator)
     {
         part.Tempos.RemoveAll(t => t.BeatNumber == at);
-        part.Tempos.Add(new ScoreTempo { BeatNumber = at, Bpm = bpm, Divisions = Divisions, Qpb = 4m / denominator, Numerator = numerator, Denominator = denominator });
+        part.Tempos.Add(new ScoreTempo { BeatNumber = at, Bpm = bpm * denominator / 4, Divisions = Divisions, Qpb = 4m / denominator, Numerator = numerator, Denominator = denominator });
     }
 }

@@ -141,7 +141,7 @@ namespace Veldetro.Core.WebPages.Generators
             if (primary == null) return new List<string>();
 
             var result = new List<string> { Line(primary) };
-            result.AddRange(ordered.Where(c => c != primary).Select(Line).Distinct().Take(MaxSecondaries));
+            result.AddRange(ordered.Where(c => c != primary && c.Keyword != primary.Keyword).Select(Line).Distinct().Take(MaxSecondaries));
             return result;
         }
 

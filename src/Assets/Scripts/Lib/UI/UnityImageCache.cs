@@ -170,6 +170,7 @@ namespace Lib.UI
                         ZContexts.Debug(context.Log, "[IMG-CACHE] wrote meta image from {url} in {time}ms", url, sw.ElapsedMilliseconds);
                         // Upload from the bytes we already have (faster than reading again, and avoids dup decode)
                         var newTex = LoadTextureFromBytes(bytes, linear);
+                        if (newTex == null) System.IO.File.Delete(metaPath);       // not an image: fetched again next time
                         ZContexts.Debug(context.Log, "[IMG-CACHE] loaded bytes from {url} in {time}ms", url, sw.ElapsedMilliseconds);
                         tcs.TrySetResult(newTex);
                         ZContexts.Debug(context.Log, "[IMG-CACHE] set result {url} in {time}ms", url, sw.ElapsedMilliseconds);

@@ -72,7 +72,7 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
         _resultControls.style.display = DisplayStyle.None;
         _resultControls.Add(Button("Retry", () => Run(false).Forget()));
         _resultControls.Add(Button("Play this rhythm on piano", () => {
-            var song = ExercisesSeed.RhythmTraining.Songs.First();
+            var song = ItemData ?? ExercisesSeed.RhythmTraining.Songs.First();
             ExercisesScreen.PlayPlayableId(RhythmTrainingRound.StageScore(song, _game?.StageId ?? _stage).Id).Forget();
         }));
         Root.Add(_resultControls);

@@ -313,7 +313,7 @@ namespace Pages.Play
             Grader.IsPaused = true;
             UpdateUI();
             await Tasks.WaitUntil(() => !IsScrubbing);
-            Grader.IsPaused = wasPaused;
+            if (Grader != null) Grader.IsPaused = wasPaused;
             UpdateUI();
         }
 
@@ -330,7 +330,7 @@ namespace Pages.Play
             {
                 _backingPlan = BackingPlan.For(attempt.ExpectedScorePart.Score, attempt.ExpectedScorePart,
                     Tune.Me.Prefs.Backing);
-                await Lib.TuneUnity.Singleton.AudioVideo.Backing.Prepare(_backingPlan);
+                if (Lib.TuneUnity.Singleton.AudioVideo.Backing is { } backing) await backing.Prepare(_backingPlan);
                 ZContexts.Information(Tune.Log, "[BACKING] plan {roles} for {attempt}", _backingPlan.Roles, attempt.Id);
             }
             _playNotesPrompt.HidePrompt();

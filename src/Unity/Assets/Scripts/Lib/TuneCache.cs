@@ -23,7 +23,7 @@ namespace Lib
         public UniTask<ScorePart> LoadPlayableScore(Score score, InstrumentType instrumentType)
         {
             var parts = score.Linked().Parts;
-            return new UniTask<ScorePart>(System.Threading.Tasks.Task.FromResult(parts.FirstOrDefault(p => p.Instrument == instrumentType) ?? parts.First()));
+            return UniTask.FromResult(parts.FirstOrDefault(p => p.Instrument == instrumentType) ?? parts.First());
         }
     }
 }

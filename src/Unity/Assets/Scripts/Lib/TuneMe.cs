@@ -43,7 +43,8 @@ namespace Lib
             var path = Application.consoleLogPath;
             if (string.IsNullOrEmpty(path) || !File.Exists(path) || CurrentUser == null)
                 return;
-            await _context.BeginRequest<AuthMutation>().SubmitLogFile(Path.GetFileName(path), Prefs.ClientId, await File.ReadAllTextAsync(path)).Execute();
+            using var log = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));  // the engine still writes it
+            await _context.BeginRequest<AuthMutation>().SubmitLogFile(Path.GetFileName(path), Prefs.ClientId, await log.ReadToEndAsync()).Execute();
         }
     }
 }

@@ -14,5 +14,7 @@ public class LessonChallengeTrainer : ScorePlayableTrainer {
 
 	public LessonChallenge Challenge { get; }
 
+	protected override SkillLevel FirstLevel => Challenge.PassingLevel;
+
 	protected override SkillLevel FinalLevel => (SkillLevel)Math.Min((int)Challenge.PassingLevel + StarRating.MaxStars - 1, (int)SkillLevel.Expert);
 }

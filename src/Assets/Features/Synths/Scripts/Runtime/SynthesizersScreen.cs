@@ -311,6 +311,11 @@ namespace Pages.Synthesizers
                 var synth = new InstrumentSynthesizer { Id = "synth-preview-" + index, Name = part.SourceName, InstrumentCategory = file.InstrumentCategory };
                 synth.Sections.Add(new InstrumentSynthSection { Id = synth.Id, SynthId = synth.Id, SynthFileId = file.Id, SynthFile = file });
                 synthesizer = await Synthesizer.CreateSynth(Tune, synth.Id, synth, 1.0f);
+                if (_previews.TryGetValue(index, out var made))     // an earlier press made one meanwhile
+                {
+                    synthesizer.Dispose();
+                    synthesizer = made;
+                }
                 _previews[index] = synthesizer;
             }
 

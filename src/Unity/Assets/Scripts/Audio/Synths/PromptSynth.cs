@@ -13,7 +13,7 @@ namespace Audio.Synths
     {
         public const int Velocity = 80;
         private readonly Synthesizer _synth;
-        private readonly List<int> _held = new();  // a pitch once for each sounding note
+        private readonly List<(int Midi, object Note)> _held = new();  // each sounding note: its pitch, and itself
 
         public PromptSynth(Synthesizer synth)
         {
@@ -32,20 +32,21 @@ namespace Audio.Synths
         public async UniTask PlayMidiAsync(int midi, TimeSpan duration, int velocity, CancellationToken cancellation)
         {
             _synth.PressNote(midi, 0, velocity);
-            _held.Add(midi);
+            var held = (midi, new object());
+            _held.Add(held);
             try
             {
                 await UniTask.Delay(duration, cancellationToken: cancellation);
             }
             finally
             {
-                if (_held.Remove(midi) && !_held.Contains(midi)) _synth.ReleaseNote(midi, 0);
+                if (_held.Remove(held) && !_held.Any(h => h.Midi == midi)) _synth.ReleaseNote(midi, 0);
             }
         }
 
         public void ReleaseAll()
         {
-            foreach (var midi in _held.Distinct().ToList()) _synth.ReleaseNote(midi, 0);
+            foreach (var midi in _held.Select(h => h.Midi).Distinct().ToList()) _synth.ReleaseNote(midi, 0);
             _held.Clear();
         }
     }

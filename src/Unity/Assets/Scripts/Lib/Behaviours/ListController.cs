@@ -30,13 +30,15 @@ namespace Lib.Behaviours
             {
                 var row = new VisualElement();
                 row.Add(new Label { name = "name" });
+                row.RegisterCallback<ClickEvent>(_ => _callback(((C)row.userData).Item));
                 return row;
             };
             _list.bindItem = (element, index) =>
             {
+                if (element.userData is C old && _rows.Remove(old)) old.Dispose();     // a recycled row's controller
                 var row = CreateController(element);
                 row.ItemData = items[index];
-                element.RegisterCallback<ClickEvent>(_ => _callback(items[index]));
+                element.userData = row;
                 _rows.Add(row);
             };
             _list.Rebuild();

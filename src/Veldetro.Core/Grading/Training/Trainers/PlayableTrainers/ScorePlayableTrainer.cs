@@ -34,12 +34,15 @@ public class ScorePlayableTrainer : IPlayableTrainer {
 
 	protected virtual SkillLevel FinalLevel => SkillLevel.Expert;
 
+	/// <summary>The level a part starts at when none was passed before.</summary>
+	protected virtual SkillLevel FirstLevel => ScorePart.IntroLevels.DefaultIfEmpty(SkillLevel.TotalBeginner).First();
+
 	public static bool Passes(GradedObject grade) => grade.Accuracy >= PassAccuracy && grade.Timing >= PassTiming;
 
 	public Task<GradingOptions?> GetNextGradingOptions() {
 		SkillLevel level;
 		if (GradeOpts == null)
-			level = _passed.Count == 0 ? ScorePart.IntroLevels.DefaultIfEmpty(SkillLevel.TotalBeginner).First() : (SkillLevel)Math.Min((int)_passed.Max() + 1, (int)FinalLevel);
+			level = _passed.Count == 0 ? FirstLevel : (SkillLevel)Math.Min((int)_passed.Max() + 1, (int)FinalLevel);
 		else if (_last!.IsLevelUp && GradeOpts.Skill >= FinalLevel)
 			return Task.FromResult<GradingOptions?>(null);
 		else

@@ -38,8 +38,11 @@ namespace Pages.Play.InfiniteScroll
         {
             Root = Renderer;
             if (existing is Engraved same) return same;
-            Renderer.Content.Clear();
-            _engraved.Clear();
+            if (parentContainer == null)        // a part's container starts the music anew; a nested one keeps it
+            {
+                Renderer.Content.Clear();
+                _engraved.Clear();
+            }
             var element = Place(new VisualElement { name = uuid }, pos, range.BeatNumber);
             element.style.width = size.Width;
             element.style.height = size.Height;

@@ -17,6 +17,7 @@ namespace Pages.Account.UserSettings.Search
         private readonly Button _searchBtn;
         private readonly TextField _searchField;
         private readonly Action<List<Score>> _searching;
+        private int _search;        // the latest search; an older one's results are dropped
         
         public SearchMusicFormController(IZContext context, VisualElement root,Action<List<Score>> onSearching) : base(context, root)
         {
@@ -31,6 +32,7 @@ namespace Pages.Account.UserSettings.Search
 
         private async UniTask BeginSearch()
         {
+            var search = ++_search;
             Results = new List<Score>();
             _searching.Invoke(null);
             
@@ -42,15 +44,25 @@ namespace Pages.Account.UserSettings.Search
 
             Context.Analytics?.Search(_searchField.text);
             
-            var songs = await ZContexts
-                .BeginRequest<SongsQuery>(Context)
-                    .SearchScores(new SearchSongsArgs
-                    {
-                        Context = Context,
-                        Query = _searchField.text
-                    })
-                .Execute();
-            
+            List<Score> songs;
+            try
+            {
+                songs = await ZContexts
+                    .BeginRequest<SongsQuery>(Context)
+                        .SearchScores(new SearchSongsArgs
+                        {
+                            Context = Context,
+                            Query = _searchField.text
+                        })
+                    .Execute();
+            }
+            catch (Exception e)
+            {
+                Log.Warning(e, "[SEARCH] failed");
+                songs = new List<Score>();
+            }
+            if (search != _search) return;
+
             Results = songs;
             _searching.Invoke(Results);
         }
