@@ -56,9 +56,9 @@ namespace Pages.Account.UserSettings.Search
                         })
                     .Execute();
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                Log.Warning(e, "[SEARCH] failed");
+                ZContexts.Warning(Log, ex, "[SEARCH] failed");
                 songs = new List<Score>();
             }
             if (search != _search) return;
