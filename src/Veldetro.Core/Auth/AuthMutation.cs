@@ -48,12 +48,10 @@ public class AuthMutation : ZMutationBase
          nameof(Login),
          async set =>
          {
-            IZContext context = Context;
-            Installation? newInstall = install;
             TuneSession session = await Context.GetRequiredService<ITuneAuthenticator>()
                .Login(args, install);
 
-            return await AddInstall(context, newInstall, session, attribution);
+            return await AddInstall(Context, install, session, attribution);
          });
    }
 
@@ -77,12 +75,10 @@ public class AuthMutation : ZMutationBase
          nameof(SignUp),
          async set =>
          {
-            IZContext context = Context;
-            Installation? newInstall = install;
             TuneSession session = await Context.GetRequiredService<ITuneAuthenticator>()
                .SignUp(args, install, termsVersion, termsAccepted, next);
 
-            return await AddInstall(context, newInstall, session, attribution);
+            return await AddInstall(Context, install, session, attribution);
          });
    }
 
@@ -126,12 +122,10 @@ public class AuthMutation : ZMutationBase
          nameof(CompleteDownloadSignup),
          async set =>
          {
-            IZContext context = Context;
-            Installation? newInstall = install;
             TuneSession session = await Context.GetRequiredService<ITuneAuthenticator>()
                .CompleteDownloadSignup(request);
 
-            return await AddInstall(context, newInstall, session, attribution);
+            return await AddInstall(Context, install, session, attribution);
          });
    }
 
@@ -184,12 +178,12 @@ public class AuthMutation : ZMutationBase
          async set =>
          {
             ITuneAuthenticator auth = Context.GetRequiredService<ITuneAuthenticator>();
-            TuneUser olduser =
+            TuneUser oldUser =
                await DataModelLoader.LoadRequiredModelId<TuneUser>(Context, oldUserId, true);
-            TuneUser newuser =
+            TuneUser newUser =
                await DataModelLoader.LoadRequiredModelId<TuneUser>(Context, newUserId, true);
 
-            return await auth.MigrateUser(olduser, newuser);
+            return await auth.MigrateUser(oldUser, newUser);
          });
    }
 

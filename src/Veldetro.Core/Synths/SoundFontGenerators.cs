@@ -92,7 +92,9 @@ public static class SoundFontGenerators
     // Generators stored in the zone's own columns, plus every generator the zone view exposes.
     private static readonly HashSet<ushort> Owned =
     [
-        0, 1, 2, 3, 4, 12, 41, 43, 44, 45, 48, 50, 51, 52, 53, 58,
+        StartAddressOffset, EndAddressOffset, LoopStartAddressOffset, LoopEndAddressOffset, StartAddressCoarseOffset,
+        EndAddressCoarseOffset, Instrument, KeyRange, VelocityRange, LoopStartAddressCoarseOffset, Attenuation,
+        LoopEndAddressCoarseOffset, CoarseTune, FineTune, SampleID, OverridingRootKey,
         .. SoundFontZoneGenerator.All.Select(g => g.Id)
     ];
 }

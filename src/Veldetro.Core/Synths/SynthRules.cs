@@ -8,7 +8,7 @@ namespace Veldetro.Core.Synths;
 
 public static class SynthRules {
   public const int MaxParts = 4;
-  public const int MaxZones = 128;
+  public const int MaxNameLength = 128;
   public const int MaxSynthsPerUser = 50;
   public const int MaxSoundFontsPerUser = 20;
   public const long MaxFileBytesPerUser = 512L * 1024 * 1024;
@@ -19,7 +19,7 @@ public static class SynthRules {
     if (input == null) throw new ArgumentNullException(nameof(input));
     input.Name = input.Name?.Trim() ?? "";
     input.Description = input.Description?.Trim();
-    if (input.Name.Length < 1 || input.Name.Length > MaxZones)
+    if (input.Name.Length < 1 || input.Name.Length > MaxNameLength)
       throw new ArgumentException("Name must contain 1–128 characters.");
     if (input.Description?.Length > 512)
       throw new ArgumentException("Description must contain at most 512 characters.");
@@ -52,7 +52,7 @@ public static class SynthRules {
 
   public static string Summary(IEnumerable<SoundFontZoneInput> zones, Func<string, string> sourceName) {
     string text = string.Join(" · ", zones.Select(z => sourceName(z.SourceFileId ?? z.SampleId ?? "") + " " + z.KeyLow + "–" + z.KeyHigh + (z.Transpose == 0 ? "" : " " + (z.Transpose > 0 ? "+" : "") + z.Transpose)));
-    return text.Length <= MaxZones ? text : text[..(MaxZones - 1)] + "…";
+    return text.Length <= MaxNameLength ? text : text[..(MaxNameLength - 1)] + "…";
   }
 
   public static string CardSummary(InstrumentSynthesizer synth) => synth.Sections.FirstOrDefault()?.SynthFile?.Name ?? "";

@@ -47,18 +47,18 @@ public class SynthSeed : DataSeed<InstrumentSynthesizer, SynthStub>, IDefineSynt
       list.Sort((a, b) => string.Compare(a.Id, b.Id, StringComparison.Ordinal));
       return list.Select(SynthStub.FromSynthFile).ToList();
     } catch (Exception ex) {
-      ((IHaveLogger)Context).Log.Error(ex, "[SYNTH] failed to load stubs");
+      Context.Log.Error(ex, "[SYNTH] failed to load stubs");
       return new();
     }
   }
 
-  public static string SynthFilesJsonResourcePath => System.IO.Path.Combine("synths", SynthFilesJsonFn);
-  public static string SynthPublicCatalogJsonResourcePath => System.IO.Path.Combine("synths", SynthPublicCatalogJsonFn);
-  public static string SynthBackupJsonResourcePath => System.IO.Path.Combine("synths", "public-catalog-backup.json");
+  public static string SynthFilesJsonResourcePath => Path.Combine("synths", SynthFilesJsonFn);
+  public static string SynthPublicCatalogJsonResourcePath => Path.Combine("synths", SynthPublicCatalogJsonFn);
+  public static string SynthBackupJsonResourcePath => Path.Combine("synths", "public-catalog-backup.json");
 
   private string GetSynthFileData() {
     return Context.App.Storage.Assets.GetResourceText(SynthFilesJsonResourcePath)
-           ?? throw new System.NullReferenceException($"File {SynthFilesJsonResourcePath} not found in resources");
+           ?? throw new NullReferenceException($"File {SynthFilesJsonResourcePath} not found in resources");
   }
 
   public List<SynthStub> AllForInstrumentCategory(InstrumentCategory instrumentCategory) =>
@@ -79,11 +79,11 @@ public class SynthSeed : DataSeed<InstrumentSynthesizer, SynthStub>, IDefineSynt
       var preferred = synths.FirstOrDefault(v => v.Data.Id == id);
       if (preferred != null) return preferred.Data;
     }
-    var chaosOpts = synths.Where(s => s.Data.Sections.All(a => a.SynthFile.FileName == DefaultSoundFont)).ToList();
-    if (chaosOpts.Any()) {
-      if (chaosOpts.Count > 1)
-        Log.Debug("[SYNTH] multiple Fluid options: {opts}", chaosOpts.SelectMany(f => f.Data.Sections.Select(s => s.SynthFile.Id)));
-      return chaosOpts.First().Data;
+    var defaultFontSynths = synths.Where(s => s.Data.Sections.All(a => a.SynthFile.FileName == DefaultSoundFont)).ToList();
+    if (defaultFontSynths.Any()) {
+      if (defaultFontSynths.Count > 1)
+        Log.Debug("[SYNTH] multiple Fluid options: {opts}", defaultFontSynths.SelectMany(f => f.Data.Sections.Select(s => s.SynthFile.Id)));
+      return defaultFontSynths.First().Data;
     }
 
     return synths.First().Data;
@@ -97,19 +97,19 @@ public class SynthSeed : DataSeed<InstrumentSynthesizer, SynthStub>, IDefineSynt
     await AssumePublicSynths();
   }
 
-  string PublicCatalogResourcePath => System.IO.Path.Combine(Context.App.Storage.Assets.ResourceDirectory,
+  string PublicCatalogResourcePath => Path.Combine(Context.App.Storage.Assets.ResourceDirectory,
     SynthPublicCatalogJsonResourcePath);
   public static async Task<List<InstrumentSynthesizer>> SavePublicSynths(IZContext context) {
     var publicSynths = await SynthQuery.GetPublicSynths(context);
     var activeSynths = publicSynths.Where(TuneLib.SynthSeed.AdmitsPublicSynth).ToList();
-    var catalogPath = System.IO.Path.Combine(
+    var catalogPath = Path.Combine(
     context.App.Storage.Assets.ResourceDirectory, SynthPublicCatalogJsonResourcePath);
-    string catalogJson = ZJson.SerializeObject(activeSynths, new IZ.Core.Json.ZJsonSerializationOpts { ApiFormat = "Seed" });
+    string catalogJson = ZJson.SerializeObject(activeSynths, new ZJsonSerializationOpts { ApiFormat = "Seed" });
     await ZFile.WriteAllTextAsync(catalogPath, catalogJson);
 
-    var backupPath = System.IO.Path.Combine(context.App.Storage.Assets.ResourceDirectory, SynthBackupJsonResourcePath);
+    var backupPath = Path.Combine(context.App.Storage.Assets.ResourceDirectory, SynthBackupJsonResourcePath);
     string backupJson = ZJson.SerializeObject(activeSynths,
-      new IZ.Core.Json.ZJsonSerializationOpts { PrettyPrint = true, ApiFormat = "Seed" });
+      new ZJsonSerializationOpts { PrettyPrint = true, ApiFormat = "Seed" });
     await ZFile.WriteAllTextAsync(backupPath, backupJson);
     return activeSynths;
   }

@@ -7,7 +7,7 @@ public class SynthStub : DataStubId<InstrumentSynthesizer> {
   private SynthStub(string id, InstrumentSynthesizer sf) : base(id, sf) { }
 
   public static SynthStub FromSynthFile(InstrumentSynthFile sf) {
-    var _context = sf.Context;
+    var context = sf.Context;
     var synth = new InstrumentSynthesizer {
       Id = sf.Id,
       Package = sf.PackageName!,
@@ -15,11 +15,11 @@ public class SynthStub : DataStubId<InstrumentSynthesizer> {
       InstrumentCategory = sf.InstrumentCategory,
       Sections = new() { new() {
         Id = sf.Id,
-        Context = _context,
+        Context = context,
         SynthFile = sf,
         SynthFileId = sf.Id,
       } },
-      Context = _context,
+      Context = context,
     };
     return new SynthStub(sf.Id, synth);
   }

@@ -30,11 +30,11 @@ namespace Veldetro.Core.Synths.Sf2
                         output.CoarseTune = source.CoarseTune + zone.Transpose;
                         output.FineTune = source.FineTune + zone.FineTuneCents;
                         output.Attenuation = Math.Clamp(source.Attenuation + zone.AttenuationDb, 0, 1440);
-                        if (zone.DelayMs is { } dl) output.Delay = Timecents(dl);
+                        if (zone.DelayMs is { } delay) output.Delay = Timecents(delay);
                         if (zone.AttackMs is { } attack) output.Attack = Timecents(attack);
                         if (zone.HoldMs is { } hold) output.Hold = Timecents(hold);
                         if (zone.DecayMs is { } decay) output.Decay = Timecents(decay);
-                        if (zone.SustainDb is { } sustain) output.Sustain = Math.Clamp((int)sustain, 0, 1440);
+                        if (zone.SustainDb is { } sustain) output.Sustain = Math.Clamp(sustain, 0, 1440);
                         if (zone.ReleaseMs is { } release) output.Release = Timecents(release);
                         var pcm = part.File.ReadSample(source);
                         var digest = Digest(pcm);
@@ -64,7 +64,7 @@ namespace Veldetro.Core.Synths.Sf2
                 VelocityLow = zone.VelocityLow, VelocityHigh = zone.VelocityHigh,
                 RootKey = zone.RootKey ?? part.OriginalPitch,
                 CoarseTune = zone.Transpose, FineTune = zone.FineTuneCents,
-                Attenuation = Math.Clamp((int)zone.AttenuationDb, 0, 1440),
+                Attenuation = Math.Clamp(zone.AttenuationDb, 0, 1440),
                 LoopMode = looped ? 1 : 0,
                 SampleStart = 0, SampleEnd = (uint)pcm.Length,
                 LoopStart = looped ? (uint)zone.LoopStart!.Value : 0u,
@@ -89,7 +89,7 @@ namespace Veldetro.Core.Synths.Sf2
             if (zone.AttackMs is { } attackMs) created.Attack = Timecents(attackMs);
             if (zone.HoldMs is { } holdMs) created.Hold = Timecents(holdMs);
             if (zone.DecayMs is { } decayMs) created.Decay = Timecents(decayMs);
-            if (zone.SustainDb is { } sustainDb) created.Sustain = Math.Clamp((int)sustainDb, 0, 1440);
+            if (zone.SustainDb is { } sustainDb) created.Sustain = Math.Clamp(sustainDb, 0, 1440);
             if (zone.ReleaseMs is { } releaseMs) created.Release = Timecents(releaseMs);
             ApplyExposed(zone, created);
             return created;

@@ -74,7 +74,7 @@ public static class Sf2Writer {
 				});
 				Chunk(writer, "pbag", () => { for (int i = 0; i <= zones.Count; i++) { writer.Write((ushort)i); writer.Write((ushort)0); } });
 				Chunk(writer, "pmod", () => { writer.Write(new byte[10]); });
-				Chunk(writer, "pgen", () => { for (int i = 0; i < zones.Count; i++) { writer.Write((ushort)41); writer.Write((ushort)i); } writer.Write(0u); });
+				Chunk(writer, "pgen", () => { for (int i = 0; i < zones.Count; i++) { writer.Write(SoundFontGenerators.Instrument); writer.Write((ushort)i); } writer.Write(0u); });
 				Chunk(writer, "inst", () => { for (int i = 0; i < zones.Count; i++){ Name(writer, zones[i].Zone.SampleName); writer.Write((ushort)i); } Name(writer, "EOI"); writer.Write((ushort)zones.Count); });
 
 				var generators = zones.Select((z, n) => Generators(z.Zone, (ushort)n)).ToList();
@@ -101,12 +101,18 @@ public static class Sf2Writer {
 	static List<KeyValuePair<ushort, short>> Generators(Sf2Zone zone, ushort sample) {
 		var values = new Dictionary<ushort, short>(zone.Generators);
 		void Put(ushort id, int value) => values[id] = checked((short)value);
-		foreach (ushort id in new ushort[] { 0, 1, 2, 3, 4, 12, 41, 43, 44, 45, 50, 53 }) values.Remove(id);
-		Put(43, zone.KeyLow | (zone.KeyHigh << 8)); Put(44, zone.VelocityLow | (zone.VelocityHigh << 8));
-		Put(58, zone.RootKey); Put(51, zone.CoarseTune); Put(52, zone.FineTune); Put(54, zone.LoopMode); Put(48, zone.Attenuation);
-		Put(33, zone.Delay); Put(34, zone.Attack); Put(35, zone.Hold); Put(36, zone.Decay); Put(37, zone.Sustain); Put(38, zone.Release);
-		var result = values.OrderBy(p => p.Key == 43 ? -2 : p.Key == 44 ? -1 : p.Key).ToList();
-		result.Add(new KeyValuePair<ushort, short>(53, (short)sample));
+		foreach (ushort id in new[] {
+			SoundFontGenerators.StartAddressOffset, SoundFontGenerators.EndAddressOffset, SoundFontGenerators.LoopStartAddressOffset,
+			SoundFontGenerators.LoopEndAddressOffset, SoundFontGenerators.StartAddressCoarseOffset, SoundFontGenerators.EndAddressCoarseOffset,
+			SoundFontGenerators.Instrument, SoundFontGenerators.KeyRange, SoundFontGenerators.VelocityRange,
+			SoundFontGenerators.LoopStartAddressCoarseOffset, SoundFontGenerators.LoopEndAddressCoarseOffset, SoundFontGenerators.SampleID }) values.Remove(id);
+		Put(SoundFontGenerators.KeyRange, zone.KeyLow | (zone.KeyHigh << 8)); Put(SoundFontGenerators.VelocityRange, zone.VelocityLow | (zone.VelocityHigh << 8));
+		Put(SoundFontGenerators.OverridingRootKey, zone.RootKey); Put(SoundFontGenerators.CoarseTune, zone.CoarseTune); Put(SoundFontGenerators.FineTune, zone.FineTune);
+		Put(SoundFontGenerators.SampleModes, zone.LoopMode); Put(SoundFontGenerators.Attenuation, zone.Attenuation);
+		Put(SoundFontGenerators.Delay, zone.Delay); Put(SoundFontGenerators.Attack, zone.Attack); Put(SoundFontGenerators.Hold, zone.Hold);
+		Put(SoundFontGenerators.Decay, zone.Decay); Put(SoundFontGenerators.Sustain, zone.Sustain); Put(SoundFontGenerators.Release, zone.Release);
+		var result = values.OrderBy(p => p.Key == SoundFontGenerators.KeyRange ? -2 : p.Key == SoundFontGenerators.VelocityRange ? -1 : p.Key).ToList();
+		result.Add(new KeyValuePair<ushort, short>(SoundFontGenerators.SampleID, (short)sample));
 		return result;
 	}
 	sealed class SameArray : IEqualityComparer<short[]> { public static readonly SameArray Instance = new SameArray(); public bool Equals(short[] x, short[] y) => ReferenceEquals(x, y); public int GetHashCode(short[] obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj); }
