@@ -1053,11 +1053,11 @@ namespace Pages
             var parts = new List<string>();
             for (var depth = 0; element != null && depth < 8; depth++, element = element.parent)
             {
-                var n = element.name ?? "";
-                if (n.Length > 64)
-                    n = n.Substring(0, 64);
-                n = n.Replace('\r', ' ').Replace('\n', ' ');
-                parts.Add(element.GetType().Name + "#" + n);
+                var name = element.name ?? "";
+                if (name.Length > 64)
+                    name = name.Substring(0, 64);
+                name = name.Replace('\r', ' ').Replace('\n', ' ');
+                parts.Add(element.GetType().Name + "#" + name);
             }
             return parts.Count == 0 ? "<none>" : string.Join(" > ", parts);
         }

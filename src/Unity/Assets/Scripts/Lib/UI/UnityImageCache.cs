@@ -131,7 +131,7 @@ namespace Lib.UI
                 ZContexts.Debug(context.Log, "[IMG-CACHE] loaded image from {url} in {time}ms", url, sw.ElapsedMilliseconds);
 
                 var isError = req.result is UnityWebRequest.Result.ConnectionError or UnityWebRequest.Result.ProtocolError;
-                if (!isError && req.responseCode == 304 && System.IO.File.Exists(imgPath))
+                if (!isError && req.responseCode == (long)HttpStatusCode.NotModified && System.IO.File.Exists(imgPath))
                 {
                     // 304 Not Modified - nothing to replace; load cached
                     TryTouchMetaFetched(metaPath);

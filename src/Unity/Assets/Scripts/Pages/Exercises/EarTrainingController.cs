@@ -129,7 +129,6 @@ namespace Pages.Exercises
         private void RenderPrompt()
         {
             if (_game == null) return;
-            var current = _game.Current;
             _prompt.text = _game.ShowingExample
                 ? "Worked example — not scored"
                 : _game.Answers.Count == 0
@@ -142,8 +141,7 @@ namespace Pages.Exercises
             {
                 var value = _game.ChoiceValue(button);
                 var b = new Button { text = button, name = $"answer-{value}" };
-                var captured = button;
-                b.clicked += () => OnAnswer(captured);
+                b.clicked += () => OnAnswer(button);
                 b.style.minWidth = 44;
                 b.style.minHeight = 44;
                 b.style.marginRight = 8;
@@ -156,9 +154,9 @@ namespace Pages.Exercises
         private void OnAnswer(string choice)
         {
             if (_game == null || _game.RoundComplete) return;
-            var f = _game.Answer(choice);
-            if (f == null) return;
-            _feedback.text = f.Explanation;
+            var feedback = _game.Answer(choice);
+            if (feedback == null) return;
+            _feedback.text = feedback.Explanation;
             if (_game.RoundComplete)
             {
                 Finish().Forget();
@@ -171,8 +169,8 @@ namespace Pages.Exercises
         private void OnReveal()
         {
             if (_game == null || _game.RoundComplete) return;
-            var f = _game.Reveal();
-            _feedback.text = f.Explanation;
+            var feedback = _game.Reveal();
+            _feedback.text = feedback.Explanation;
             if (_game.RoundComplete)
             {
                 Finish().Forget();
@@ -252,7 +250,7 @@ namespace Pages.Exercises
         private async UniTask Finish()
         {
             if (_game == null || _sessionId == null) return;
-            var result = await Context.BeginRequest<GradeMutations>().GradeFinish(new GradeFinishArgs
+            await Context.BeginRequest<GradeMutations>().GradeFinish(new GradeFinishArgs
             {
                 Context = Context,
                 ScoreSessionId = _sessionId,

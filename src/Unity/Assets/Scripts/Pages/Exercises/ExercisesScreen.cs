@@ -35,9 +35,9 @@ namespace Pages.Exercises
 
         protected override void SetCurrentSubPageVisible(TuneDeepLink deepLink)
         {
-            if (SubPage is SongExercisesPage)
+            if (SubPage is SongExercisesPage songPage)
             {
-                var song = (SubPage as SongExercisesPage).Data;
+                var song = songPage.Data;
                 if (song.ExerciseKind == ExerciseKind.RhythmTraining)
                 {
                     _rhythmTrainingController.ItemData = song;

@@ -141,13 +141,11 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
         box.Add(Button("Skip", SkipCalibration));
         foreach (var value in RhythmTrainingRound.Tempos)
         {
-            var tempo = value;
-            box.Add(Button($"{value} BPM", () => _tempo = tempo));
+            box.Add(Button($"{value} BPM", () => _tempo = value));
         }
         foreach (var id in RhythmTrainingSeed.StageIds)
         {
-            var candidate = id;
-            box.Add(Button(RhythmTrainingSeed.TitleFor(candidate), () => _stage = candidate));
+            box.Add(Button(RhythmTrainingSeed.TitleFor(id), () => _stage = id));
         }
         return box;
     }
@@ -188,8 +186,8 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
     {
         var output = RhythmClock.MapInputToOutput(dsp, 0) - _calibZero;
         TimingCalibration.Current.AddSample(TimingCalibration.PulseOffset(output, _calibPulse));
-        _status.text = $"{TimingCalibration.Current.Offsets.Count} / {8}";
-        if (TimingCalibration.Current.Offsets.Count >= 8) { _calibrating = false; SaveCalibration(); _status.text = TimingCalibration.Current.Describe(); }
+        _status.text = $"{TimingCalibration.Current.Offsets.Count} / {TimingCalibration.Samples}";
+        if (TimingCalibration.Current.Offsets.Count >= TimingCalibration.Samples) { _calibrating = false; SaveCalibration(); _status.text = TimingCalibration.Current.Describe(); }
     }
 
     private async UniTask Run(bool demoOnly)
@@ -266,8 +264,8 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
 
     private RhythmTrainingGame Preview()
     {
-        var stage = (ItemData ?? ExercisesSeed.RhythmTraining.Songs.First());
-        var score = RhythmTrainingRound.StageScore(stage, _stage).Data;
+        var song = ItemData ?? ExercisesSeed.RhythmTraining.Songs.First();
+        var score = RhythmTrainingRound.StageScore(song, _stage).Data;
         var part = score.Parts.First();
         var offer = ExerciseFinish.BuildPreparation(part, ExerciseKind.RhythmTraining,
             1, _stage + "|" + _tempo, SkillLevel.TotalBeginner);
@@ -279,8 +277,8 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
 
     private async UniTask Prepare()
     {
-        var stage = ItemData ?? ExercisesSeed.RhythmTraining.Songs.First();
-        var score = RhythmTrainingRound.StageScore(stage, _stage).Data;
+        var song = ItemData ?? ExercisesSeed.RhythmTraining.Songs.First();
+        var score = RhythmTrainingRound.StageScore(song, _stage).Data;
         var part = score.Parts.First();
         var practice = await ZContexts.BeginRequest<GradeMutations>(Context).PracticeSessionBegin(new()
         { Context = Context, InstrumentType = InstrumentType.Piano }).Execute();
@@ -314,8 +312,8 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
         var container = UnityEngine.Object.FindAnyObjectByType<InfiniteScrollContainer>(FindObjectsInactive.Include);
         if (container == null) throw new InvalidOperationException("The music display is unavailable. Retry when it is ready.");
         if (_musicStage is null) _musicStage = EngravedDocumentStage.Create(container.containerPrefab);
-        var stage = ItemData ?? ExercisesSeed.RhythmTraining.Songs.First();
-        var part = RhythmTrainingRound.StageScore(stage, _stage).Data.Parts.First();
+        var song = ItemData ?? ExercisesSeed.RhythmTraining.Songs.First();
+        var part = RhythmTrainingRound.StageScore(song, _stage).Data.Parts.First();
         var pages = await _musicStage.Render(Context, part.Score);
         if (token.IsCancellationRequested) return;
         _music.SetPages(pages.Select(static p => p.Texture));
@@ -359,7 +357,7 @@ public class RhythmTrainingController : ExercisesScreenSubPageController<SongExe
         TimingCalibration.Current.Reset(); SaveCalibration();
         _status.text = $"Tap each pulse. {TimingCalibration.Current.Describe()}";
         var offsets = new List<double>();
-        for (var i = 0; i < 8; i++) offsets.Add(i * _calibPulse);
+        for (var i = 0; i < TimingCalibration.Samples; i++) offsets.Add(i * _calibPulse);
         _playCts = new CancellationTokenSource(); _calibZero = AudioNow() + .05;
         await ScheduleAt(_calibZero, offsets, _playCts.Token);
     }

@@ -74,14 +74,13 @@ public class OnboardingController : TuneUiController {
             Q<VisualElement>( $"key{i}" ).EnableInClassList( "complete", i <= _step );
         _choices.Clear();
         foreach ( var choice in q.Choices ) {
-            var answer = choice;
             var b = new Button { text = choice.Label };
             b.AddToClassList( "onboarding-choice" );
             b.AddToClassList( "btnTxt" );
             b.EnableInClassList( "selected", _answers[_step] == choice );
             b.tooltip = _answers[_step] == choice ? $"{choice.Label}, selected" : choice.Label;
             b.SetEnabled( !_busy );
-            b.clicked += () => { _answers[_step] = answer; _startId = null; RenderData(); };
+            b.clicked += () => { _answers[_step] = choice; _startId = null; RenderData(); };
             _choices.Add( b );
         }
 
@@ -145,16 +144,14 @@ public class OnboardingController : TuneUiController {
             }
         }
         foreach ( var step in path.Steps ) {
-            var destination = step;
             var b = new Button { text = path.LessonId != null && ReferenceEquals( step, path.Steps.FirstOrDefault() ) ? "Start Lesson" : step.Title };
             b.AddToClassList( "btnTxt" );
             b.AddToClassList( "primaryMedBk" );
-            AddButtonCallback( b, () => Tune.AppFlow.OpenLink( TuneDeepLink.FromPath( Context, destination.Path ) ).Forget() );
+            AddButtonCallback( b, () => Tune.AppFlow.OpenLink( TuneDeepLink.FromPath( Context, step.Path ) ).Forget() );
             _result.Add( b );
             if ( !string.IsNullOrWhiteSpace( step.Reason ) ) _result.Add( new Label( step.Reason ) );
         }
-        foreach ( var (label, path2) in new[] { ("Sheet Music","sheet-music"), ("Exercises","exercises"), ("Tools","tools") } ) {
-            var destination = path2;
+        foreach ( var (label, destination) in new[] { ("Sheet Music","sheet-music"), ("Exercises","exercises"), ("Tools","tools") } ) {
             var b = new Button { text = label };
             b.AddToClassList( "btnTxt" );
             AddButtonCallback( b, () => Tune.AppFlow.OpenLink( TuneDeepLink.FromPath( Context, destination ) ).Forget() );

@@ -155,25 +155,25 @@ namespace Pages.Play
             Log.Information("[PLAY] quit game ({reason})...", reason);
         }
 
-        public UniTask<bool> PlayPlayable(IPlayBehaviourDelegate delly, string playableId,
+        public UniTask<bool> PlayPlayable(IPlayBehaviourDelegate playDelegate, string playableId,
             InstrumentType instrumentType = InstrumentType.Piano)
         {
-            return PlayPlayableCore(delly, playableId, instrumentType, false);
+            return PlayPlayableCore(playDelegate, playableId, instrumentType, false);
         }
 
         /// <summary>
         /// Plays a held score back for listening through the review player.
         /// </summary>
-        public UniTask<bool> PlayReviewPlayable(IPlayBehaviourDelegate delly, string playableId,
+        public UniTask<bool> PlayReviewPlayable(IPlayBehaviourDelegate playDelegate, string playableId,
             InstrumentType instrumentType = InstrumentType.Piano)
         {
-            return PlayPlayableCore(delly, playableId, instrumentType, true);
+            return PlayPlayableCore(playDelegate, playableId, instrumentType, true);
         }
 
-        private UniTask<bool> PlayPlayableCore(IPlayBehaviourDelegate delly, string playableId,
+        private UniTask<bool> PlayPlayableCore(IPlayBehaviourDelegate playDelegate, string playableId,
             InstrumentType instrumentType, bool review)
         {
-            return PlayScorePart(delly, async state =>
+            return PlayScorePart(playDelegate, async state =>
                 {
                     if (string.IsNullOrWhiteSpace(playableId))
                     {
@@ -200,17 +200,17 @@ namespace Pages.Play
         /// <summary>
         /// Plays a lesson's challenges in one training session.
         /// </summary>
-        public UniTask<bool> PlayChallenge(IPlayBehaviourDelegate delly, params LessonChallenge[] challenges)
+        public UniTask<bool> PlayChallenge(IPlayBehaviourDelegate playDelegate, params LessonChallenge[] challenges)
         {
-            return PlayScorePart(delly, async state => await new TrainingSession(state).AddLessonChallenges(challenges),
+            return PlayScorePart(playDelegate, async state => await new TrainingSession(state).AddLessonChallenges(challenges),
                 challenges.First().InstrumentType);
         }
 
-        public UniTask<bool> PlaySheetMusic(IPlayBehaviourDelegate delly, string artistId,
+        public UniTask<bool> PlaySheetMusic(IPlayBehaviourDelegate playDelegate, string artistId,
             string scoreSlug,
             InstrumentType instrumentType = InstrumentType.Piano)
         {
-            return PlayScorePart(delly, async state =>
+            return PlayScorePart(playDelegate, async state =>
                 {
                     var score = await Tune.Me.Cache.LoadSheetMusic(artistId, scoreSlug);
 
@@ -225,10 +225,10 @@ namespace Pages.Play
         /// and has no service URL to load from. The graded path is the same one sheet music uses.
         /// </summary>
         // ReSharper disable once UnusedMember.Global
-        public UniTask<bool> PlayScore(IPlayBehaviourDelegate delly, Score score,
+        public UniTask<bool> PlayScore(IPlayBehaviourDelegate playDelegate, Score score,
             InstrumentType instrumentType = InstrumentType.Piano)
         {
-            return PlayScorePart(delly, async state =>
+            return PlayScorePart(playDelegate, async state =>
             {
                 var session = new TrainingSession(state);
                 return session.WithScore(await Tune.Me.Cache.LoadPlayableScore(score, instrumentType));
@@ -236,7 +236,7 @@ namespace Pages.Play
         }
 
         private async UniTask<bool> PlayScorePart(
-            IPlayBehaviourDelegate delly, Func<UserTrainingState, UniTask<TrainingSession>> train,
+            IPlayBehaviourDelegate playDelegate, Func<UserTrainingState, UniTask<TrainingSession>> train,
             InstrumentType instrumentType, bool review = false)
         {
             if (!_lifecycle.TryStart(out var lifecycleId))
@@ -267,7 +267,7 @@ namespace Pages.Play
 
                 finished = review
                     ? await ReviewTrain(trainingSession, lifecycleId)
-                    : await Train(delly, trainingSession, lifecycleId);
+                    : await Train(playDelegate, trainingSession, lifecycleId);
             }
             catch (Exception e)
             {
@@ -279,7 +279,7 @@ namespace Pages.Play
             {
                 // the finisher of a stale lifecycle must not tear down the one that raced it
                 if (_lifecycle.Finish(lifecycleId))
-                    SetPlayEnded(delly);
+                    SetPlayEnded(playDelegate);
             }
 
             // A score the player chose to just listen to replays through the ordinary start path,
@@ -287,7 +287,7 @@ namespace Pages.Play
             string practiceReplay = _pendingReviewPlayableId;
             _pendingReviewPlayableId = null;
             if (practiceReplay != null)
-                return await PlayReviewPlayable(delly, practiceReplay, instrumentType);
+                return await PlayReviewPlayable(playDelegate, practiceReplay, instrumentType);
 
             // "Try it" leaves the review player with nothing to return to, so play opens straight
             // onto the same tune played through the ordinary practice options
@@ -297,7 +297,7 @@ namespace Pages.Play
                 string songPlayableId = _reviewPlayableId;
                 _reviewPlayableId = null;
                 if (songPlayableId != null)
-                    return await PlayPlayable(delly, songPlayableId, instrumentType);
+                    return await PlayPlayable(playDelegate, songPlayableId, instrumentType);
             }
 
             return finished;
@@ -563,7 +563,7 @@ namespace Pages.Play
             _recording = null;
         }
 
-        private void SetPlayEnded(IPlayBehaviourDelegate delly)
+        private void SetPlayEnded(IPlayBehaviourDelegate playDelegate)
         {
             Log.Information("[PLAY] play ended; hiding...");
 
@@ -577,8 +577,8 @@ namespace Pages.Play
             gameObject.SetActive(value: false);
             LoadingScreen.Hide();
 
-            if (delly != null)
-                delly.OnPlayFinished();
+            if (playDelegate != null)
+                playDelegate.OnPlayFinished();
         }
 
         private async UniTask<IRecordingInputDevice> EnsureInstrument(bool allowVirtual,
@@ -609,7 +609,7 @@ namespace Pages.Play
             return inst;
         }
 
-        private async UniTask<bool> Train(IPlayBehaviourDelegate delly,
+        private async UniTask<bool> Train(IPlayBehaviourDelegate playDelegate,
             TrainingSession trainingSession,
             long lifecycleId,
             IRecordingInputDevice inst = null)
@@ -684,7 +684,7 @@ namespace Pages.Play
                         break;
                     }
 
-                    delly?.OnBeginningToPlay(CurrentTrainer);
+                    playDelegate?.OnBeginningToPlay(CurrentTrainer);
 
                     _loadingHandle = LoadingScreen.SetLoadingText("Saving...");
 
@@ -694,7 +694,7 @@ namespace Pages.Play
 
                     _recording = new MidiDeviceRecording(Context, inst);
                     _grader = new Grader(Context, CurrentTrainer, _recording, Visualization, scoreSession,
-                        scoreSession => delly?.CaptureAttemptCtaOutcome(scoreSession));
+                        scoreSession => playDelegate?.CaptureAttemptCtaOutcome(scoreSession));
 
                     LoadingScreen.Hide();
 

@@ -483,9 +483,9 @@ namespace Pages.Play
             if (onboarding?.CompletedAt == null)
                 return;
 
-            var parms = OnboardingParams.For(onboarding);
-            parms.Attempts = onboarding.AttemptsMade;
-            TuneAnalytics.Emit("tutorial_complete", parms);
+            var parameters = OnboardingParams.For(onboarding);
+            parameters.Attempts = onboarding.AttemptsMade;
+            TuneAnalytics.Emit("tutorial_complete", parameters);
         }
 
         public async ZTask OnGoalComplete(Grader grader,GradedAttempt attempt)

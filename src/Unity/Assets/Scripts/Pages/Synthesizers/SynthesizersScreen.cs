@@ -115,7 +115,7 @@ namespace Pages.Synthesizers
                 }
 
                 var last = shared.LastOrDefault();
-                _next = shared.Count == 24 && last != null ? Veldetro.Core.Api.CreatedAtCursor.Encode(last.CreatedAt, last.Id) : null;
+                _next = shared.Count == SynthRules.GalleryPageSize && last != null ? Veldetro.Core.Api.CreatedAtCursor.Encode(last.CreatedAt, last.Id) : null;
                 if (_next != null) _body.Add(Action("Show more", () => { _body.RemoveAt(_body.childCount - 1); More().Forget(); }));
                 if (_cards.Count == 0) _body.Add(Text("Nobody has published a synthesizer yet. Build one and make it public to be the first."));
             }
@@ -161,8 +161,7 @@ namespace Pages.Synthesizers
             var keyboards = Tune.Me.CurrentUser?.Instruments ?? new List<UserInstrument>();
             foreach (var instrument in keyboards)
             {
-                var target = instrument;
-                _body.Add(Action($"Use on {target.DisplayName}", () => Use(target, synth, key, status).Forget()));
+                _body.Add(Action($"Use on {instrument.DisplayName}", () => Use(instrument, synth, key, status).Forget()));
             }
 
             if (synth.UserId != null && synth.UserId == Tune.Me.CurrentUser?.Id)
@@ -232,7 +231,7 @@ namespace Pages.Synthesizers
             _body.Clear();
             _body.Add(Title(state.SynthId == null ? "Build a synthesizer" : $"Edit {state.Name}"));
 
-            var name = new TextField("Name") { value = state.Name, maxLength = 128 };
+            var name = new TextField("Name") { value = state.Name, maxLength = SynthRules.MaxNameLength };
             name.RegisterValueChangedCallback(e => _builder.Name = e.newValue);
             _body.Add(name);
 

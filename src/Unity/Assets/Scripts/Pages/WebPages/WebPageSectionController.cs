@@ -47,10 +47,10 @@ namespace Pages.WebPages
         private bool _openingAction;
         private bool _pdfDownloadPending;
 
-        public WebPageSectionController(WebPageContentController context, VisualElement root, WebPageSection section)
-            : base(context.Context, root)
+        public WebPageSectionController(WebPageContentController contentController, VisualElement root, WebPageSection section)
+            : base(contentController.Context, root)
         {
-            ContentController = context;
+            ContentController = contentController;
             _heading = root.Q<Label>("heading");
             _body = root.Q<VisualElement>("body");
             Actions = root.Q<VisualElement>("actions");

@@ -81,10 +81,10 @@ namespace Pages.Play.Prompts
 
         void LoadMetronome(GradedAttempt attempt)
         {
-            var m = ReadMetronome();
+            var metronome = ReadMetronome();
             attempt.Options.CountInBars = attempt.Options.WaitForMe
                 ? 0
-                : MetronomeCountIn.Bars(m.CountInBars);
+                : MetronomeCountIn.Bars(metronome.CountInBars);
             _metronomeOptions.SetDisplayVisible(!attempt.Options.WaitForMe);
         }
 
@@ -124,7 +124,7 @@ namespace Pages.Play.Prompts
             {
                 _nextHeader.text = next.Options.IsImprov
                     ? "Improvise over " + ImprovTitle(next)
-                        + (BackingStyles.ById(Tune.Me.Prefs.Backing.StyleId) is { } sel ? " · " + sel.Name : "")
+                        + (BackingStyles.ById(Tune.Me.Prefs.Backing.StyleId) is { } style ? " · " + style.Name : "")
                     : (last?.IsRepeat == true ? "Re-Play: " : "Next Up: ") + next.AttemptText;
                 _subtitle.text = next.SubHeadingText;
                 _next.visible = true;
@@ -357,8 +357,7 @@ namespace Pages.Play.Prompts
             public PlayMetronomeOptions(IZContext context, GradedAttempt attempt) : base(context,
                 new VisualElement())
             {
-                var root = Root;
-                root.AddToClassList("marginMd");
+                Root.AddToClassList("marginMd");
 
                 var settings = Tune.Me.Prefs.Metronome;
                 Slider volume = null; DropdownField subdivision = null; SliderInt step = null, bars = null;
@@ -374,7 +373,7 @@ namespace Pages.Play.Prompts
                         settings.Enabled = e.newValue;
                         Commit();
                     });
-                root.Add(enabled);
+                Root.Add(enabled);
 
                 volume = new Slider("Volume", 0, 100)
                 {
@@ -386,7 +385,7 @@ namespace Pages.Play.Prompts
                     settings.Volume = e.newValue / 100.0;
                     Commit();
                 });
-                root.Add(volume);
+                Root.Add(volume);
 
                 var count = new DropdownField("Count-in",
                     MetronomeCountIn.Options.Select(o => o.label).ToList(),
@@ -397,7 +396,7 @@ namespace Pages.Play.Prompts
                     settings.CountInBars = count.choices.IndexOf(e.newValue);
                     Commit();
                 });
-                root.Add(count);
+                Root.Add(count);
 
                 subdivision = new DropdownField("Subdivision",
                     ((MetronomeSubdivision[])Enum.GetValues(typeof(MetronomeSubdivision)))
@@ -410,7 +409,7 @@ namespace Pages.Play.Prompts
                     settings.Subdivision = (MetronomeSubdivision)subdivision.choices.IndexOf(e.newValue);
                     Commit();
                 });
-                root.Add(subdivision);
+                Root.Add(subdivision);
 
                 var trainer = new Toggle
                 {
@@ -423,7 +422,7 @@ namespace Pages.Play.Prompts
                         settings.TrainerEnabled = e.newValue;
                         Commit();
                     });
-                root.Add(trainer);
+                Root.Add(trainer);
 
                 step = new SliderInt("Speed step", 1, 5)
                 {
@@ -435,7 +434,7 @@ namespace Pages.Play.Prompts
                     settings.TrainerStep = e.newValue;
                     Commit();
                 });
-                root.Add(step);
+                Root.Add(step);
 
                 bars = new SliderInt("Clean bars per step", 1, 8)
                 {
@@ -447,7 +446,7 @@ namespace Pages.Play.Prompts
                     settings.TrainerBars = e.newValue;
                     Commit();
                 });
-                root.Add(bars);
+                Root.Add(bars);
 
                 void Commit()
                 {

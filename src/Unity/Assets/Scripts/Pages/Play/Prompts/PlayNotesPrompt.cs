@@ -37,11 +37,11 @@ namespace Pages.Play.Prompts
         /// </summary>
         private static int BarNumber(GradedAttempt attempt)
         {
-            var b = attempt.ExpectedScorePart.GetTempo(0).MeasureBeatDuration;
-            if (b <= 0) return 0;
+            var measureBeats = attempt.ExpectedScorePart.GetTempo(0).MeasureBeatDuration;
+            if (measureBeats <= 0) return 0;
             var beat = attempt.Timer.CurrentBeat;
             if (beat < 0) beat = 0;
-            return (int)(beat / b);
+            return (int)(beat / measureBeats);
         }
 
         public void HidePrompt()

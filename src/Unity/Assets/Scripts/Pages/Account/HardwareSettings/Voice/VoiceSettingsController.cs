@@ -18,7 +18,7 @@ namespace Pages.Account.HardwareSettings.Voice
         private readonly DropdownField _microphonesDropdown;
         private List<string> _deviceIdChoices = new();
 
-        public VoiceSettingsController(AccountScreen context, VisualElement root, int tabIdx = -1) : base(context, root, tabIdx)
+        public VoiceSettingsController(AccountScreen screen, VisualElement root, int tabIdx = -1) : base(screen, root, tabIdx)
         {
             _microphones = Tune.AudioVideo.Microphones;
             _microphonesDropdown = Q<DropdownField>("microphones");
