@@ -102,7 +102,7 @@ public sealed class WavFile {
 		using var writer = new BinaryWriter(stream, Encoding.ASCII, true);
 		writer.Write(Encoding.ASCII.GetBytes("RIFF")); writer.Write((uint)(36 + data));
 		writer.Write(Encoding.ASCII.GetBytes("WAVE")); writer.Write(Encoding.ASCII.GetBytes("fmt ")); writer.Write((uint)16);
-		writer.Write((ushort)FormatPcm); writer.Write((ushort)1); writer.Write((uint)sampleRate); writer.Write((uint)(sampleRate * 2));
+		writer.Write(FormatPcm); writer.Write((ushort)1); writer.Write((uint)sampleRate); writer.Write((uint)(sampleRate * 2));
 		writer.Write((ushort)2); writer.Write((ushort)16); writer.Write(Encoding.ASCII.GetBytes("data")); writer.Write((uint)data);
 		foreach (var sample in samples) writer.Write(sample);
 		return stream.ToArray();
